@@ -84,6 +84,15 @@ namespace Finch.GrasshopperComponents
         public readonly HashSet<string> downloadingData;
         private readonly WebSocketHelper webSocketHelper;
 
+        public FinchComponent() : base("Finch", "Finch", "Downloads the data of Finch variants", "Finch", FinchCategories.Finch.ToString())
+        {
+            BaseWorker = new FinchWorker(this);
+            downloadingData = new HashSet<string>();
+            currentVariantDataInfoList = new List<string>();
+            webSocketHelper = new WebSocketHelper(OnVariantDataUpdated, OnError, OnVariantProcessed, OnVariantProcessing, OnResourceChanged);
+            ObjectChanged += DetectEnableDisable;
+        }
+
         public class FinchWorker : WorkerInstance
         {
             /// <summary>
@@ -125,6 +134,8 @@ namespace Finch.GrasshopperComponents
                             if(allProjects == null)
                             {
                                 parent.AddError("Failed to load Projects and Variants, make sure that you are logged into the Finch Rhino plugin", GH_RuntimeMessageLevel.Error);
+                                Done("FinchAsyncComponent:no projects");
+                                return;
                             }
                             ClearCachedData();
                         }

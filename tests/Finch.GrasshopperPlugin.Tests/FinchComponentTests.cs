@@ -1,0 +1,100 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using Finch.Example;
+using Finch.GrasshopperTypes;
+using Grasshopper.Kernel;
+using Xunit;
+
+namespace Finch.GrasshopperPlugin.Tests
+{
+    [Collection("Finch")]
+    public class FinchComponentTests
+    {
+        private readonly FinchServerFixture server;
+
+        public FinchComponentTests(FinchServerFixture server)
+        {
+            this.server = server;
+            server.Write("projects/p-demo", "{\"id\": \"p-demo\", \"name\": \"Demo\"}");
+            server.Write("projects/p-demo/variants/v-base", "{\"id\": \"v-base\", \"name\": \"Base\"}");
+            server.Write("projects/p-demo/variants/v-tall", "{\"id\": \"v-tall\", \"name\": \"Tall option\"}");
+            server.Write("variants/v-base/data/outputs/variant_stats", Stats(1200));
+            server.Write("variants/v-base/data/outputs/buildings", "{\"type\": \"buildings\", \"value\": []}");
+            server.Write("variants/v-tall/data/outputs/variant_stats", Stats(2400));
+            server.Write("projects/p-twin1", "{\"id\": \"p-twin1\", \"name\": \"Twin\"}");
+            server.Write("projects/p-twin2", "{\"id\": \"p-twin2\", \"name\": \"Twin\"}");
+            server.Write("projects/p-sync", "{\"id\": \"p-sync\", \"name\": \"Sync\"}");
+            server.Write("projects/p-sync/variants/v-sync", "{\"id\": \"v-sync\", \"name\": \"Live\"}");
+            server.Write("variants/v-sync/data/outputs/variant_stats", Stats(100));
+        }
+
+        private static string Stats(double gfa) =>
+            "{\"type\": \"variant_stats\", \"version\": \"1\", \"value\": {\"totalGfa\": " + gfa + ", \"buildingCount\": 1}}";
+
+        private static Host Run(string project, params string[] variants)
+        {
+            var host = new Host();
+            host.Run("f = Finch\nf.Refresh Data = true\nf.Project = " + project + "\n" +
+                string.Concat(variants.Select(v => "f.Variants = " + v + "\n")) +
+                "k = Key Figures\nk.Finch Data <- f.Finch Data\n");
+            return host;
+        }
+
+        private static string Gfa(Host host) => string.Join(" ", host.Items("k", "Total Gfa").Select(i => i.Text));
+
+        [Fact]
+        public void ReadsOneBranchPerMatchingVariantAndOnlyTheRequestedData()
+        {
+            var byName = Run("Demo", "*");
+            Assert.Equal(new[] { ("{0}", "Demo:Base"), ("{1}", "Demo:Tall option") }, byName.Items("f", "Finch Data"));
+            Assert.Equal(new[] { "1200", "2400" }, byName.Items("k", "Total Gfa").Select(i => i.Text));
+
+            var package = (FinchDataPackageType)byName["f"].Params.Output[0].VolatileData.get_FirstItem(true);
+            Assert.Equal(new[] { "outputs/variant_stats" }, package.Value.VariantData.Keys);
+
+            var byId = Run("p-demo", "TALL*", "base");
+            Assert.Equal(new[] { "Demo:Tall option", "Demo:Base" }, byId.Items("f", "Finch Data").Select(i => i.Text));
+        }
+
+        [Theory]
+        [InlineData("Nope", "*", "No project found with the name or id Nope")]
+        [InlineData("Demo", "nothing*", "No matching variant found for nothing*")]
+        [InlineData("Twin", "*", "More than one project with the same name Twin")]
+        public void ReportsWhatItCannotFind(string project, string variants, string error)
+        {
+            var host = Run(project, variants);
+            Assert.Contains("Error: " + error, host.Messages("f").Select(m => m.Trim()));
+            Assert.Empty(host.Items("f", "Finch Data"));
+        }
+
+        [Fact]
+        public void WithoutAServerAddressAsksToLogIn()
+        {
+            Environment.SetEnvironmentVariable("FINCH_API_URL", null);
+            try
+            {
+                var host = Run("Demo", "*");
+                Assert.Equal(new[] { "Error: Failed to load Projects and Variants, make sure that you are logged into the Finch Rhino plugin" }, host.Messages("f"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("FINCH_API_URL", server.Url);
+            }
+        }
+
+        [Fact]
+        public void ChangedDataOnTheServerMarksItOutdatedOrResolvesWithAutoSync()
+        {
+            var host = Run("Sync", "Live");
+            server.Send(HttpMethod.Put, "variants/v-sync/data/outputs/variant_stats", Stats(150));
+            Assert.True(host.WaitUntil(() => host["f"].Message == "Data outdated!", 10000));
+            Assert.Equal("100", Gfa(host));
+
+            host.Click("f", "AutoSync: On");
+            Assert.True(host.WaitUntil(() => Gfa(host) == "150", 10000));
+            server.Send(HttpMethod.Put, "variants/v-sync/data/outputs/variant_stats", Stats(175));
+            Assert.True(host.WaitUntil(() => Gfa(host) == "175", 10000));
+        }
+    }
+}
