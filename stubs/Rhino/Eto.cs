@@ -20,9 +20,7 @@ namespace Eto.Forms
 
     public enum DialogResult
     {
-        None,
         Ok,
-        Cancel,
         Yes,
         No
     }
@@ -30,15 +28,11 @@ namespace Eto.Forms
     public enum MessageBoxButtons
     {
         OK,
-        OKCancel,
-        YesNo,
-        YesNoCancel
+        YesNo
     }
 
     public enum MessageBoxType
     {
-        Information,
-        Warning,
         Error,
         Question
     }
