@@ -3,6 +3,7 @@
 // waits for the async components and prints every output tree and runtime message.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
@@ -14,6 +15,8 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
 using Rhino;
+using Rhino.Display;
+using Rhino.DocObjects;
 using Rhino.Geometry;
 
 namespace Finch.Example
@@ -24,6 +27,13 @@ namespace Finch.Example
         private readonly Dictionary<string, GH_Component> components = new Dictionary<string, GH_Component>();
         private readonly Dictionary<IGH_Param, List<object>> values = new Dictionary<IGH_Param, List<object>>();
         private readonly HashSet<IGH_Param> assignedSinceSolve = new HashSet<IGH_Param>();
+        private readonly List<string> drawn = new List<string>();
+        // The Rhino document as the definition draws it: layers by full path, the current layer, block definitions.
+        private readonly Dictionary<string, int> layers = new Dictionary<string, int>();
+        private int currentLayer;
+        private readonly Dictionary<string, (List<GeometryBase> Geometry, List<ObjectAttributes> Attributes)> blocks =
+            new Dictionary<string, (List<GeometryBase>, List<ObjectAttributes>)>();
+        private readonly Dictionary<string, int> definitions = new Dictionary<string, int>();
 
         public GH_Document Document { get; } = new GH_Document();
 
@@ -83,6 +93,13 @@ namespace Finch.Example
             if (line == "solve")
             {
                 Solve();
+            }
+            else if (DocumentLine(line))
+            {
+            }
+            else if (line.StartsWith("draw "))
+            {
+                drawn.Add(line.Substring("draw ".Length).Trim());
             }
             else if (line.StartsWith("click "))
             {
@@ -155,6 +172,9 @@ namespace Finch.Example
                     return new PolylineCurve(words.Skip(1).Select(Point));
                 case "point":
                     return Point(words[1]);
+                case "color":
+                    int[] rgb = words[1].Split(',').Select(int.Parse).ToArray();
+                    return Color.FromArgb(rgb[0], rgb[1], rgb[2]);
             }
             if (text.Length > 1 && text.StartsWith("\"") && text.EndsWith("\""))
             {
@@ -167,6 +187,90 @@ namespace Finch.Example
         {
             double[] c = xyz.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
             return new Point3d(c[0], c[1], c.Length > 2 ? c[2] : 0);
+        }
+
+        // What the user draws in Rhino: units, layers (the last one is current), text objects, block definitions and
+        // instances. Through the document's tables, so that its events reach the components as in Rhino.
+        private bool DocumentLine(string line)
+        {
+            string[] words = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length < 2 || words[1].StartsWith("=") || words[1].StartsWith("<-"))
+            {
+                return false;
+            }
+            RhinoDoc doc = RhinoDoc.ActiveDoc;
+            switch (words[0])
+            {
+                case "units":
+                    doc.ModelUnitSystem = (UnitSystem)Enum.Parse(typeof(UnitSystem), words[1], true);
+                    return true;
+                case "layer":
+                    string path = null;
+                    foreach (string name in words[1].Split(new[] { "::" }, StringSplitOptions.None))
+                    {
+                        string parent = path;
+                        path = path == null ? name : path + "::" + name;
+                        if (!layers.ContainsKey(path))
+                        {
+                            var layer = new Layer { Name = name, ParentLayerId = parent == null ? Guid.Empty : doc.Layers.FindIndex(layers[parent]).Id };
+                            layers[path] = doc.Layers.Add(layer);
+                        }
+                    }
+                    currentLayer = layers[path];
+                    return true;
+                case "text":
+                    var plane = Plane.WorldXY;
+                    plane.Origin = Point(words[1]);
+                    doc.Objects.AddText(words.Length > 2 ? words[2].Trim('"') : "", plane, 1);
+                    return true;
+                case "block":
+                    if (!blocks.TryGetValue(words[1], out var block))
+                    {
+                        blocks[words[1]] = block = (new List<GeometryBase>(), new List<ObjectAttributes>());
+                    }
+                    string content = words[2].TrimStart('=').Trim();
+                    block.Geometry.Add(content.StartsWith("insert ") ? Insert(content, out _) : (GeometryBase)Literal(content));
+                    block.Attributes.Add(new ObjectAttributes { LayerIndex = currentLayer });
+                    return true;
+                case "insert":
+                    var reference = Insert(line, out int definition);
+                    doc.Objects.AddInstanceObject(definition, reference.Xform, new ObjectAttributes { LayerIndex = currentLayer });
+                    return true;
+            }
+            return false;
+        }
+
+        // "insert <block> x,y,z [degrees about z]": the block's definition is made when it is first placed.
+        private InstanceReferenceGeometry Insert(string text, out int definition)
+        {
+            string[] words = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            RhinoDoc doc = RhinoDoc.ActiveDoc;
+            if (!definitions.TryGetValue(words[1], out definition))
+            {
+                var block = blocks[words[1]];
+                definitions[words[1]] = definition = doc.InstanceDefinitions.Add(words[1], "", Point3d.Origin, block.Geometry, block.Attributes);
+            }
+            double degrees = words.Length > 3 ? double.Parse(words[3], CultureInfo.InvariantCulture) : 0;
+            var xform = Transform.Translation(Point(words[2]) - Point3d.Origin) * Transform.Rotation(degrees * Math.PI / 180, Point3d.Origin);
+            return new InstanceReferenceGeometry(doc.InstanceDefinitions[definition].Id, xform);
+        }
+
+        /// <summary>
+        /// Draws the component's preview as Grasshopper's viewport does, into a recording display pipeline.
+        /// </summary>
+        public List<object> Draw(string label)
+        {
+            var args = new PreviewArgs();
+            components[label].DrawViewportWires(args);
+            components[label].DrawViewportMeshes(args);
+            return args.Display.Drawn;
+        }
+
+        private class PreviewArgs : IGH_PreviewArgs
+        {
+            public RhinoViewport Viewport { get; } = new RhinoViewport();
+
+            public DisplayPipeline Display { get; } = new DisplayPipeline();
         }
 
         /// <summary>
@@ -264,6 +368,10 @@ namespace Finch.Example
                 {
                     text.AppendLine("  " + message);
                 }
+                if (drawn.Contains(entry.Key))
+                {
+                    text.AppendLine("  Drawn: " + string.Join(" | ", Draw(entry.Key).Select(Describe)));
+                }
                 foreach (IGH_Param output in component.Params.Output)
                 {
                     text.AppendLine("  " + output.Name + ":");
@@ -303,6 +411,21 @@ namespace Finch.Example
                     return "group [" + string.Join(", ", group.Objects.Select(Describe)) + "]";
                 default:
                     return goo.ToString();
+            }
+        }
+
+        public static string Describe(object drawn)
+        {
+            switch (drawn)
+            {
+                case ValueTuple<string, Color, Plane, double> text:
+                    return "text \"" + text.Item1 + "\" at " + Describe(text.Item3.Origin) + " size " + Number(text.Item4) + " color " + text.Item2.R + "," + text.Item2.G + "," + text.Item2.B;
+                case Point3d point:
+                    return "point " + Describe(point);
+                case Curve curve:
+                    return Describe(curve);
+                default:
+                    return drawn.GetType().Name;
             }
         }
 

@@ -39,6 +39,17 @@ namespace Finch.GrasshopperComponents
         private static readonly string geometryName = "Geometry";
         private static readonly string geometryLayerName = "Geometry Layer";
 
+        public RhinoBlockComponent()
+          : base("Rhino Block", "Rhino Block", "Every block instance in the open Rhino document, with its plane, name, layer and geometry", "Finch",
+                FinchCategories.Reference.ToString())
+        {
+            RhinoDoc.AddRhinoObject += OnRhinoObjectChanged;
+            RhinoDoc.DeleteRhinoObject += OnRhinoObjectChanged;
+            RhinoDoc.UndeleteRhinoObject += OnRhinoObjectChanged;
+            RhinoDoc.ActiveDocumentChanged += RhinoDoc_ActiveDocumentChanged;
+            ObjectChanged += BlockPipelineComponent_ObjectChanged;
+        }
+
         protected override void RegisterInputParams(GH_Component.GH_InputParamManager pManager)
         {
         }
@@ -165,6 +176,7 @@ namespace Finch.GrasshopperComponents
                     var tuple = GetGeometry(doc, subInstanceObject);
                     var geos = tuple.geometries;
                     var names = tuple.layerNames;
+                    geos.ForEach(g => g.Transform(instanceObject.InstanceXform));
                     geometries.AddRange(geos);
                     layerNames.AddRange(names);
                 }

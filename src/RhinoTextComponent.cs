@@ -23,6 +23,17 @@ namespace Finch.GrasshopperComponents
         private static readonly string planeName = "Plane";
         private static readonly string textName = "Text";
 
+        public RhinoTextComponent()
+          : base("Rhino Text", "Rhino Text", "Every text object in the open Rhino document, with its plane and text", "Finch",
+                FinchCategories.Reference.ToString())
+        {
+            RhinoDoc.AddRhinoObject += OnRhinoObjectChanged;
+            RhinoDoc.DeleteRhinoObject += OnRhinoObjectChanged;
+            RhinoDoc.UndeleteRhinoObject += OnRhinoObjectChanged;
+            RhinoDoc.ActiveDocumentChanged += RhinoDoc_ActiveDocumentChanged;
+            ObjectChanged += TextPipelineComponent_ObjectChanged;
+        }
+
         ~RhinoTextComponent()
         {
             RhinoDoc.AddRhinoObject -= OnRhinoObjectChanged;

@@ -9,7 +9,7 @@ namespace Rhino.Display
     // Records what is drawn instead of drawing it.
     public class DisplayPipeline
     {
-        // Host-facing: drawn points (Point3d), curves, breps, and texts (string), in order.
+        // Host-facing: drawn points (Point3d), curves, breps, and texts ((string Text, Color Color, Plane Plane, double Height)), in order.
         public List<object> Drawn { get; } = new List<object>();
 
         public void DrawPoint(Point3d point)
@@ -30,7 +30,7 @@ namespace Rhino.Display
         public void Draw3dText(string text, Color color, Plane textPlane, double height, string fontface, bool bold, bool italic,
             TextHorizontalAlignment horizontalAlignment, TextVerticalAlignment verticalAlignment)
         {
-            Drawn.Add(text);
+            Drawn.Add((Text: text, Color: color, Plane: textPlane, Height: height));
         }
     }
 

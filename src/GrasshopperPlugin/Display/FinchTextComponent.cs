@@ -96,6 +96,16 @@ namespace GrasshopperPlugin.Display
             }
         }
 
+        protected override void RegisterInputParams(GH_InputParamManager pManager)
+        {
+            pManager.AddPointParameter(locationName, "L", "Points to draw the text at", GH_ParamAccess.tree);
+            pManager.AddTextParameter(textName, "T", "Text to draw at each point", GH_ParamAccess.tree);
+            pManager.AddNumberParameter(sizeName, "S", "Text height, default 20", GH_ParamAccess.tree);
+            pManager.AddColourParameter(colorName, "C", "Text colour, default black", GH_ParamAccess.tree);
+            pManager[2].Optional = true;
+            pManager[3].Optional = true;
+        }
+
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
         }

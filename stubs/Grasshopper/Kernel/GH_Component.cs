@@ -180,6 +180,8 @@ namespace Grasshopper.Kernel
 
             public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(GH_ParamKind.Curve, name, nickname, description, access);
 
+            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(GH_ParamKind.Point, name, nickname, description, access);
+
             public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(GH_ParamKind.Plane, name, nickname, description, access);
 
             public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(GH_ParamKind.Colour, name, nickname, description, access);

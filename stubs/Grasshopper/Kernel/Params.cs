@@ -62,7 +62,8 @@ namespace Grasshopper.Kernel.Parameters
         Colour,
         Transform,
         Generic,
-        Group
+        Group,
+        Point
     }
 
     public class GH_Param : GH_DocumentObject, IGH_Param
