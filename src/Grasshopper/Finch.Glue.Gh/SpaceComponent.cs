@@ -98,7 +98,7 @@ namespace Finch.GrasshopperComponents
             if(connection == null) return;
             var storyConnection = finchDataPackage.VariantData[StoryComponent.connectionPath];
 
-            var trees = ConvertVariantDataToTree(connection, storyConnection, project, path.Indices, !nia);
+            var trees = ConvertVariantDataToTree(finchDataPackage.Variant.Id, connection, storyConnection, project, path.Indices, !nia);
 
             DA.SetDataTree(Params.IndexOfOutputParam(surface2dName), trees.Spaces2d);
             DA.SetDataTree(Params.IndexOfOutputParam(colorName), trees.Color);
@@ -123,7 +123,7 @@ namespace Finch.GrasshopperComponents
             public DataTree<object> SpaceId = new DataTree<object>();
         }
 
-        private static SpaceDataTrees ConvertVariantDataToTree(VariantData variantData, VariantData storyData, Project project, int[] dataPath, bool boundsPolygons)
+        private static SpaceDataTrees ConvertVariantDataToTree(string variantId, VariantData variantData, VariantData storyData, Project project, int[] dataPath, bool boundsPolygons)
         {
             var spaceDataTree = new SpaceDataTrees();
 
@@ -145,7 +145,7 @@ namespace Finch.GrasshopperComponents
                     spaceDataTree.Height.Add(null, path);
                 }
 
-                spaceDataTree.SpaceId.Add(space.Id, path);
+                spaceDataTree.SpaceId.Add($"{variantId}_{space.Id}", path);
 
                 SpaceType spaceType = null;
                 if(space.SpaceTypeId != null && space.SpaceTypeId != "") {

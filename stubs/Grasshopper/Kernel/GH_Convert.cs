@@ -64,6 +64,19 @@ namespace Grasshopper.Kernel
             return value is string s && bool.TryParse(s.Trim(), out var b) ? b : value is bool v ? v : ToDouble(value) is double d ? d != 0 : (bool?)null;
         }
 
+        // A colour, or text that names one: "#RRGGBB" or a colour name.
+        internal static Color? ToColour(object value)
+        {
+            try
+            {
+                return value is Color c ? c : value is string s ? ColorTranslator.FromHtml(s.Trim()) : (Color?)null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
         // Reading data as T: the goo itself, its raw value, or a conversion (text, number, integer, boolean, goo of the value).
         internal static bool TryCast<T>(object data, out T result)
         {

@@ -184,6 +184,9 @@ namespace Grasshopper.Kernel.Parameters
                 case GH_ParamKind.Boolean:
                     goo = GH_Convert.ToBool(value) is bool b ? new GH_Boolean(b) : null;
                     break;
+                case GH_ParamKind.Colour:
+                    goo = GH_Convert.ToColour(value) is Color c ? new GH_Colour(c) : null;
+                    break;
                 case GH_ParamKind.Generic:
                 case GH_ParamKind.Group:
                     goo = GH_Convert.ToGoo(value) ?? new GH_ObjectWrapper(value);

@@ -45,7 +45,8 @@ namespace Finch.GrasshopperComponents
 
         internal override void SolveForPackageAndPath(IGH_DataAccess DA, FinchDataPackage finchDataPackage, GH_Path path)
         {
-            var variantStats = finchDataPackage.VariantData[connectionPath].Value as VariantStats;
+            var variantStats = GrasshopperHelper.GetVariantValue<VariantStats>(finchDataPackage.VariantData, connectionPath);
+            if (variantStats == null) return;
 
             List<string> variantName = new List<string>();
             List<double> totalGfa = new List<double>();
