@@ -1,3 +1,4 @@
 // Names that the first commit's files use without importing them: the project imported these for every file.
 global using GrasshopperAsyncComponent;
 global using FinchComponents = Finch.GrasshopperComponents;
+global using Grasshopper;

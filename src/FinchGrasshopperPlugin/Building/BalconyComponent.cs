@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using Finch.Api;
 using Finch.Api.Geometry;
-using Finch.GrasshopperComponents.Payloads;
 using Finch.GrasshopperPlugin;
 using Finch.GrasshopperTypes;
 using Grasshopper;

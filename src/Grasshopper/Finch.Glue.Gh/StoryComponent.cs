@@ -15,6 +15,7 @@ using Finch.Api;
 using GH_IO.Serialization;
 
 using Finch.Api.Geometry;
+using Polyline = Rhino.Geometry.Polyline;
 
 namespace Finch.GrasshopperComponents
 {

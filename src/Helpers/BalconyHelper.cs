@@ -1,0 +1,45 @@
+using System.Drawing;
+using Finch.Api;
+
+namespace Finch
+{
+    /// <summary>
+    /// Names and colour of a balcony's space type and program.
+    /// </summary>
+    public static class BalconyHelper
+    {
+        private static readonly Color defaultBalconyColor = Color.FromArgb(190, 200, 210);
+
+        public static string SpaceTypeName(Project project, string spaceTypeId)
+        {
+            return FindSpaceType(project, spaceTypeId)?.DisplayName ?? "Undefined";
+        }
+
+        public static string ProgramName(Project project, string programId)
+        {
+            return FindProgram(project, programId)?.DisplayName ?? "Undefined";
+        }
+
+        /// <summary>
+        /// The space type name, else the program name; the space type colour, else the program colour, else Finch's balcony colour.
+        /// </summary>
+        public static void Describe(Project project, string spaceTypeId, string programId, out string name, out Color color)
+        {
+            SpaceType spaceType = FindSpaceType(project, spaceTypeId);
+            Program program = FindProgram(project, programId);
+            name = spaceType?.DisplayName ?? program?.DisplayName ?? "Undefined";
+            string hex = !string.IsNullOrEmpty(spaceType?.Color) ? spaceType.Color : program?.Color;
+            color = string.IsNullOrEmpty(hex) ? defaultBalconyColor : ColorTranslator.FromHtml(hex);
+        }
+
+        private static SpaceType FindSpaceType(Project project, string spaceTypeId)
+        {
+            return string.IsNullOrEmpty(spaceTypeId) ? null : project?.SpaceTypes?.Find(s => s.Id == spaceTypeId);
+        }
+
+        private static Program FindProgram(Project project, string programId)
+        {
+            return string.IsNullOrEmpty(programId) ? null : project?.Programs?.Find(p => p.Id == programId);
+        }
+    }
+}
