@@ -155,6 +155,8 @@ namespace Finch.Example
                     return new PolylineCurve(words.Skip(1).Select(Point));
                 case "point":
                     return Point(words[1]);
+                case "plane":
+                    return new Plane(Point(words[1]), Point(words[2]) - Point3d.Origin, Point(words[3]) - Point3d.Origin);
             }
             if (text.Length > 1 && text.StartsWith("\"") && text.EndsWith("\""))
             {

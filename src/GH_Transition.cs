@@ -37,7 +37,7 @@ namespace Finch.GrasshopperPlugin
 
         internal GH_Transition Duplicate()
         {
-            GH_Transition gH_Wall = new GH_Transition(Transition);
+            GH_Transition gH_Wall = new GH_Transition(Transition.Clone());
             return gH_Wall;
         }
 

@@ -50,7 +50,7 @@ namespace Finch.GrasshopperPlugin
 
         internal GH_Window Duplicate()
         {
-            GH_Window gH_Wall = new GH_Window(Window);
+            GH_Window gH_Wall = new GH_Window(Window.Clone());
             return gH_Wall;
         }
 

@@ -92,6 +92,8 @@ namespace Finch.Api
         public double Scale { get; set; }
         public double? SillHeight { get; set; }
         public double? Height { get; set; }
+
+        public Window Clone() => (Window)MemberwiseClone();
     }
 
     // A door. Scale 0 means 1.
@@ -102,6 +104,13 @@ namespace Finch.Api
         public double[] Direction { get; set; }
         public bool IsFlipped { get; set; }
         public double Scale { get; set; }
+
+        public Transition Clone() => (Transition)MemberwiseClone();
+
+        public override string ToString()
+        {
+            return $"{DefinitionId} XY:{Location[0]}, {Location[1]} Dir:{Direction[0]}, {Direction[1]} Scale:{Scale}" + (IsFlipped ? " Flipped" : "");
+        }
     }
 
     // A placed plan object; PlanObjectTemplateId is the id of its FurnitureObject.

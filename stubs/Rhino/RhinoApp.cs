@@ -43,5 +43,25 @@ namespace Rhino
     public static class RhinoMath
     {
         public const double ZeroTolerance = 2.3283064365386963e-10;
+
+        // The factor from one unit system to another (None counts as millimetres here).
+        public static double UnitScale(UnitSystem from, UnitSystem to) => Millimeters(from) / Millimeters(to);
+
+        private static double Millimeters(UnitSystem unit)
+        {
+            switch (unit)
+            {
+                case UnitSystem.Microns: return 0.001;
+                case UnitSystem.Centimeters: return 10;
+                case UnitSystem.Decimeters: return 100;
+                case UnitSystem.Meters: return 1000;
+                case UnitSystem.Kilometers: return 1000000;
+                case UnitSystem.Microinches: return 0.0000254;
+                case UnitSystem.Mils: return 0.0254;
+                case UnitSystem.Inches: return 25.4;
+                case UnitSystem.Feet: return 304.8;
+                default: return 1;
+            }
+        }
     }
 }

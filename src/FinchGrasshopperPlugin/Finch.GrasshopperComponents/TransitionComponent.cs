@@ -174,7 +174,7 @@ namespace Finch.GrasshopperComponents
                     throw new Exception(CantConvertValue(ghString.Value));
                 }
 
-                return value;
+                return value * RhinoMath.UnitScale(RhinoDoc.ActiveDoc.ModelUnitSystem, UnitSystem.Millimeters);
             }
 
             //Assume this is with foot and inch signs
@@ -205,7 +205,7 @@ namespace Finch.GrasshopperComponents
                 meterValueReturn += meterValue / 12;
             }
 
-            return meterValueReturn;
+            return meterValueReturn * UnitHandler.feetToMm;
         }
 
         // Parsed width, divided by the definition width
