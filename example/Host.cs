@@ -175,6 +175,8 @@ namespace Finch.Example
                 case "color":
                     int[] rgb = words[1].Split(',').Select(int.Parse).ToArray();
                     return Color.FromArgb(rgb[0], rgb[1], rgb[2]);
+                case "plane":
+                    return new Plane(Point(words[1]), Point(words[2]) - Point3d.Origin, Point(words[3]) - Point3d.Origin);
             }
             if (text.Length > 1 && text.StartsWith("\"") && text.EndsWith("\""))
             {

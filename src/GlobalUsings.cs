@@ -2,3 +2,4 @@
 global using GrasshopperAsyncComponent;
 global using FinchComponents = Finch.GrasshopperComponents;
 global using Grasshopper;
+global using Grasshopper.Kernel.Data;
