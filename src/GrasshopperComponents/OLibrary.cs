@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Text.RegularExpressions;
 using Finch.Api;
 using Finch.Api.Geometry;
-using Finch.Api.NetHttpClient;
 using Finch.GrasshopperPlugin;
 using Grasshopper;
 using Grasshopper.Kernel;

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using Finch.Api;
-using Finch.Api.NetHttpClient;
 using Finch.GrasshopperPlugin;
 using GH_IO.Serialization;
 using Grasshopper.Kernel;

@@ -9,20 +9,17 @@ using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 
 using Finch;
-using Finch.Model;
 using Finch.Api;
 using Finch.Api.Geometry;
 using Finch.GrasshopperTypes;
 using Geometry = Finch.Api.Geometry;
 using Finch.GrasshopperPlugin;
-using static Finch.GrasshopperComponents.GrasshopperAsyncComponent;
 using GrasshopperAsyncComponent;
 using System.Threading.Tasks;
 using System.Security.Policy;
 using Rhino;
 using System.Globalization;
 using System.Drawing;
-using Finch.EmbeddedResources;
 
 namespace Finch.GrasshopperComponents
 {

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Threading.Tasks;
 using Finch.Api;
 using Finch.Api.Geometry;
-using Finch.Core;
 using Finch.GrasshopperPlugin;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;

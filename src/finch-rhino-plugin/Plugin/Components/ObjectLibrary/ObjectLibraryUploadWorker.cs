@@ -14,7 +14,6 @@ using System.Linq;
 using System.Collections;
 using Rhino.DocObjects;
 using System.Threading.Tasks;
-using FinchLibrary;
 
 namespace Finch.GrasshopperComponents
 {
