@@ -22,13 +22,15 @@ namespace Finch.GrasshopperPlugin.Tests
             Write("plan_templates", "i8-t1", "i8 T1", "", TemplateFields, "i8-lib", "i8-a");
             Write("plan_templates", "i8-t2", "i8 T2", "", TemplateFields, "i8-lib", "i8-b");
             Write("plan_templates", "i8-t3", "i8 T3", "i8-acme", TemplateFields, "i8-lib", "i8-a");
-            Write("plan_objects", "i8-o1", "i8 Chair", "", "", "i8-seat");
-            Write("plan_objects", "i8-o2", "i8 Armchair", "", "", "i8-seat", "i8-soft");
-            Write("plan_objects", "i8-o3", "i8 Desk", "i8-acme", "", "i8-seat");
+            Write("plan_objects", "i8-o1", "i8 Chair", "", ObjectFields, "i8-seat");
+            Write("plan_objects", "i8-o2", "i8 Armchair", "", ObjectFields, "i8-seat", "i8-soft");
+            Write("plan_objects", "i8-o3", "i8 Desk", "i8-acme", ObjectFields, "i8-seat");
         }
 
         private const string TemplateFields = ", \"bounds\": {\"type\": \"polygon\", \"polylines\": []}, \"wallGuides\": {\"guides\": {}, \"edgeGraph\": {\"vertices\": [], \"edges\": []}}, " +
             "\"transitions\": [], \"windows\": [], \"subContainers\": [], \"constraints\": []";
+
+        private const string ObjectFields = ", \"shape2d\": []";
 
         // A library document: organizationId "" is the personal library
         private void Write(string collection, string id, string name, string organizationId, string fields, params string[] tags) =>
