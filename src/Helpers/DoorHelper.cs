@@ -32,6 +32,20 @@ namespace Finch
         }
 
         /// <summary>
+        /// The door's width: its definition's width times its scale (0 means 1); false for an unknown door type.
+        /// </summary>
+        public static bool TryGetTransitionWidth(Transition transition, out double width)
+        {
+            width = 0;
+            if (transition.DefinitionId == null || !DoorDefinitions.TryGetValue(transition.DefinitionId, out DoorDefinition definition))
+            {
+                return false;
+            }
+            width = definition.Width * (transition.Scale == 0 ? 1 : transition.Scale);
+            return true;
+        }
+
+        /// <summary>
         /// Origin at the door's location, X along its direction, Y towards the side it opens to: a flipped door's plane
         /// turns the other way (its Z points down).
         /// </summary>

@@ -13,5 +13,8 @@ namespace Finch
         public double Width { get; }
         public double SillHeight { get; }
         public double Height { get; }
+
+        // Every Finch window type is stretched to the width asked for (Window gives each one a scale).
+        public bool IsScalable => true;
     }
 }
