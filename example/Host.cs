@@ -172,6 +172,11 @@ namespace Finch.Example
                     return new PolylineCurve(words.Skip(1).Select(Point));
                 case "point":
                     return Point(words[1]);
+                case "box":
+                    return Brep.CreateFromBox(new BoundingBox(Point(words[1]), Point(words[2])));
+                case "transform":
+                    double degrees = words.Length > 2 ? double.Parse(words[2], CultureInfo.InvariantCulture) : 0;
+                    return Transform.Translation(Point(words[1]) - Point3d.Origin) * Transform.Rotation(degrees * Math.PI / 180, Point3d.Origin);
                 case "color":
                     int[] rgb = words[1].Split(',').Select(int.Parse).ToArray();
                     return Color.FromArgb(rgb[0], rgb[1], rgb[2]);

@@ -2,7 +2,6 @@ using Finch.Api;
 using Finch.Api.Payloads;
 using Finch.GrasshopperComponents;
 using Finch.GrasshopperPlugin;
-using Finch.GrasshopperPlugin.WindowMaterialLibrary;
 using Finch.GrasshopperTypes;
 using Grasshopper;
 using Grasshopper.GUI;

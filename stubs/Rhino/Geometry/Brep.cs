@@ -61,6 +61,28 @@ namespace Rhino.Geometry
             return breps.ToArray();
         }
 
+        // A closed box of six rectangular faces, each loop counter-clockwise seen from outside.
+        public static Brep CreateFromBox(BoundingBox box)
+        {
+            Point3d a = box.Min, b = box.Max;
+            Point3d P(double x, double y, double z) => new Point3d(x, y, z);
+            var corners = new[]
+            {
+                new[] { P(a.X, a.Y, a.Z), P(a.X, b.Y, a.Z), P(b.X, b.Y, a.Z), P(b.X, a.Y, a.Z) },
+                new[] { P(a.X, a.Y, b.Z), P(b.X, a.Y, b.Z), P(b.X, b.Y, b.Z), P(a.X, b.Y, b.Z) },
+                new[] { P(a.X, a.Y, a.Z), P(b.X, a.Y, a.Z), P(b.X, a.Y, b.Z), P(a.X, a.Y, b.Z) },
+                new[] { P(b.X, a.Y, a.Z), P(b.X, b.Y, a.Z), P(b.X, b.Y, b.Z), P(b.X, a.Y, b.Z) },
+                new[] { P(b.X, b.Y, a.Z), P(a.X, b.Y, a.Z), P(a.X, b.Y, b.Z), P(b.X, b.Y, b.Z) },
+                new[] { P(a.X, b.Y, a.Z), P(a.X, a.Y, a.Z), P(a.X, a.Y, b.Z), P(a.X, b.Y, b.Z) }
+            };
+            var brep = new Brep();
+            foreach (var face in corners)
+            {
+                brep.Faces.Add(new List<Polyline> { new Polyline(face.Concat(new[] { face[0] })) });
+            }
+            return brep;
+        }
+
         private static bool Inside(Point3d p, Polyline loop)
         {
             bool inside = false;
