@@ -87,6 +87,10 @@ namespace FinchServer
             string body = request.HasEntityBody ? new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd() : "";
             lock (fileLock)
             {
+                if (parts.Length > 0 && parts[0] == "generate_plan_jobs" && GeneratePlan.Answer(root, request.HttpMethod, parts, request.QueryString, body) is (int, string) plan)
+                {
+                    return plan;
+                }
                 switch (request.HttpMethod)
                 {
                     case "GET":
