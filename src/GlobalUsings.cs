@@ -3,3 +3,4 @@ global using GrasshopperAsyncComponent;
 global using FinchComponents = Finch.GrasshopperComponents;
 global using Grasshopper;
 global using Grasshopper.Kernel.Data;
+global using Finch.GrasshopperTypes;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Finch.Api.Payloads;
@@ -9,10 +10,10 @@ using Newtonsoft.Json.Linq;
 namespace Finch.Api
 {
     /// <summary>
-    /// Puts world-space items of a story into the local coordinates of the story's plan template, which is placed in
-    /// the variant at location, its x axis along direction.
+    /// Puts world-space items of a story into the local coordinates of the story's plan template, which transform
+    /// (a Finch 4x4 matrix) places in the variant.
     /// </summary>
-    public delegate List<T> ToLocalCoords<T>(List<T> items, double[] location, double[] direction);
+    public delegate List<T> ToLocalCoords<T>(List<T> items, double[] transform);
 
     /// <summary>
     /// The uploads. Each answers the server's action id, which the components register to follow their progress.
@@ -107,22 +108,41 @@ namespace Finch.Api
         }
 
         /// <summary>
-        /// Replaces the items under name in the plan template of each story (variants/{id}/story_plans/{storyId}),
-        /// in the template's local coordinates; one action id per template.
+        /// Replaces the items under name in the plan template of each story, in the template's local coordinates: the
+        /// plan_templates document with the variant's and the story's ids, which its transform places in the variant.
+        /// One action id per template.
         /// </summary>
         private static async Task<List<string>> UploadToStoryPlans<T>(string variantId, string name, Dictionary<string, List<T>> itemsByStoryId, ToLocalCoords<T> toLocal, PluginConfig config)
         {
             var actionIds = new List<string>();
             foreach (var story in itemsByStoryId)
             {
-                string url = "variants/" + variantId + "/story_plans/" + story.Key;
-                var plan = await HttpRequestHelper.Get<JObject>(url, config).ConfigureAwait(false);
-                var local = toLocal(story.Value, plan["location"]?.ToObject<double[]>(), plan["direction"]?.ToObject<double[]>());
+                string query = "?variantId=" + Uri.EscapeDataString(variantId) + "&storyId=" + Uri.EscapeDataString(story.Key);
+                var plans = await HttpRequestHelper.Get<List<JObject>>(planTemplatesPath + query, config).ConfigureAwait(false);
+                if (plans.Count == 0)
+                {
+                    throw new Exception("Story " + story.Key + " has no plan template");
+                }
+                JObject plan = plans[0];
+                var local = toLocal(story.Value, plan["transform"]?.ToObject<double[]>());
                 plan[name] = JToken.FromObject(local, JsonSerializer.Create(HttpRequestHelper.Settings));
-                var answer = await HttpRequestHelper.Send<JObject>(HttpMethod.Put, url, plan, config).ConfigureAwait(false);
+                var answer = await HttpRequestHelper.Send<JObject>(HttpMethod.Put, planTemplatesPath + "/" + (string)plan["id"], plan, config).ConfigureAwait(false);
                 actionIds.Add((string)answer["id"]);
             }
             return actionIds;
+        }
+
+        /// <summary>
+        /// The variant's data documents at these paths, by path; the paths the manifest lacks are left out.
+        /// </summary>
+        public static async Task<Dictionary<string, VariantData>> FetchInputVariantData(List<VariantDataInfo> manifest, string[] paths, PluginConfig config)
+        {
+            var data = new Dictionary<string, VariantData>();
+            foreach (VariantDataInfo info in manifest.Where(i => paths.Contains(i.Path)))
+            {
+                data[info.Path] = await FetchVariantDataFromUrl(info.Url, config).ConfigureAwait(false);
+            }
+            return data;
         }
     }
 }

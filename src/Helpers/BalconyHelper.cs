@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using Finch.Api;
 
@@ -30,6 +31,21 @@ namespace Finch
             name = spaceType?.DisplayName ?? program?.DisplayName ?? "Undefined";
             string hex = !string.IsNullOrEmpty(spaceType?.Color) ? spaceType.Color : program?.Color;
             color = string.IsNullOrEmpty(hex) ? defaultBalconyColor : ColorTranslator.FromHtml(hex);
+        }
+
+        /// <summary>
+        /// The id of the project's space type with that name, any case; an empty name is unassigned (true, null id).
+        /// </summary>
+        public static bool TrySpaceTypeIdByName(Project project, string name, out string spaceTypeId)
+        {
+            spaceTypeId = string.IsNullOrEmpty(name) ? null : project?.SpaceTypes?.Find(s => string.Equals(s.DisplayName, name, StringComparison.OrdinalIgnoreCase))?.Id;
+            return string.IsNullOrEmpty(name) || spaceTypeId != null;
+        }
+
+        public static bool TryProgramIdByName(Project project, string name, out string programId)
+        {
+            programId = string.IsNullOrEmpty(name) ? null : project?.Programs?.Find(p => string.Equals(p.DisplayName, name, StringComparison.OrdinalIgnoreCase))?.Id;
+            return string.IsNullOrEmpty(name) || programId != null;
         }
 
         private static SpaceType FindSpaceType(Project project, string spaceTypeId)

@@ -1,5 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using Finch.Api;
 using Rhino.Geometry;
 using FinchGeometry = Finch.Api.Geometry;
@@ -9,11 +13,11 @@ namespace Finch
     public static partial class GeometryHelper
     {
         /// <summary>
-        /// Windows in the local coordinates of a plan template placed at location, its x axis along direction.
+        /// Windows in the local coordinates of a plan template that transform (a Finch matrix) places in the variant.
         /// </summary>
-        public static List<Window> TransformWindowsToLocalCoords(List<Window> windows, double[] location, double[] direction)
+        public static List<Window> TransformWindowsToLocalCoords(List<Window> windows, double[] transform)
         {
-            Transform toLocal = ToLocal(location, direction);
+            Transform toLocal = ToLocal(transform);
             return windows.Select(w => new Window
             {
                 DefinitionId = w.DefinitionId,
@@ -25,9 +29,9 @@ namespace Finch
             }).ToList();
         }
 
-        public static List<PlanBalcony> TransformBalconiesToLocalCoords(List<PlanBalcony> balconies, double[] location, double[] direction)
+        public static List<PlanBalcony> TransformBalconiesToLocalCoords(List<PlanBalcony> balconies, double[] transform)
         {
-            Transform toLocal = ToLocal(location, direction);
+            Transform toLocal = ToLocal(transform);
             return balconies.Select(b => new PlanBalcony
             {
                 Id = b.Id,
@@ -40,12 +44,27 @@ namespace Finch
             }).ToList();
         }
 
-        // Turns direction onto the x axis about location, then moves location to the origin; no placement is the identity.
-        private static Transform ToLocal(double[] location, double[] direction)
+        /// <summary>
+        /// The same id for the same outline on the same story, so that a balcony sent again keeps its id.
+        /// </summary>
+        public static string DeterministicBalconyId(FinchGeometry.Polygon polygon, string storyId)
         {
-            Point3d origin = location == null ? Point3d.Origin : RhinoHelper.ConvertFinchPointToRhinoPoint(location);
-            Vector3d xAxis = direction == null ? Vector3d.XAxis : RhinoHelper.ConvertFinchVectorToRhinoVector(direction);
-            return Transform.Translation(Point3d.Origin - origin) * Transform.Rotation(xAxis, Vector3d.XAxis, origin);
+            string outline = string.Join("|", polygon.Polylines.Select(ring => string.Join(";", ring.points.Select(p =>
+                string.Join(",", p.Select(c => Math.Round(c, 6).ToString(CultureInfo.InvariantCulture)))))));
+            using (var md5 = MD5.Create())
+            {
+                return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(storyId + "|" + outline))).ToString();
+            }
+        }
+
+        // The inverse of the template's placement; no placement is the identity.
+        private static Transform ToLocal(double[] transform)
+        {
+            if (!FinchToRhinoTransform(transform).TryGetInverse(out Transform toLocal))
+            {
+                throw new ArgumentException("The plan template's transform has no inverse");
+            }
+            return toLocal;
         }
 
         private static Point3d Moved(Point3d point, Transform xform)

@@ -115,6 +115,57 @@ namespace Rhino.Geometry
             return hash;
         }
 
+        // Gauss-Jordan elimination with partial pivoting; false (and a zero transform) when the matrix is singular.
+        public bool TryGetInverse(out Transform inverseTransform)
+        {
+            var a = new double[4, 8];
+            for (int i = 0; i < 4; i++)
+            {
+                for (int j = 0; j < 4; j++)
+                {
+                    a[i, j] = this[i, j];
+                }
+                a[i, 4 + i] = 1;
+            }
+            inverseTransform = new Transform(new double[16]);
+            for (int c = 0; c < 4; c++)
+            {
+                int pivot = c;
+                for (int r = c + 1; r < 4; r++)
+                {
+                    pivot = Math.Abs(a[r, c]) > Math.Abs(a[pivot, c]) ? r : pivot;
+                }
+                if (Math.Abs(a[pivot, c]) < 1e-12)
+                {
+                    return false;
+                }
+                for (int j = 0; j < 8; j++)
+                {
+                    (a[c, j], a[pivot, j]) = (a[pivot, j], a[c, j]);
+                }
+                double d = a[c, c];
+                for (int j = 0; j < 8; j++)
+                {
+                    a[c, j] /= d;
+                }
+                for (int r = 0; r < 4; r++)
+                {
+                    double f = a[r, c];
+                    for (int j = 0; r != c && j < 8; j++)
+                    {
+                        a[r, j] -= f * a[c, j];
+                    }
+                }
+            }
+            var values = new double[16];
+            for (int i = 0; i < 16; i++)
+            {
+                values[i] = a[i / 4, 4 + i % 4];
+            }
+            inverseTransform = new Transform(values);
+            return true;
+        }
+
         // Rodrigues' rotation about a unit axis through center.
         private static Transform Rotation(double angle, Vector3d axis, Point3d center)
         {
