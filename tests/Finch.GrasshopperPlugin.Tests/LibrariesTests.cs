@@ -125,7 +125,7 @@ namespace Finch.GrasshopperPlugin.Tests
                 "ol.Load Objects = false\nsolve\nol.Load Objects = true\nol.Filter = *bunk*\nol.Tag = i8-bunk\n");
             Assert.Equal(new[] { ("{0}", "i8 Bunk bed") }, host.Items("ol", "Name"));
             Assert.Equal(id + " i8-bunk", Texts(host, "ol", "Id") + " " + Texts(host, "ol", "Tags"));
-            Assert.Equal(1, JArray.Parse(server.Send(HttpMethod.Get, "plan_objects?organizationId=i8-acme&tags=i8-bunk")).Count);
+            Assert.Single(JArray.Parse(server.Send(HttpMethod.Get, "plan_objects?organizationId=i8-acme&tags=i8-bunk")));
         }
 
         [Theory]
