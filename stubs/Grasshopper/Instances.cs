@@ -47,8 +47,7 @@ namespace Grasshopper.Kernel
 
     public enum GH_LoadingInstruction
     {
-        Proceed,
-        Abort
+        Proceed
     }
 
     public abstract class GH_AssemblyPriority

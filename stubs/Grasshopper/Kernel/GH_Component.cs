@@ -32,11 +32,6 @@ namespace Grasshopper.Kernel
 
     public abstract class GH_Component : GH_DocumentObject, IGH_PreviewObject
     {
-        protected GH_Component()
-            : this("", "", "", "", "")
-        {
-        }
-
         protected GH_Component(string name, string nickname, string description, string category, string subCategory)
             : base(name, nickname, description, category, subCategory)
         {
@@ -67,18 +62,8 @@ namespace Grasshopper.Kernel
         {
         }
 
-        public virtual BoundingBox ClippingBox
-        {
-            get
-            {
-                var box = BoundingBox.Empty;
-                foreach (var p in Params.Output.OfType<IGH_PreviewObject>())
-                {
-                    box.Union(p.ClippingBox);
-                }
-                return box;
-            }
-        }
+        // Nothing here reads it: it is only overridden.
+        public virtual BoundingBox ClippingBox => BoundingBox.Empty;
 
         public virtual void DrawViewportWires(IGH_PreviewArgs args)
         {

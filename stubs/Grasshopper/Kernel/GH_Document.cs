@@ -19,8 +19,6 @@ namespace Grasshopper.Kernel
         private readonly SolutionScheduler scheduler = new SolutionScheduler();
         private readonly int uiThread = Thread.CurrentThread.ManagedThreadId;
 
-        public IList<IGH_DocumentObject> Objects => objects.ToList<IGH_DocumentObject>().AsReadOnly();
-
         // 1 while a solution runs, 0 otherwise.
         public int SolutionDepth { get; private set; }
 

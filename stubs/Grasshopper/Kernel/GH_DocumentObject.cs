@@ -18,7 +18,6 @@ namespace Grasshopper.Kernel
 
     public enum GH_RuntimeMessageLevel
     {
-        Blank,
         Remark,
         Warning,
         Error
@@ -61,15 +60,9 @@ namespace Grasshopper.Kernel
 
         string NickName { get; }
 
-        string Description { get; }
-
         IGH_Attributes Attributes { get; }
 
-        void ExpireSolution(bool recompute);
-
         void ExpirePreview(bool redraw);
-
-        GH_Document OnPingDocument();
     }
 
     public abstract class GH_DocumentObject : IGH_DocumentObject
@@ -85,8 +78,6 @@ namespace Grasshopper.Kernel
             Name = name;
             NickName = nickname;
             Description = description;
-            Category = category;
-            SubCategory = subCategory;
             Attributes = new Grasshopper.Kernel.Attributes.GH_ObjectAttributes(this, null);
         }
 
@@ -99,10 +90,6 @@ namespace Grasshopper.Kernel
         public string NickName { get; set; }
 
         public string Description { get; set; }
-
-        public string Category { get; set; }
-
-        public string SubCategory { get; set; }
 
         public IGH_Attributes Attributes { get; internal set; }
 
@@ -183,11 +170,6 @@ namespace Grasshopper.Kernel
             {
                 p.ClearData();
             }
-            ExpireDownStreamObjects();
-        }
-
-        protected virtual void ExpireDownStreamObjects()
-        {
             foreach (var recipient in OutputParams.SelectMany(p => p.Recipients).ToList())
             {
                 var target = ((GH_DocumentObject)recipient).TopLevel;

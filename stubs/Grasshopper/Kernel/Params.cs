@@ -6,14 +6,11 @@ using System.Drawing;
 using System.Linq;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
-using Rhino.Geometry;
 
 namespace Grasshopper.Kernel
 {
     public interface IGH_Param : IGH_DocumentObject
     {
-        GH_ParamAccess Access { get; }
-
         bool Optional { get; set; }
 
         int SourceCount { get; }
@@ -211,19 +208,6 @@ namespace Grasshopper.Kernel.Parameters
         {
         }
 
-        public BoundingBox ClippingBox
-        {
-            get
-            {
-                var box = BoundingBox.Empty;
-                foreach (var goo in VolatileData.OfType<IGH_GeometricGoo>())
-                {
-                    box.Union(goo.Boundingbox);
-                }
-                return box;
-            }
-        }
-
         public void DrawViewportWires(IGH_PreviewArgs args)
         {
             var color = Color.FromArgb(150, 0, 0);
@@ -244,7 +228,7 @@ namespace Grasshopper.Kernel.Parameters
         {
             foreach (var data in VolatileData.OfType<IGH_PreviewData>())
             {
-                data.DrawViewportMeshes(new GH_PreviewMeshArgs(args.Display));
+                data.DrawViewportMeshes(new GH_PreviewMeshArgs());
             }
         }
     }

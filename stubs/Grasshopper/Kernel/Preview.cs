@@ -1,7 +1,6 @@
 // Stand-in for the Grasshopper SDK (Rhino 7): viewport preview of components, parameters and goo. Written from the plug-in's calls; not McNeel's code.
 using System.Drawing;
 using Rhino.Display;
-using Rhino.Geometry;
 
 namespace Grasshopper.Kernel
 {
@@ -14,8 +13,6 @@ namespace Grasshopper.Kernel
 
     public interface IGH_PreviewObject
     {
-        BoundingBox ClippingBox { get; }
-
         void DrawViewportWires(IGH_PreviewArgs args);
 
         void DrawViewportMeshes(IGH_PreviewArgs args);
@@ -23,8 +20,6 @@ namespace Grasshopper.Kernel
 
     public interface IGH_PreviewData
     {
-        BoundingBox ClippingBox { get; }
-
         void DrawViewportWires(GH_PreviewWireArgs args);
 
         void DrawViewportMeshes(GH_PreviewMeshArgs args);
@@ -45,11 +40,5 @@ namespace Grasshopper.Kernel
 
     public class GH_PreviewMeshArgs
     {
-        public GH_PreviewMeshArgs(DisplayPipeline pipeline)
-        {
-            Pipeline = pipeline;
-        }
-
-        public DisplayPipeline Pipeline { get; }
     }
 }

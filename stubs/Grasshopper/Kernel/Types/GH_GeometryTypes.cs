@@ -51,10 +51,6 @@ namespace Grasshopper.Kernel.Types
 
     public class GH_Curve : GH_GeometricGoo<Curve>
     {
-        public GH_Curve()
-        {
-        }
-
         public GH_Curve(Curve curve)
         {
             Value = curve;
@@ -126,10 +122,6 @@ namespace Grasshopper.Kernel.Types
 
     public class GH_Mesh : GH_GeometricGoo<Mesh>
     {
-        public GH_Mesh()
-        {
-        }
-
         public GH_Mesh(Mesh mesh)
         {
             Value = mesh;
@@ -152,10 +144,6 @@ namespace Grasshopper.Kernel.Types
 
     public class GH_Point : GH_GeometricGoo<Point3d>
     {
-        public GH_Point()
-        {
-        }
-
         public GH_Point(Point3d point)
         {
             Value = point;
@@ -178,10 +166,6 @@ namespace Grasshopper.Kernel.Types
 
     public class GH_Plane : GH_GeometricGoo<Plane>
     {
-        public GH_Plane()
-        {
-        }
-
         public GH_Plane(Plane plane)
         {
             Value = plane;

@@ -7,13 +7,7 @@ namespace Grasshopper.Kernel.Types
 {
     public interface IGH_Goo
     {
-        bool IsValid { get; }
-
         string TypeName { get; }
-
-        string TypeDescription { get; }
-
-        IGH_Goo Duplicate();
 
         // The raw value inside the goo.
         object ScriptVariable();
@@ -23,13 +17,7 @@ namespace Grasshopper.Kernel.Types
     {
         BoundingBox Boundingbox { get; }
 
-        BoundingBox GetBoundingBox(Transform xform);
-
-        IGH_GeometricGoo DuplicateGeometry();
-
         IGH_GeometricGoo Transform(Transform xform);
-
-        IGH_GeometricGoo Morph(SpaceMorph xmorph);
     }
 
     public abstract class GH_Goo<T> : IGH_Goo

@@ -7,10 +7,6 @@ namespace Grasshopper.Kernel.Types
 {
     public class GH_String : GH_Goo<string>
     {
-        public GH_String()
-        {
-        }
-
         public GH_String(string value)
         {
             Value = value;
@@ -27,10 +23,6 @@ namespace Grasshopper.Kernel.Types
 
     public class GH_Number : GH_Goo<double>
     {
-        public GH_Number()
-        {
-        }
-
         public GH_Number(double value)
         {
             Value = value;
@@ -47,10 +39,6 @@ namespace Grasshopper.Kernel.Types
 
     public class GH_Integer : GH_Goo<int>
     {
-        public GH_Integer()
-        {
-        }
-
         public GH_Integer(int value)
         {
             Value = value;
@@ -65,10 +53,6 @@ namespace Grasshopper.Kernel.Types
 
     public class GH_Boolean : GH_Goo<bool>
     {
-        public GH_Boolean()
-        {
-        }
-
         public GH_Boolean(bool value)
         {
             Value = value;
@@ -83,10 +67,6 @@ namespace Grasshopper.Kernel.Types
 
     public class GH_Colour : GH_Goo<Color>
     {
-        public GH_Colour()
-        {
-        }
-
         public GH_Colour(Color value)
         {
             Value = value;
@@ -103,10 +83,6 @@ namespace Grasshopper.Kernel.Types
 
     public class GH_Transform : GH_Goo<Transform>
     {
-        public GH_Transform()
-        {
-        }
-
         public GH_Transform(Transform value)
         {
             Value = value;
