@@ -44,14 +44,13 @@ namespace Rhino
     {
         public const double ZeroTolerance = 2.3283064365386963e-10;
 
-        // The factor from one unit system to another (None counts as millimetres here).
+        // The factor from one unit system to another.
         public static double UnitScale(UnitSystem from, UnitSystem to) => Millimeters(from) / Millimeters(to);
 
         private static double Millimeters(UnitSystem unit)
         {
             switch (unit)
             {
-                case UnitSystem.Microns: return 0.001;
                 case UnitSystem.Centimeters: return 10;
                 case UnitSystem.Decimeters: return 100;
                 case UnitSystem.Meters: return 1000;

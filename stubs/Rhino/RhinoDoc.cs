@@ -7,8 +7,6 @@ namespace Rhino
 {
     public enum UnitSystem
     {
-        None,
-        Microns,
         Millimeters,
         Centimeters,
         Decimeters,
@@ -22,12 +20,9 @@ namespace Rhino
 
     public class DocumentEventArgs : EventArgs
     {
-        internal DocumentEventArgs(RhinoDoc document)
+        internal DocumentEventArgs()
         {
-            Document = document;
         }
-
-        public RhinoDoc Document { get; }
     }
 
     public class RhinoDoc
@@ -46,7 +41,7 @@ namespace Rhino
             set
             {
                 activeDoc = value;
-                ActiveDocumentChanged?.Invoke(null, new DocumentEventArgs(value));
+                ActiveDocumentChanged?.Invoke(null, new DocumentEventArgs());
             }
         }
 
@@ -56,7 +51,7 @@ namespace Rhino
             set
             {
                 modelUnitSystem = value;
-                DocumentPropertiesChanged?.Invoke(this, new DocumentEventArgs(this));
+                DocumentPropertiesChanged?.Invoke(this, new DocumentEventArgs());
             }
         }
 

@@ -17,15 +17,11 @@ namespace Rhino.DocObjects
 
     public enum TextHorizontalAlignment
     {
-        Left,
-        Center,
-        Right
+        Center
     }
 
     public enum TextVerticalAlignment
     {
-        Top,
-        Middle,
         Bottom
     }
 
@@ -127,17 +123,13 @@ namespace Rhino.DocObjects
         public RhinoObject TheObject { get; }
     }
 
+    // Nothing sets the anchor here: it stays at the world origin, north along y.
     public class EarthAnchorPoint
     {
-        public Point3d ModelBasePoint { get; set; }
-        public Vector3d ModelNorth { get; set; } = Vector3d.YAxis;
-        public Vector3d ModelEast { get; set; } = Vector3d.XAxis;
-
-        // World XY unless the model base point or directions were set.
         public Plane GetEarthAnchorPlane(out Vector3d anchorNorth)
         {
-            anchorNorth = ModelNorth;
-            return new Plane(ModelBasePoint, ModelEast, ModelNorth);
+            anchorNorth = Vector3d.YAxis;
+            return Plane.WorldXY;
         }
     }
 }

@@ -88,9 +88,6 @@ namespace Rhino.Geometry
             return new Transform(values);
         }
 
-        public static bool operator ==(Transform a, Transform b) => a.Equals(b);
-        public static bool operator !=(Transform a, Transform b) => !a.Equals(b);
-
         public bool Equals(Transform other)
         {
             for (int i = 0; i < 16; i++)
