@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Linq;
 using Finch.Example;
 using Grasshopper.Kernel.Data;
@@ -76,17 +75,6 @@ namespace Finch.GrasshopperPlugin.Tests
 
         private static string Square(double x0, double y0, double x1, double y1, double z) =>
             $"polyline {x0},{y0},{z} {x1},{y0},{z} {x1},{y1},{z} {x0},{y1},{z} {x0},{y0},{z}";
-
-        // The colour output holds the layer's "#RRGGBB" until the stand-in's colour parameter casts text to colour.
-        private static string Colour(string text)
-        {
-            if (!text.StartsWith("#"))
-            {
-                return text;
-            }
-            Color c = ColorTranslator.FromHtml(text);
-            return "color " + c.R + "," + c.G + "," + c.B;
-        }
 
         [Fact]
         public void BalconyGivesEveryRingAndOneAreaNameAndColourPerBalconyOnItsStory()
@@ -167,7 +155,7 @@ namespace Finch.GrasshopperPlugin.Tests
             Assert.Equal(new[] { "{0} polyline 0,0,0 1,0,0", "{0} polyline 0,1,0 1,1,0", "{0} polyline 5,0,0 5,10,0" }, Texts(host, "Geometry"));
             Assert.Equal(new[] { "custom geometry/trees", "custom geometry/trees/small", "custom geometry/centerline/axis" },
                 host.Items("c", "Layer").Select(i => i.Text));
-            Assert.Equal(new[] { "color 0,255,0", "color 255,0,0", "color 0,0,255" }, host.Items("c", "Color").Select(i => Colour(i.Text)));
+            Assert.Equal(new[] { "color 0,255,0", "color 255,0,0", "color 0,0,255" }, host.Items("c", "Color").Select(i => i.Text));
         }
 
         [Theory]
