@@ -97,20 +97,20 @@ namespace Finch.GrasshopperPlugin.Tests
                 OrgItems(Generate(), "s", "Score", "Score - Adaptivity", "Score - Daylight", "Score - Compliance"));
         }
 
-        [Theory]
-        [InlineData("Bounds", "{0;K}", "polyline 0,0,0 6000,0,0 6000,4000,0 0,4000,0 0,0,0")]
-        [InlineData("Walls - Polylines", "{0;K}", "polyline 2950,0,0 3050,0,0 3050,4000,0 2950,0,0")]
-        [InlineData("Walls - Centerlines", "{0;K}", "polyline 3000,0,0 3000,4000,0")]
-        [InlineData("Separators", "{0;K}", "polyline 0,2000,0 3000,0,0")]
-        [InlineData("Space Bounds", "{K;1}", "polyline 3000,0,0 6000,0,0 6000,4000,0 3000,0,0")]
-        [InlineData("Space Types", "{K;0}", "Bedroom")]
-        [InlineData("Space Types", "{K;1}", "Undefined")]
-        [InlineData("Doors", "{0;K}", "double_door XY:1234, 0 Dir:1, 0 Scale:1")]
-        [InlineData("Plan Objects", "{0;K}", "i9 Bed")]
-        public void PlanTemplateGeometryReadsTheGeometry(string output, string path, string expected)
+        [Fact]
+        public void PlanTemplateGeometryReadsTheGeometry()
         {
             var host = Generate();
-            Assert.Equal(expected, Texts(host, "t", output, path.Replace("K", Org(host).ToString())));
+            int k = Org(host);
+            Assert.Equal("polyline 0,0,0 6000,0,0 6000,4000,0 0,4000,0 0,0,0", Texts(host, "t", "Bounds", "{0;" + k + "}"));
+            Assert.Equal("polyline 2950,0,0 3050,0,0 3050,4000,0 2950,0,0", Texts(host, "t", "Walls - Polylines", "{0;" + k + "}"));
+            Assert.Equal("polyline 3000,0,0 3000,4000,0", Texts(host, "t", "Walls - Centerlines", "{0;" + k + "}"));
+            Assert.Equal("polyline 0,2000,0 3000,0,0", Texts(host, "t", "Separators", "{0;" + k + "}"));
+            Assert.Equal("polyline 3000,0,0 6000,0,0 6000,4000,0 3000,0,0", Texts(host, "t", "Space Bounds", "{" + k + ";1}"));
+            Assert.Equal("Bedroom", Texts(host, "t", "Space Types", "{" + k + ";0}"));
+            Assert.Equal("Undefined", Texts(host, "t", "Space Types", "{" + k + ";1}"));
+            Assert.Equal("double_door XY:1234, 0 Dir:1, 0 Scale:1", Texts(host, "t", "Doors", "{0;" + k + "}"));
+            Assert.Equal("i9 Bed", Texts(host, "t", "Plan Objects", "{0;" + k + "}"));
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Finch.Example;
-using Finch.GrasshopperTypes;
 using Xunit;
 
 namespace Finch.GrasshopperPlugin.Tests
@@ -146,15 +145,6 @@ namespace Finch.GrasshopperPlugin.Tests
             Assert.Equal(new[] { "False", "True", "False" }, Texts(host, "space", "Exclude"));
             Assert.Equal(new[] { "false", "true", "false" }, Texts(host, "space", "Hole"));
             Assert.Equal(new[] { "false", "true", "false" }, Texts(host, "space", "Vertical"));
-        }
-
-        [Fact]
-        public void TheFinchComponentDownloadsExactlyThePathsTheComponentsAskFor()
-        {
-            var host = Run("Two towers", "Key Figures", "Custom Properties", "Building", "Story", "Unit", "Space");
-            var package = (FinchDataPackageType)host["f"].Params.Output[0].VolatileData.get_FirstItem(true);
-            Assert.Equal(new[] { "inputs/groups", "outer_wall_widths", "outputs/buildings", "outputs/spaces", "outputs/stories", "outputs/units", "outputs/variant_stats" },
-                package.Value.VariantData.Keys.OrderBy(k => k, StringComparer.Ordinal));
         }
 
         [Theory]

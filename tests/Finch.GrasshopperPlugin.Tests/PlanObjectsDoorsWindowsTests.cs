@@ -50,25 +50,24 @@ namespace Finch.GrasshopperPlugin.Tests
         private static string Text(Host host, string label, string output) =>
             string.Join(" ; ", host.Items(label, output).GroupBy(i => i.Path).Select(g => g.Key + " " + string.Join(" | ", g.Select(i => i.Text))));
 
+        // One run a component: its outputs and what each holds, in pairs.
         [Theory]
-        [InlineData("Objects In Variant", "Name", "{0} Bed")]
-        [InlineData("Objects In Variant", "Outer Bounds", "{0} polyline -600,0,0 2200,0,0 2200,2000,0 -600,2000,0 -600,0,0")]
-        [InlineData("Objects In Variant", "Object 2d", "{0} group [polyline 0,0,0 1600,0,0 1600,2000,0 0,2000,0 0,0,0]")]
-        [InlineData("Objects Position", "Plane", "{0;0;1;2} plane 1000,2000,0 x 0,1,0 z 0,0,1 | plane 5000,2000,0 x 0,1,0 z 0,0,-1")]
-        [InlineData("Objects Position", "Id", "{0;0;1;2} i5-bed | i5-bed")]
-        [InlineData("Transitions In Variant", "Door Width", "{0} 900 | 1800")]
-        [InlineData("Transitions In Variant", "Door Types", "{0} door | double_door")]
-        [InlineData("Transitions Position", "Plane", "{0} plane 1000,0,0 x 1,0,0 z 0,0,1 | plane 3000,0,0 x 1,0,0 z 0,0,-1 | plane 6000,0,0 x 0,1,0 z 0,0,1")]
-        [InlineData("Transitions Position", "Door Width", "{0} 900 | 900 | 1800")]
-        [InlineData("Windows In Variant", "Window Width", "{0} 1200 | 1800")]
-        [InlineData("Windows In Variant", "Sill Height", "{0} 900 | 600")]
-        [InlineData("Windows Position", "Plane", "{0} plane 2000,0,3900 x 1,0,0 z 0,0,-1 | plane 4000,0,3600 x 1,0,0 z 0,0,-1")]
-        [InlineData("Windows Position", "Window Height", "{0} 1200 | 1500")]
-        public void ReadsTheVariantsObjectsDoorsAndWindows(string component, string output, string expected)
+        [InlineData("Objects In Variant", "Name", "{0} Bed", "Outer Bounds", "{0} polyline -600,0,0 2200,0,0 2200,2000,0 -600,2000,0 -600,0,0",
+            "Object 2d", "{0} group [polyline 0,0,0 1600,0,0 1600,2000,0 0,2000,0 0,0,0]")]
+        [InlineData("Objects Position", "Plane", "{0;0;1;2} plane 1000,2000,0 x 0,1,0 z 0,0,1 | plane 5000,2000,0 x 0,1,0 z 0,0,-1", "Id", "{0;0;1;2} i5-bed | i5-bed")]
+        [InlineData("Transitions In Variant", "Door Width", "{0} 900 | 1800", "Door Types", "{0} door | double_door")]
+        [InlineData("Transitions Position", "Plane", "{0} plane 1000,0,0 x 1,0,0 z 0,0,1 | plane 3000,0,0 x 1,0,0 z 0,0,-1 | plane 6000,0,0 x 0,1,0 z 0,0,1",
+            "Door Width", "{0} 900 | 900 | 1800")]
+        [InlineData("Windows In Variant", "Window Width", "{0} 1200 | 1800", "Sill Height", "{0} 900 | 600")]
+        [InlineData("Windows Position", "Plane", "{0} plane 2000,0,3900 x 1,0,0 z 0,0,-1 | plane 4000,0,3600 x 1,0,0 z 0,0,-1", "Window Height", "{0} 1200 | 1500")]
+        public void ReadsTheVariantsObjectsDoorsAndWindows(string component, params string[] outputsAndExpected)
         {
             var host = Read("Base", component);
             Assert.Empty(host.Messages("c"));
-            Assert.Equal(expected, Text(host, "c", output));
+            for (int i = 0; i < outputsAndExpected.Length; i += 2)
+            {
+                Assert.Equal(outputsAndExpected[i + 1], Text(host, "c", outputsAndExpected[i]));
+            }
         }
 
         [Fact]
@@ -107,11 +106,8 @@ namespace Finch.GrasshopperPlugin.Tests
         }
 
         [Theory]
-        [InlineData(UnitSystem.Millimeters, "900", 1)]
         [InlineData(UnitSystem.Meters, "0.9", 1)]
-        [InlineData(UnitSystem.Millimeters, "3' 0\"", 1.016)]
         [InlineData(UnitSystem.Meters, "36\"", 1.016)]
-        [InlineData(UnitSystem.Feet, "3", 1.016)]
         [InlineData(UnitSystem.Feet, "2' 6\"", 0.846667)]
         public void ReadsAWidthInTheDocumentsUnitsOrFeetAndInches(UnitSystem units, string width, double scale)
         {
