@@ -8,7 +8,8 @@ using Newtonsoft.Json.Serialization;
 namespace Finch.Api
 {
     /// <summary>
-    /// Requests to the Finch server, and the one JSON setting of all Finch models.
+    /// Requests to the Finch server, and the one JSON setting of all Finch models (IgnoreNullSettings is the same
+    /// without null properties).
     /// </summary>
     public static class HttpRequestHelper
     {
@@ -22,8 +23,8 @@ namespace Finch.Api
 
         public static readonly JsonSerializerSettings IgnoreNullSettings = new JsonSerializerSettings
         {
-            ContractResolver = new DefaultContractResolver { NamingStrategy = new CamelCaseNamingStrategy() },
-            Converters = { new GeometryBaseConverter() },
+            ContractResolver = Settings.ContractResolver,
+            Converters = Settings.Converters,
             NullValueHandling = NullValueHandling.Ignore
         };
 
