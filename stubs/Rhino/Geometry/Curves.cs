@@ -28,8 +28,7 @@ namespace Rhino.Geometry
     {
     }
 
-    // Every curve is kept as its control points: the vertices of a line or polyline, the control
-    // points of a clamped NURBS (degree 1 = a polyline).
+    // Every curve is kept as its points, joined by straight segments: nothing here makes a curve of a higher degree.
     public abstract class Curve : GeometryBase
     {
         internal List<Point3d> ControlPoints;
@@ -39,12 +38,10 @@ namespace Rhino.Geometry
             ControlPoints = points.ToList();
         }
 
-        internal virtual int Degree => 1;
-
         public Point3d PointAtStart => ControlPoints[0];
         public Point3d PointAtEnd => ControlPoints[ControlPoints.Count - 1];
 
-        public bool IsPolyline() => Degree == 1 && ControlPoints.Count >= 2;
+        public bool IsPolyline() => ControlPoints.Count >= 2;
 
         public bool TryGetPolyline(out Polyline polyline)
         {
@@ -52,7 +49,7 @@ namespace Rhino.Geometry
             return polyline != null;
         }
 
-        public NurbsCurve ToNurbsCurve() => new NurbsCurve(Degree, ControlPoints);
+        public NurbsCurve ToNurbsCurve() => new NurbsCurve(ControlPoints);
 
         public override bool Transform(Transform xform)
         {
@@ -168,28 +165,15 @@ namespace Rhino.Geometry
 
     public class NurbsCurve : Curve
     {
-        private readonly int degree;
-
-        internal NurbsCurve(int degree, IEnumerable<Point3d> controlPoints)
+        internal NurbsCurve(IEnumerable<Point3d> controlPoints)
             : base(controlPoints)
         {
-            this.degree = degree;
         }
-
-        internal override int Degree => degree;
     }
 
-    // Not a GeometryBase, as in RhinoCommon.
-    public class BezierCurve
+    // Not a GeometryBase, as in RhinoCommon. Nothing here makes a Bezier curve: the plug-in only tests for one.
+    public abstract class BezierCurve
     {
-        private readonly List<Point3d> controlPoints;
-
-        public BezierCurve(IEnumerable<Point3d> controlPoints)
-        {
-            this.controlPoints = controlPoints.ToList();
-        }
-
-        // A Bezier curve is the clamped NURBS of degree (points - 1) on the same control points.
-        public NurbsCurve ToNurbsCurve() => controlPoints.Count < 2 ? null : new NurbsCurve(controlPoints.Count - 1, controlPoints);
+        public abstract NurbsCurve ToNurbsCurve();
     }
 }

@@ -39,6 +39,6 @@ namespace Rhino.Geometry
 
         public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
 
-        public NurbsCurve ToNurbsCurve() => new NurbsCurve(1, this);
+        public NurbsCurve ToNurbsCurve() => new NurbsCurve(this);
     }
 }

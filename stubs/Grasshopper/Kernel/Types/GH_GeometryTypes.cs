@@ -97,27 +97,9 @@ namespace Grasshopper.Kernel.Types
         public override IGH_GeometricGoo Morph(SpaceMorph xmorph) => null;
     }
 
-    // The stand-in has no Extrusion geometry: an extrusion travels as its Brep, which GH_Brep.CastFrom takes over.
-    public class GH_Extrusion : GH_GeometricGoo<Brep>
+    // The stand-in has no Extrusion geometry and makes no extrusion goo: the plug-in only tests for one.
+    public abstract class GH_Extrusion : GH_GeometricGoo<Brep>
     {
-        public GH_Extrusion(Brep brep)
-        {
-            Value = brep;
-        }
-
-        public override string TypeName => "Extrusion";
-
-        public override string TypeDescription => "An extrusion";
-
-        public override BoundingBox Boundingbox => Geo.Box(Value);
-
-        public override BoundingBox GetBoundingBox(Transform xform) => Geo.Box(Geo.Moved(Value, xform));
-
-        public override IGH_GeometricGoo DuplicateGeometry() => new GH_Extrusion(Geo.Moved(Value, Rhino.Geometry.Transform.Identity));
-
-        public override IGH_GeometricGoo Transform(Transform xform) => new GH_Extrusion(Geo.Moved(Value, xform));
-
-        public override IGH_GeometricGoo Morph(SpaceMorph xmorph) => null;
     }
 
     public class GH_Mesh : GH_GeometricGoo<Mesh>
