@@ -175,8 +175,7 @@ namespace Finch.Example
                 case "box":
                     return Brep.CreateFromBox(new BoundingBox(Point(words[1]), Point(words[2])));
                 case "transform":
-                    double degrees = words.Length > 2 ? double.Parse(words[2], CultureInfo.InvariantCulture) : 0;
-                    return Transform.Translation(Point(words[1]) - Point3d.Origin) * Transform.Rotation(degrees * Math.PI / 180, Point3d.Origin);
+                    return Placement(words, 1);
                 case "color":
                     int[] rgb = words[1].Split(',').Select(int.Parse).ToArray();
                     return Color.FromArgb(rgb[0], rgb[1], rgb[2]);
@@ -188,6 +187,13 @@ namespace Finch.Example
                 return text.Substring(1, text.Length - 2);
             }
             return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double number) ? (object)number : text;
+        }
+
+        // "x,y,z [degrees]" at words[at]: a turn about the world z axis, then a move to the point.
+        private static Transform Placement(string[] words, int at)
+        {
+            double degrees = words.Length > at + 1 ? double.Parse(words[at + 1], CultureInfo.InvariantCulture) : 0;
+            return Transform.Translation(Point(words[at]) - Point3d.Origin) * Transform.Rotation(degrees * Math.PI / 180, Point3d.Origin);
         }
 
         private static Point3d Point(string xyz)
@@ -257,9 +263,7 @@ namespace Finch.Example
                 var block = blocks[words[1]];
                 definitions[words[1]] = definition = doc.InstanceDefinitions.Add(words[1], "", Point3d.Origin, block.Geometry, block.Attributes);
             }
-            double degrees = words.Length > 3 ? double.Parse(words[3], CultureInfo.InvariantCulture) : 0;
-            var xform = Transform.Translation(Point(words[2]) - Point3d.Origin) * Transform.Rotation(degrees * Math.PI / 180, Point3d.Origin);
-            return new InstanceReferenceGeometry(doc.InstanceDefinitions[definition].Id, xform);
+            return new InstanceReferenceGeometry(doc.InstanceDefinitions[definition].Id, Placement(words, 2));
         }
 
         /// <summary>
