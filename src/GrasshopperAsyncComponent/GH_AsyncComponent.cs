@@ -19,6 +19,7 @@ namespace GrasshopperAsyncComponent
         private readonly List<Task> tasks = new List<Task>();
         private readonly Dictionary<string, double> progress = new Dictionary<string, double>();
         private CancellationTokenSource cancellation = new CancellationTokenSource();
+        private Task lastRun = Task.CompletedTask;
         private int run;
         private bool settingData;
         private int setDataIndex;
@@ -118,7 +119,7 @@ namespace GrasshopperAsyncComponent
             {
                 workers.Add(worker);
             }
-            tasks.Add(new Task(() => Work(worker, thisRun), cancellation.Token));
+            tasks.Add(new Task(() => Work(worker, thisRun)));
         }
 
         protected override void AfterSolveInstance()
@@ -130,17 +131,23 @@ namespace GrasshopperAsyncComponent
                 Message = "Done";
                 return;
             }
-            foreach (Task task in tasks)
+            // a run's workers start once those of the runs before it have finished, so that none of them writes over its results
+            Task[] runTasks = tasks.ToArray();
+            lastRun = lastRun.ContinueWith(previous =>
             {
-                task.Start();
-            }
+                foreach (Task task in runTasks)
+                {
+                    task.Start();
+                }
+                Task.WaitAll(runTasks);
+            });
         }
 
         private void Work(WorkerInstance worker, int thisRun)
         {
             try
             {
-                worker.DoWork(ReportProgress, message => Done(worker, thisRun));
+                worker.DoWork((id, value) => ReportProgress(id, value, thisRun), message => Done(worker, thisRun));
             }
             catch (Exception e)
             {
@@ -150,15 +157,27 @@ namespace GrasshopperAsyncComponent
             }
         }
 
-        private void ReportProgress(string id, double value)
+        // the progress of a run that is no longer the current one is dropped
+        private void ReportProgress(string id, double value, int thisRun)
         {
             double average;
             lock (progress)
             {
+                if (thisRun != run)
+                {
+                    return;
+                }
                 progress[id] = value;
                 average = progress.Values.Sum() / Math.Max(workers.Count, 1);
             }
-            UpdateMessage(average.ToString("P0"));
+            RhinoApp.InvokeOnUiThread(new Action(() =>
+            {
+                if (thisRun == run)
+                {
+                    Message = average.ToString("P0");
+                    OnDisplayExpired(true);
+                }
+            }));
         }
 
         private void Done(WorkerInstance worker, int thisRun)

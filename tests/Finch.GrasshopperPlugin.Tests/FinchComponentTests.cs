@@ -47,6 +47,7 @@ namespace Finch.GrasshopperPlugin.Tests
         public void ReadsOneBranchPerMatchingVariantAndOnlyTheRequestedData()
         {
             var byName = Run("Demo", "*");
+            Assert.Equal("Done", byName["f"].Message);
             Assert.Equal(new[] { ("{0}", "Demo:Base"), ("{1}", "Demo:Tall option") }, byName.Items("f", "Finch Data"));
             Assert.Equal(new[] { "1200", "2400" }, byName.Items("k", "Total Gfa").Select(i => i.Text));
 
