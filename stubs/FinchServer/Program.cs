@@ -106,6 +106,11 @@ namespace FinchServer
                         {
                             return (200, List(folder, request.QueryString));
                         }
+                        // a collection of an existing document that holds nothing yet
+                        if (parts.Length > 1 && File.Exists(Path.Combine(root, string.Join("/", parts[..^1]) + ".json")))
+                        {
+                            return (200, "[]");
+                        }
                         return NotFound(path);
                     case "PUT":
                         JsonDocument.Parse(body).Dispose();

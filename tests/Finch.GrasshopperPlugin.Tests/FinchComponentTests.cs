@@ -56,6 +56,13 @@ namespace Finch.GrasshopperPlugin.Tests
 
             var byId = Run("p-demo", "TALL*", "base");
             Assert.Equal(new[] { "Demo:Tall option", "Demo:Base" }, byId.Items("f", "Finch Data").Select(i => i.Text));
+
+            // a project without object templates: the objects reader gives nothing, the others read on
+            var withObjects = Run("Demo", "*");
+            withObjects.Run("o = Objects In Variant\no.Finch Data <- f.Finch Data\n");
+            Assert.Empty(withObjects.Messages("f"));
+            Assert.Equal("1200 2400", Gfa(withObjects));
+            Assert.Empty(withObjects.Items("o", "Name"));
         }
 
         [Theory]

@@ -2,7 +2,9 @@ using System;
 using System.Linq;
 using Finch.Example;
 using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Types;
 using Rhino;
+using Rhino.Geometry;
 using Xunit;
 
 namespace Finch.GrasshopperPlugin.Tests
@@ -108,6 +110,11 @@ namespace Finch.GrasshopperPlugin.Tests
                     "{0;0;0} mesh 40 vertices 24 faces, box 0,0," + bottom + " 10000,10000,0",
                     "{0;0;1} mesh 18 vertices 8 faces, box 0,0," + bottomAbove + " 10000,10000,3000"
                 }, Texts(host, "Slabs Meshes"));
+                // the hole is cut: the top faces cover 10 x 10 m less the 2 x 2 m hole
+                var output = host["c"].Params.Output[host["c"].Params.IndexOfOutputParam("Slabs Meshes")];
+                var slab = ((GH_Mesh)output.VolatileData.get_FirstItem(true)).Value;
+                Assert.Equal(96000000, slab.Faces.Where(f => new[] { f.A, f.B, f.C }.All(v => slab.Vertices[v].Z == 0))
+                    .Sum(f => Vector3d.CrossProduct(slab.Vertices[f.B] - slab.Vertices[f.A], slab.Vertices[f.C] - slab.Vertices[f.A]).Length / 2), 3);
             }
             finally
             {

@@ -31,6 +31,9 @@ namespace Finch.GrasshopperPlugin.Tests
             server.Write("variants/i5-v/data/outputs/window_instances", Data(
                 "{\"definitionId\": \"standard\", \"location\": [2000,0,3000], \"direction\": [1,0,0], \"scale\": 0}," +
                 "{\"definitionId\": \"standard\", \"location\": [4000,0,3000], \"direction\": [1,0,0], \"scale\": 1.5, \"sillHeight\": 600, \"height\": 1500}"));
+            server.Write("variants/i5-bad/data/outputs/plan_object_instances", Data(
+                "{\"planObjectTemplateId\": \"i5-sofa\", \"location\": [0,0,0], \"direction\": [1,0,0]}," +
+                "{\"planObjectTemplateId\": \"i5-bed\", \"location\": [0,0,0], \"direction\": [1,0,0]}"));
             server.Write("variants/i5-bad/data/outputs/transition_instances", Data("{\"definitionId\": \"garage\", \"location\": [0,0,0], \"direction\": [1,0,0]}"));
             server.Write("variants/i5-bad/data/outputs/window_instances", Data("{\"definitionId\": \"skylight\", \"location\": [0,0,0], \"direction\": [1,0,0]}"));
         }
@@ -52,17 +55,17 @@ namespace Finch.GrasshopperPlugin.Tests
 
         // One run a component: its outputs and what each holds, in pairs.
         [Theory]
-        [InlineData("Objects In Variant", "Name", "{0} Bed", "Outer Bounds", "{0} polyline -600,0,0 2200,0,0 2200,2000,0 -600,2000,0 -600,0,0",
-            "Object 2d", "{0} group [polyline 0,0,0 1600,0,0 1600,2000,0 0,2000,0 0,0,0]")]
-        [InlineData("Objects Position", "Plane", "{0;0;1;2} plane 1000,2000,0 x 0,1,0 z 0,0,1 | plane 5000,2000,0 x 0,1,0 z 0,0,-1", "Id", "{0;0;1;2} i5-bed | i5-bed")]
-        [InlineData("Transitions In Variant", "Door Width", "{0} 900 | 1800", "Door Types", "{0} door | double_door")]
-        [InlineData("Transitions Position", "Plane", "{0} plane 1000,0,0 x 1,0,0 z 0,0,1 | plane 3000,0,0 x 1,0,0 z 0,0,-1 | plane 6000,0,0 x 0,1,0 z 0,0,1",
+        [InlineData("Objects In Variant", "*", "Name", "{0;0} Bed ; {0;1} Sofa ; {1;0} Bed", "Outer Bounds", "{0;0} polyline -600,0,0 2200,0,0 2200,2000,0 -600,2000,0 -600,0,0 ; {1;0} polyline -600,0,0 2200,0,0 2200,2000,0 -600,2000,0 -600,0,0",
+            "Object 2d", "{0;0} group [polyline 0,0,0 1600,0,0 1600,2000,0 0,2000,0 0,0,0] ; {0;1} <null> ; {1;0} group [polyline 0,0,0 1600,0,0 1600,2000,0 0,2000,0 0,0,0]")]
+        [InlineData("Objects Position", "Base", "Plane", "{0;0;1;2} plane 1000,2000,0 x 0,1,0 z 0,0,1 | plane 5000,2000,0 x 0,1,0 z 0,0,-1", "Id", "{0;0;1;2} i5-bed | i5-bed")]
+        [InlineData("Transitions In Variant", "Base", "Door Width", "{0} 900 | 1800", "Door Types", "{0} door | double_door")]
+        [InlineData("Transitions Position", "Base", "Plane", "{0} plane 1000,0,0 x 1,0,0 z 0,0,1 | plane 3000,0,0 x 1,0,0 z 0,0,-1 | plane 6000,0,0 x 0,1,0 z 0,0,1",
             "Door Width", "{0} 900 | 900 | 1800")]
-        [InlineData("Windows In Variant", "Window Width", "{0} 1200 | 1800", "Sill Height", "{0} 900 | 600")]
-        [InlineData("Windows Position", "Plane", "{0} plane 2000,0,3900 x 1,0,0 z 0,0,-1 | plane 4000,0,3600 x 1,0,0 z 0,0,-1", "Window Height", "{0} 1200 | 1500")]
-        public void ReadsTheVariantsObjectsDoorsAndWindows(string component, params string[] outputsAndExpected)
+        [InlineData("Windows In Variant", "Base", "Window Width", "{0} 1200 | 1800", "Sill Height", "{0} 900 | 600")]
+        [InlineData("Windows Position", "Base", "Plane", "{0} plane 2000,0,3900 x 1,0,0 z 0,0,-1 | plane 4000,0,3600 x 1,0,0 z 0,0,-1", "Window Height", "{0} 1200 | 1500")]
+        public void ReadsTheVariantsObjectsDoorsAndWindows(string component, string variants, params string[] outputsAndExpected)
         {
-            var host = Read("Base", component);
+            var host = Read(variants, component);
             Assert.Empty(host.Messages("c"));
             for (int i = 0; i < outputsAndExpected.Length; i += 2)
             {

@@ -92,6 +92,9 @@ namespace Finch.GrasshopperPlugin.Tests
             Assert.Equal(new[] { "text \"A\" at 0,0,0 size 20 color 255,0,0", "text \"B\" at 1,1,1 size 20 color 255,0,0" }, host.Draw("t").Select(Host.Describe));
             host.Run("t.Size = 5\nt.Size = 8\nt.Text = C\n");
             Assert.Equal(new[] { "text \"C\" at 0,0,0 size 5 color 255,0,0", "text \"C\" at 1,1,1 size 8 color 255,0,0" }, host.Draw("t").Select(Host.Describe));
+            // a plane wired into Location gives its origin
+            var wired = Run("text 1,2,0 \"Hello\"\ntext 5,6,0 \"World\"\nr = Rhino Text\nt = Text\nt.Location <- r.Plane\nt.Text <- r.Text\n");
+            Assert.Equal(new[] { "text \"Hello\" at 1,2,0 size 20 color 0,0,0", "text \"World\" at 5,6,0 size 20 color 0,0,0" }, wired.Draw("t").Select(Host.Describe));
         }
     }
 }

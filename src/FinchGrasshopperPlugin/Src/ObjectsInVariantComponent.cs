@@ -23,7 +23,7 @@ namespace Finch.GrasshopperComponents
 
         public override Guid ComponentGuid => new Guid("6d4588d8-9f90-492b-9c1c-2688cc764641");
 
-        protected override string ComponentHelp => "The <i>definitions</i> of the objects used in this variant, one branch per distinct object, numbered {0}, {1} and so on. These are <b>not</b> the hierarchy paths the rest of the plugin uses, and in particular they do not match Objects Position, which branches by unit. Join the two on the Id output rather than by branch path.<br/><br/>It does not tell you where the objects sit; Objects Position gives a placement plane per instance and the Id to look up here.<br/><br/>Inner and outer bounds are the clearance rectangles the plan generator keeps free around the object: inner is the object itself, outer includes the space needed to use it.<br/><br/>If the outputs are empty, generate the variant in Finch first.";
+        protected override string ComponentHelp => "The <i>definitions</i> of the objects used in this variant, one branch per distinct object, numbered {X;0}, {X;1} and so on under the variant's {X}. These are <b>not</b> the hierarchy paths the rest of the plugin uses, and in particular they do not match Objects Position, which branches by unit. Join the two on the Id output rather than by branch path.<br/><br/>It does not tell you where the objects sit; Objects Position gives a placement plane per instance and the Id to look up here.<br/><br/>Inner and outer bounds are the clearance rectangles the plan generator keeps free around the object: inner is the object itself, outer includes the space needed to use it.<br/><br/>If the outputs are empty, generate the variant in Finch first.";
 
         public ObjectsInVariantComponent() : base("Objects In Variant", "Objects In Variant", "The 2d geometry and bounds of every plan object, furniture and fittings, placed in a variant",
             "Finch", FinchCategories.Geometry.ToString())
@@ -66,7 +66,7 @@ namespace Finch.GrasshopperComponents
 
             List<FurnitureObject> planObjectsl = finchDataPackage.VariantData[planobjectTemplatePath].Value as List<FurnitureObject>;
             var planObjects = planObjectsl.GroupBy(planObject => planObject.Id).ToDictionary(g => g.Key, g => g.First());
-            var dataTree = VariantToDataTree(planObjects, planObjectInstances);
+            var dataTree = VariantToDataTree(planObjects, planObjectInstances, path);
             
             DA.SetDataTree(Params.IndexOfOutputParam(object2dName), dataTree.Object2d);
             DA.SetDataTree(Params.IndexOfOutputParam(innerBoundsName), dataTree.InnerBounds);
@@ -75,7 +75,7 @@ namespace Finch.GrasshopperComponents
             DA.SetDataTree(Params.IndexOfOutputParam(idsName), dataTree.Ids);
         }
 
-        private ObjectDataTrees VariantToDataTree(Dictionary<string, FurnitureObject> planObjects, List<Finch.Api.PlanObjectInstance> planObjectInstances)
+        private ObjectDataTrees VariantToDataTree(Dictionary<string, FurnitureObject> planObjects, List<Finch.Api.PlanObjectInstance> planObjectInstances, GH_Path variantPath)
         {
             
             ObjectDataTrees dataTrees = new ObjectDataTrees();
@@ -93,7 +93,7 @@ namespace Finch.GrasshopperComponents
                 if (!templateInstances.Contains(objects.Id))
                     continue;
 
-                var path = new GH_Path(branch);
+                var path = variantPath.AppendElement(branch);
                 if (objects.Shape2d != null)
                 {
                     

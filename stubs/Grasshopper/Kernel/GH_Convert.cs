@@ -77,7 +77,7 @@ namespace Grasshopper.Kernel
             }
         }
 
-        // Reading data as T: the goo itself, its raw value, or a conversion (text, number, integer, boolean, goo of the value).
+        // Reading data as T: the goo itself, its raw value, or a conversion (text, number, integer, boolean, a plane's origin as a point, goo of the value).
         internal static bool TryCast<T>(object data, out T result)
         {
             result = default;
@@ -89,6 +89,7 @@ namespace Grasshopper.Kernel
                 : type == typeof(double) || type == typeof(GH_Number) ? ToDouble(value)
                 : type == typeof(int) || type == typeof(GH_Integer) ? (ToDouble(value) is double d ? (int)Math.Round(d) : (object)null)
                 : type == typeof(bool) || type == typeof(GH_Boolean) ? ToBool(value)
+                : (type == typeof(Point3d) || type == typeof(GH_Point)) && value is Plane plane ? plane.Origin
                 : value;
             if (!(cast is T) && ToGoo(cast) is IGH_Goo wrapped)
             {

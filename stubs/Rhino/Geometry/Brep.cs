@@ -101,23 +101,30 @@ namespace Rhino.Geometry
         internal static List<Point3d> Bridge(List<Polyline> face)
         {
             var ring = face[0].Take(face[0].Count - 1).ToList();
+            var outerNormal = Normal(ring);
             foreach (var hole in face.Skip(1))
             {
                 var points = hole.Take(hole.Count - 1).ToList();
+                if (Normal(points) * outerNormal > 0)
+                {
+                    // a hole runs against the outer ring
+                    points.Reverse();
+                }
                 var nearest = (from hi in Enumerable.Range(0, points.Count)
                                from oi in Enumerable.Range(0, ring.Count)
                                orderby (points[hi] - ring[oi]).Length
                                select (hole: hi, outer: oi)).First();
                 int h = nearest.hole, o = nearest.outer;
-                var cut = new List<Point3d> { ring[o] };
-                cut.AddRange(points.Skip(h).Concat(points.Take(h + 1)));
+                // from the outer vertex round the hole and back to it
+                var cut = points.Skip(h).Concat(points.Take(h + 1)).ToList();
+                cut.Add(ring[o]);
                 ring.InsertRange(o + 1, cut);
             }
             return ring;
         }
 
-        // Ear clipping of a ring, in the plane the ring lies in.
-        internal static List<(int, int, int)> Triangulate(List<Point3d> ring)
+        // The normal of a closed ring (Newell's method), as long as twice its area.
+        private static Vector3d Normal(List<Point3d> ring)
         {
             double nx = 0, ny = 0, nz = 0;
             for (int i = 0; i < ring.Count; i++)
@@ -127,7 +134,13 @@ namespace Rhino.Geometry
                 ny += (p.Z - q.Z) * (p.X + q.X);
                 nz += (p.X - q.X) * (p.Y + q.Y);
             }
-            var normal = new Vector3d(nx, ny, nz);
+            return new Vector3d(nx, ny, nz);
+        }
+
+        // Ear clipping of a ring, in the plane the ring lies in.
+        internal static List<(int, int, int)> Triangulate(List<Point3d> ring)
+        {
+            var normal = Normal(ring);
             Func<Point3d, (double, double)> flat =
                 Math.Abs(normal.Z) >= Math.Abs(normal.X) && Math.Abs(normal.Z) >= Math.Abs(normal.Y) ? p => (normal.Z > 0 ? p.X : -p.X, p.Y)
                 : Math.Abs(normal.X) >= Math.Abs(normal.Y) ? p => (normal.X > 0 ? p.Y : -p.Y, p.Z)
