@@ -21,6 +21,12 @@ namespace Finch.Api
     public static partial class SyncHelper
     {
         /// <summary>
+        /// Held by the uploads that read a document, change their part and write it back (the story plans, the variant's
+        /// context), around each read and its write, so that uploads sent at the same time keep each other's changes.
+        /// </summary>
+        public static readonly object DocumentLock = new object();
+
+        /// <summary>
         /// A new, empty variant of the project; null when the server fails.
         /// </summary>
         public static async Task<Variant> CreateVariant(string projectId, string name, PluginConfig config)

@@ -85,9 +85,12 @@ namespace Finch.GrasshopperPlugin.Tests
         public void WindowUploadPutsWindowsOnEachStorysPlanTemplateInItsCoordinatesWhichThePlanLibraryReads()
         {
             var host = Run("s = Story\ns.Finch Data <- f.Finch Data\nw = Window\nw.Plane = plane 1000,2000,0 0,1,0 0,0,1\nw.Window Width = 1800\n" +
-                "u = Window Upload\nu.Id <- s.Id\nu.Windows <- w.Window\nu.Finch Data <- f.Finch Data\n", "u.Send = true");
+                "u = Window Upload\nu.Id <- s.Id\nu.Windows <- w.Window\nu.Finch Data <- f.Finch Data\n" +
+                Block("0,0,0 100,0,0 100,100,0 0,0,0") + "b = Balcony Upload\nb.Id <- s.Id\nb.Balconies <- r.Geometry\nb.Finch Data <- f.Finch Data\n", "u.Send = true\nb.Send = true");
             host.Run("p = Plan Library\np.Tags = i7-story\np.Load Plan Templates = true\n");
             Assert.Equal("{0} plane 2000,0,0 x 1,0,0 z 0,0,-1 | {1} plane 1000,2000,0 x 0,1,0 z 0,0,-1", Texts(host, "p", "Window Planes"));
+            // a Balcony Upload sent in the same solve keeps the windows, and they keep its balconies
+            Assert.All(new[] { "i7-sp0", "i7-sp1" }, id => Assert.Single(Get("plan_templates/" + id)["balconies"]));
         }
 
         [Fact]
@@ -132,8 +135,12 @@ namespace Finch.GrasshopperPlugin.Tests
         public void CustomGeometryUploadReplacesTheLayersAndKeepsTheHiddenGroups()
         {
             var host = Run("c = Custom Geometry Upload\nc.Geometry = polyline 0,0,0 5,0,0\nc.Geometry = polyline 0,5,0 5,5,0\nc.Layer = trees/small\nc.Layer = walls\n" +
-                "c.Color = color 0,255,0\nc.Color = color 0,0,255\nc.Finch Data <- f.Finch Data\n", "c.Send = true");
-            host.Run("f.Refresh Data = true\ng = Custom Geometry\ng.Finch Data <- f.Finch Data\nl = Centerline\nl.Finch Data <- f.Finch Data\n");
+                "c.Color = color 0,255,0\nc.Color = color 0,0,255\nc.Finch Data <- f.Finch Data\n" +
+                "d = Grid Lines Upload\nd.Grid Lines = polyline 0,7,0 20,7,0\nd.Finch Data <- f.Finch Data\n", "c.Send = true\nd.Send = true");
+            host.Run("f.Refresh Data = true\ng = Custom Geometry\ng.Finch Data <- f.Finch Data\nl = Centerline\nl.Finch Data <- f.Finch Data\n" +
+                "k = Gridlines\nk.Finch Data <- f.Finch Data\n");
+            // a Grid Lines Upload sent in the same solve is kept too
+            Assert.Equal("{0} polyline 0,7,0 20,7,0", Texts(host, "k", "Grid Lines"));
             Assert.Equal("{0} polyline 0,0,0 5,0,0 | {0} polyline 0,5,0 5,5,0", Texts(host, "g", "Geometry"));
             Assert.Equal("{0} custom geometry/trees/small | {0} custom geometry/walls", Texts(host, "g", "Layer"));
             Assert.Equal("{0} color 0,255,0 | {0} color 0,0,255", Texts(host, "g", "Color"));

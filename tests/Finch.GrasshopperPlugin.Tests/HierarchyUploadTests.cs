@@ -28,10 +28,16 @@ namespace Finch.GrasshopperPlugin.Tests
             server.Write(Data + "inputs/building_mass", Doc("[" + Mesh + "]"));
             server.Write(Data + "outputs/buildings", Doc("[{\"id\": \"0\", \"name\": \"A\", \"inputGroupId\": \"g-a\", \"mesh\": " + Mesh + "}]"));
             server.Write(Data + "outputs/stories", Doc("[" + Story("0-0") + ", " + Story("0-1") + "]"));
+            // a second variant with two buildings, each on its own input group
+            server.Write("projects/i6-p/variants/i6-t", "{\"id\": \"i6-t\", \"name\": \"Two\"}");
+            server.Write("variants/i6-t/data/inputs/groups", Doc("[{\"id\": \"g-a\", \"location\": [0,0,0], \"direction\": [1,0,0]}, {\"id\": \"g-b\", \"location\": [20000,0,0], \"direction\": [1,0,0]}]"));
+            server.Write("variants/i6-t/data/inputs/building_mass", Doc("[" + Mesh + ", " + Mesh + "]"));
+            server.Write("variants/i6-t/data/outputs/buildings", Doc("[{\"id\": \"0\", \"name\": \"A\", \"inputGroupId\": \"g-a\", \"mesh\": " + Mesh + "}, " +
+                "{\"id\": \"1\", \"name\": \"B\", \"inputGroupId\": \"g-b\", \"mesh\": " + Mesh + "}]"));
             server.Write("projects/i6-q", "{\"id\": \"i6-q\", \"name\": \"I6 Other\"}");
             server.Write("projects/i6-q/variants/i6-w", "{\"id\": \"i6-w\", \"name\": \"Base\"}");
             server.Write("projects/i6-n", "{\"id\": \"i6-n\", \"name\": \"I6 New\"}");
-            foreach (string folder in new[] { "variants/i6-v/actions", "projects/i6-n/variants" })
+            foreach (string folder in new[] { "variants/i6-v/actions", "variants/i6-t/actions", "projects/i6-n/variants" })
             {
                 string path = Path.Combine(server.DataFolder, folder);
                 if (Directory.Exists(path))
@@ -51,10 +57,10 @@ namespace Finch.GrasshopperPlugin.Tests
         private static string Doc(string value) => "{\"type\": \"t\", \"version\": \"1\", \"value\": " + value + "}";
 
         // The Finch component on Base of the project, the components, a solve, then Send (or Create) turned on.
-        private static Host Run(string components, string send, string project = "I6 Project")
+        private static Host Run(string components, string send, string project = "I6 Project", string variants = "Base")
         {
             var host = new Host();
-            host.Run("f = Finch\nf.Refresh Data = true\nf.Project = " + project + "\nf.Variants = Base\n" + components);
+            host.Run("f = Finch\nf.Refresh Data = true\nf.Project = " + project + "\nf.Variants = " + variants + "\n" + components);
             host.Run(send);
             return host;
         }
@@ -62,8 +68,8 @@ namespace Finch.GrasshopperPlugin.Tests
         private JToken Get(string path) => JToken.Parse(server.Send(HttpMethod.Get, path));
 
         // The actions kept for the variant as "type payload", sorted.
-        private string[] Actions() =>
-            Get("variants/i6-v/actions").Select(a => a["type"] + " " + a["payload"].ToString(Newtonsoft.Json.Formatting.None)).OrderBy(a => a, StringComparer.Ordinal).ToArray();
+        private string[] Actions(string variant = "i6-v") =>
+            Get("variants/" + variant + "/actions").Select(a => a["type"] + " " + a["payload"].ToString(Newtonsoft.Json.Formatting.None)).OrderBy(a => a, StringComparer.Ordinal).ToArray();
 
         private static string Numbers(JToken points) => string.Join(" ", points.Select(p => string.Join(",", p.Select(c => Math.Round((double)c, 6)))));
 
@@ -127,13 +133,23 @@ namespace Finch.GrasshopperPlugin.Tests
             Assert.Equal(new[] { "Error: Input data is outdated, please refesh the Finch Component." }, host.Messages("t"));
             host.Run("f.Refresh Data = true");
             Assert.StartsWith("g-a" + Environment.NewLine + "100,0,0", host.Items("b", "Anchor Point").Single().Text);
+
+            // two buildings: each takes the transform at its id's place
+            Run("b = Building\nb.Finch Data <- f.Finch Data\nt = Building Transform\nt.Building Id <- b.Building Id\nt.Transform = transform 5000,0,0 90\n" +
+                "t.Transform = transform 0,-3000,0\nt.Finch Data <- f.Finch Data\n", "t.Send = true", variants: "Two");
+            var groups = Get("variants/i6-t/data/inputs/groups")["value"];
+            Assert.Equal(new[] { "g-a 5000,0,0 0,1,0", "g-b 20000,-3000,0 1,0,0" }, groups.Select(g => g["id"] + " " + Numbers(new JArray(g["location"], g["direction"]))));
+            Assert.Equal("0,-3000,0 10,-3000,0 10,-2990,9000", Numbers(Get("variants/i6-t/data/inputs/building_mass")["value"][1]["vertices"]));
         }
 
         [Fact]
         public void StoryHeightAssignGroupsTheStoriesByHeightUpToTheBuildingsTop()
         {
-            Run("b = Building\nb.Finch Data <- f.Finch Data\nh = Building Story Height Assign\nh.Building Id <- b.Building Id\nh.Story Height = 3000\nh.Story Height = 3500\nh.Finch Data <- f.Finch Data\n", "h.Send = true");
+            Run("b = Building\nb.Finch Data <- f.Finch Data\nh = Building Story Height Assign\nh.Building Id <- b.Building Id\nh.Story Height = 3000\nh.Story Height = 3500\nh.Finch Data <- f.Finch Data\n", "h.Send = true", variants: "*");
             Assert.Equal(new[] { "updateStoryHeight {\"height\":3000.0,\"storyIds\":[\"0-0\"]}", "updateStoryHeight {\"height\":3500.0,\"storyIds\":[\"0-1\",\"0-2\"]}" }, Actions());
+            // each variant its own buildings' stories
+            Assert.Equal(new[] { "0-0", "1-0" }.Select(id => "updateStoryHeight {\"height\":3000.0,\"storyIds\":[\"" + id + "\"]}")
+                .Concat(new[] { "0", "1" }.Select(b => "updateStoryHeight {\"height\":3500.0,\"storyIds\":[\"" + b + "-1\",\"" + b + "-2\"]}")), Actions("i6-t"));
         }
 
         [Theory]

@@ -13,6 +13,7 @@ using Rhino.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Finch.GrasshopperComponents
@@ -113,8 +114,10 @@ namespace Finch.GrasshopperComponents
                 return;
             }
 
+            bool locked = false;
             try
             {
+                Monitor.Enter(SyncHelper.DocumentLock, ref locked);
                 var numerOfProjects = GrasshopperHelper.CheckNumberOfProjects(finchDataPackages);
                 if (numerOfProjects > 1)
                 {
@@ -321,6 +324,7 @@ namespace Finch.GrasshopperComponents
             }
             finally
             {
+                if (locked) Monitor.Exit(SyncHelper.DocumentLock);
                 uploader.uploadingData = false;
                 Done("FinchUploader:Finished Uploading");
             }

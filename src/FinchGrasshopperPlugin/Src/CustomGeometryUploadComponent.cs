@@ -9,6 +9,7 @@ using Grasshopper.Kernel.Types;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Rhino;
 
 namespace Finch.GrasshopperComponents
@@ -137,10 +138,14 @@ namespace Finch.GrasshopperComponents
                         var dataPackage = dataPackage_.Value as FinchDataPackage;
                         GrasshopperHelper.Debug($"Uploading {i}/{dataPackages.Count}");
 
-                        geometryData = ReplaceHiddenLayers(dataPackage.Variant.Id, geometryData);
+                        Task<string> task;
+                        lock (SyncHelper.DocumentLock)
+                        {
+                            geometryData = ReplaceHiddenLayers(dataPackage.Variant.Id, geometryData);
 
-                        var task = SyncHelper.UploadVariantData(dataPackage.Variant.Id, this.VariantDataInputPath, variantData, RhinoHelper.PluginConfig);
-                        task.Wait();
+                            task = SyncHelper.UploadVariantData(dataPackage.Variant.Id, this.VariantDataInputPath, variantData, RhinoHelper.PluginConfig);
+                            task.Wait();
+                        }
                         component.RegisterActionId(task.Result, 1);
                         GrasshopperHelper.Debug($"{task.Result} sent to backend");
                         i++;

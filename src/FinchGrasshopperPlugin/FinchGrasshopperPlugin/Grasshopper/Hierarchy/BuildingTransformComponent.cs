@@ -125,10 +125,11 @@ namespace GrasshopperPlugin.Hierarchy
 						List<Finch.Api.Geometry.GeometryBase> buildingMasses = finchDataPackage.Value.VariantData[BuildingTransformComponent.buildingMassPath].Value as List<Finch.Api.Geometry.GeometryBase>;
 						List<Building> buildings = finchDataPackage.Value.VariantData[BuildingTransformComponent.buildingsPath].Value as List<Building>;
 
-						GH_Transform transform = transformList[i];
-
 						foreach(Building building in buildings)
 						{
+							// the transform at the building id's place in its branch; a building not listed keeps its place
+							int index = buildingIdList.FindIndex(id => id.Value == building.Id);
+							GH_Transform transform = new GH_Transform(index < 0 ? Transform.Identity : transformList[index].Value);
 							InputGroup group = groups.Find(ip => ip.Id == building.InputGroupId);
 							FinchMesh buildingMass = building.Mesh as FinchMesh;
 

@@ -80,7 +80,7 @@ namespace Finch.GrasshopperComponents
             private List<VariantDataWrapper> CreateStoryHeights(GH_Path path)
             {
                 var packageVariantData = new List<VariantDataWrapper>();
-                var buildingIdBranch = buildingIds.get_Branch(0) as List<GH_String>;
+                var buildingIdBranch = buildingIds.get_Branch(path) as List<GH_String>;
                 var finchDataPackageType = finchDataPackages.get_Branch(path)[0] as FinchDataPackageType;
                 if (finchDataPackageType == null)
                 {
