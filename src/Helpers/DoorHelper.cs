@@ -20,10 +20,15 @@ namespace Finch
 
         /// <summary>
         /// The symbol's curves, unplaced and at the definition width; new curves on every call, since callers move them.
+        /// None for an unknown door type.
         /// </summary>
         public static List<object> GetDoorGeometry(string definitionId)
         {
-            return DoorDefinitions[definitionId].Shape2d.Select(polyline => (object)polyline.ToPolylineCurve()).ToList();
+            if (definitionId == null || !DoorDefinitions.TryGetValue(definitionId, out DoorDefinition definition))
+            {
+                return new List<object>();
+            }
+            return definition.Shape2d.Select(polyline => (object)polyline.ToPolylineCurve()).ToList();
         }
 
         public static List<object> GetDoorGeometry(Transition transition)

@@ -74,7 +74,7 @@ namespace GrasshopperPlugin.Libraries
                 if (transition is null)
                     continue;
 
-                var path = new GH_Path(doorIndex);
+                var path = new GH_Path(DA.Iteration, doorIndex);
                 foreach (var curve in GrasshopperTypes.TransitionType.GetTransitionGeometry(transition))
                     geometryTree.Add(curve, path);
 

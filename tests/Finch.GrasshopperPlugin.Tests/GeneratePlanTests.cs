@@ -35,7 +35,8 @@ namespace Finch.GrasshopperPlugin.Tests
                 "\"bounds\": {\"polylines\": [{\"points\": " + Bed + "}]}, \"accessibilityBounds\": {\"polylines\": [{\"points\": [[-600,0],[2200,0],[2200,2000],[-600,2000],[-600,0]]}]}}], " +
                 "\"planObjects\": [{\"planObjectTemplateId\": \"i9-bed\", \"location\": [1111,500,0], \"direction\": [0,1,0]}]}");
             server.Write("plan_templates/i9-studio", "{\"id\": \"i9-studio\", \"name\": \"i9 Studio\", \"organizationId\": \"i9-org\", \"tags\": [], " +
-                "\"bounds\": {\"type\": \"polygon\", \"polylines\": [{\"type\": \"polyline\", \"points\": [[0,0,0],[4000,0,0],[4000,4000,0],[0,4000,0],[0,0,0]]}]}}");
+                "\"bounds\": {\"type\": \"polygon\", \"polylines\": [{\"type\": \"polyline\", \"points\": [[0,0,0],[4000,0,0],[4000,4000,0],[0,4000,0],[0,0,0]]}]}, " +
+                "\"transitions\": [{\"definitionId\": \"sliding_door\", \"location\": [500,0,0], \"direction\": [1,0,0]}, {\"definitionId\": \"door\", \"location\": [2000,0,0], \"direction\": [1,0,0], \"scale\": 1}]}");
             Directory.CreateDirectory(Path.Combine(server.DataFolder, "generate_plan_jobs"));
         }
 
@@ -119,7 +120,7 @@ namespace Finch.GrasshopperPlugin.Tests
             var host = Generate();
             string path = "{0;" + Org(host) + "}";
             Assert.Equal("i9 Bed plane 1111,500,0 x 0,1,0 z 0,0,1", Texts(host, "o", "Name", path) + " " + Texts(host, "o", "Plane", path));
-            Assert.Contains("polyline 1111,-100,0 1111,2700,0 -889,2700,0 -889,-100,0 1111,-100,0", host.Items("o", "Outer Bounds").Select(i => i.Text));
+            Assert.Contains("polyline 1111,-100,0 1111,2700,0 -889,2700,0 -889,-100,0 1111,-100,0", host.Items("o", "Outer Bounds").Where(i => i.Path == "{" + Org(host) + ";0}").Select(i => i.Text));
         }
 
         [Fact]
@@ -128,7 +129,14 @@ namespace Finch.GrasshopperPlugin.Tests
             var host = Generate();
             string path = "{0;" + Org(host) + "}";
             Assert.Equal("double_door 1600 plane 1234,0,0 x 1,0,0 z 0,0,1", string.Join(" ", new[] { "Type", "Width", "Plane" }.Select(o => Texts(host, "r", o, path))));
-            Assert.Contains("polyline 434,0,0 434,800,0", host.Items("r", "Geometry").Select(i => i.Text));
+            Assert.Contains("polyline 434,0,0 434,800,0", host.Items("r", "Geometry").Where(i => i.Path == "{" + Org(host) + ";0}").Select(i => i.Text));
+
+            // the studio's unknown door type: a warning, width 0 and no geometry; its other door is whole
+            string studio = "{0;" + (Org(host) + 1) + "}";
+            Assert.Contains("Warning: Unknown transition definition id 'sliding_door'.", host.Messages("r"));
+            Assert.Equal("sliding_door | door 0 | 900", Texts(host, "r", "Type", studio) + " " + Texts(host, "r", "Width", studio));
+            Assert.Equal("polyline 1550,0,0 1550,900,0", host.Items("r", "Geometry").First(i => i.Path == "{" + (Org(host) + 1) + ";1}").Text);
+            Assert.DoesNotContain(host.Items("r", "Geometry"), i => i.Path == "{" + (Org(host) + 1) + ";0}");
         }
 
         // Each edge of the bounds, made clockwise, goes in pieces: entrance where an Entrance curve lies on it,

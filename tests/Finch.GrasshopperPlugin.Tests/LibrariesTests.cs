@@ -47,13 +47,17 @@ namespace Finch.GrasshopperPlugin.Tests
             var host = new Host();
             host.Run("u = Plan Library Upload\nu.Plan Bounds = " + Bounds + "\nu.Walls = polyline 3000,0,0 3000,4000,0\nu.Wall Width = 150\n" +
                 "u.Space Dividers = polyline 0,2000,0 3000,2000,0\n" +
-                "u.Space Bounds = polyline 0,0,0 3000,0,0 3000,4000,0 0,4000,0 0,0,0\nu.Space Bounds = polyline 3000,0,0 6000,0,0 6000,4000,0 3000,4000,0 3000,0,0\n" +
-                "u.Space Bounds Names = Bedroom\nu.Space Bounds Names = Kitchen\nu.Space Bounds Classes = bedroom\nu.Space Bounds Classes = kitchen\n" +
+                "u.Space Bounds = polyline 0,0,0 3000,0,0 3000,4000,0 0,4000,0 0,0,0\nu.Space Bounds = polyline 0,0,0 1,0,0 1,1,0 0,0,0\n" +
+                "u.Space Bounds = polyline 3000,0,0 6000,0,0 6000,4000,0 3000,4000,0 3000,0,0\n" +
+                // "garage" is not a space class: that space is skipped, the next keeps its own name and class
+                "u.Space Bounds Names = Bedroom\nu.Space Bounds Names = Garage\nu.Space Bounds Names = Kitchen\n" +
+                "u.Space Bounds Classes = bedroom\nu.Space Bounds Classes = garage\nu.Space Bounds Classes = kitchen\n" +
                 "u.Tags = i8-flat\nu.Name = \"i8 Flat\"\nu.Organization = i8 Acme\nu.Public = true\n");
             // the door and the window, as the Transition and Window components give them
             Input(host, "u", "Transitions").SetPersistentData(new TransitionType(new GH_Transition(new Transition { DefinitionId = "door", Location = new[] { 1500.0, 0, 0 }, Direction = new[] { 1.0, 0, 0 }, Scale = 1 })));
             Input(host, "u", "Windows").SetPersistentData(new WindowType(new GH_Window(new Window { DefinitionId = "standard", Location = new[] { 4500.0, 4000, 0 }, Direction = new[] { 1.0, 0, 0 }, Scale = 1.5 })));
-            host.Run("u.Send = true\nsolve\nl = Plan Library\nl.Organization = i8 Acme\nl.Tags = i8-flat\nl.Load Plan Templates = true\n");
+            host.Run("u.Send = true\nsolve\nl = Plan Library\nl.Organization = i8 Acme\nl.Tags = i8-flat\nl.Load Plan Templates = true\n" +
+                "g = Plan Template Geometry\ng.Plan Template <- l.Json\n");
 
             Assert.Empty(host.Messages("u"));
             Assert.Equal("polyline 0,0,0 6000,0,0 | polyline 6000,0,0 6000,4000,0 | polyline 6000,4000,0 0,4000,0 | polyline 0,4000,0 0,0,0", Texts(host, "l", "Plan Bounds"));
@@ -69,19 +73,20 @@ namespace Finch.GrasshopperPlugin.Tests
                 host.Items("l", "Space Bounds").GroupBy(i => i.Path).Select(g => g.Key + " " + g.Count() + " " + g.First().Text));
             Assert.Equal("i8-flat", Texts(host, "l", "Tags"));
             Assert.Equal("i8 Flat true", Texts(host, "l", "Name") + " " + Texts(host, "l", "Public"));
+            Assert.Equal("polyline 0,0,0 6000,0,0 6000,4000,0 0,4000,0 0,0,0", Texts(host, "g", "Bounds"));
         }
 
         [Theory]
-        [InlineData(null, "i8-lib", "i8 T1 | i8 T2")]
-        [InlineData(null, "i8-lib,i8-a", "i8 T1")]
-        [InlineData("i8 Acme", "i8-a", "i8 T3")]
+        [InlineData(null, "i8-lib", "{0} i8 T1 | {1} i8 T2")]
+        [InlineData(null, "i8-lib,i8-a", "{0} i8 T1")]
+        [InlineData("i8 Acme", "i8-a", "{0} i8 T3")]
         [InlineData(null, "i8-none", "")]
         public void PlanLibraryListsOneLibraryByEveryTag(string organization, string tags, string names)
         {
             var host = new Host();
             host.Run("l = Plan Library\n" + (organization == null ? "" : "l.Organization = " + organization + "\n") +
                 string.Concat(tags.Split(',').Select(t => "l.Tags = " + t + "\n")) + "l.Load Plan Templates = true\n");
-            Assert.Equal(names, Texts(host, "l", "Name"));
+            Assert.Equal(names, string.Join(" | ", host.Items("l", "Name").Select(i => i.Path + " " + i.Text)));
         }
 
         [Theory]
@@ -95,9 +100,12 @@ namespace Finch.GrasshopperPlugin.Tests
             var host = new Host();
             host.Run("u = Plan Library Upload\nu.Plan Bounds = " + Bounds + "\nu.Walls = polyline 0,0,0 3000,0,0\nu.Walls = polyline 3000,0,0 3000,4000,0\n" +
                 string.Concat(widths.Select(w => "u.Wall Width = " + w + "\n")) + "u.Walls Constraints = true\nu.Walls Constraints = false\n" +
-                "u.Space Dividers = polyline 3000,2000,0 0,2000,0\nu.Space Divider Constraints = true\nu.Tags = " + tag + "\nu.Name = Graph\nu.Send = true\n");
+                "u.Space Dividers = polyline 3000,2000,0 0,2000,0\nu.Space Divider Constraints = true\nu.Tags = " + tag + "\nu.Name = Graph\n" +
+                "u.Space Bounds = polyline 0,0,0 3000,0,0 3000,4000,0 0,4000,0 0,0,0\nu.Send = true\n");
 
             var template = (JObject)JArray.Parse(server.Send(HttpMethod.Get, "plan_templates?organizationId=&tags=" + tag)).Single();
+            // a space without the optional name and class
+            Assert.Equal("", (string)template["subContainers"].Single()["spaceTypeId"]);
             var graph = template["wallGuides"]["edgeGraph"];
             Assert.Equal("[[0,1],[1,2],[3,4]]", graph["edges"].ToString(Newtonsoft.Json.Formatting.None));
             Assert.Equal("[[0,0,0],[3000,0,0],[3000,4000,0],[3000,2000,0],[0,2000,0]]", graph["vertices"].ToString(Newtonsoft.Json.Formatting.None).Replace(".0", ""));

@@ -244,11 +244,13 @@ namespace Finch.GrasshopperComponents
                             foreach (var line in subContainersGeometries.Cast<GH_Curve>()) {
                                 var subContainerName = "";
                                 var subContainerClass = "None";
-                                if (count < spaceNamesList.Count && spaceNamesList[count] != null)
-                                    subContainerName = spaceNamesList[count].Value;
+                                // every space takes the name and class at its own index, skipped or not
+                                var spaceIndex = count++;
+                                if (spaceNamesList != null && spaceIndex < spaceNamesList.Count && spaceNamesList[spaceIndex] != null)
+                                    subContainerName = spaceNamesList[spaceIndex].Value;
 
-                                if (count < spaceClassesList.Count && spaceClassesList[count] != null) {
-                                    subContainerClass = spaceClassesList[count].Value;
+                                if (spaceClassesList != null && spaceIndex < spaceClassesList.Count && spaceClassesList[spaceIndex] != null) {
+                                    subContainerClass = spaceClassesList[spaceIndex].Value;
                                     if (!validSpaceClasses.Contains(subContainerClass.ToLower())) {
                                         GrasshopperHelper.Debug("Unsupported Space Class" + subContainerClass + " in Path " + path);
                                         continue;
@@ -256,7 +258,6 @@ namespace Finch.GrasshopperComponents
                                 }
                                 if (line == null || !line.Value.IsPolyline()) continue;
                                 
-                                count++;
                                 var finchGeometry = GeometryHelper.ToFinchGeometry(line.Value.ToPolyline());
                                 var subContainer = new PlanContainer
                                 {

@@ -95,7 +95,7 @@ namespace GrasshopperPlugin.Libraries
         if (value == null || !value.IsValid())
           continue;
 
-        var path = new GH_Path(i);
+        var path = new GH_Path(DA.Iteration, i);
 
         foreach (var g in PlanObjectType.GetPlanObjectShape2d(value))
           geomTree.Add(g, path);

@@ -304,7 +304,8 @@ namespace Finch.GrasshopperComponents
                 var jsonSettings = new JsonSerializerSettings();
                 jsonSettings.Formatting = Formatting.Indented;
                 jsonSettings.NullValueHandling = NullValueHandling.Ignore;
-                string json = JsonConvert.SerializeObject(pt, jsonSettings);
+                // the template in the envelope of a generate-plan result, which Plan Template Geometry reads
+                string json = JsonConvert.SerializeObject(new GeneratePlanResult { PlanTemplate = pt }, jsonSettings);
                 jsonOutput.Append(new GH_String(json), path);
             }
 
@@ -357,12 +358,12 @@ namespace Finch.GrasshopperComponents
                 DA.SetDataTree(Parent.Params.IndexOfOutputParam(spaceBoundsNamesName), spaceBoundsNamesOutput);
                 DA.SetDataTree(Parent.Params.IndexOfOutputParam(constraintsName), constraintsOutput);
                 DA.SetDataTree(Parent.Params.IndexOfOutputParam(tagsName), tagsOutput);
-                DA.SetDataList(latitudeName, latitudeOutput);
-                DA.SetDataList(longitudeName, longitudeOutput);
-                DA.SetDataList(continentName, continentOutput);
-                DA.SetDataList(namesName, planNamesOutput);
-                DA.SetDataList(publicPlanName, publicPlanOutput);
-                DA.SetDataList(jsonName, jsonOutput);
+                DA.SetDataTree(Parent.Params.IndexOfOutputParam(latitudeName), latitudeOutput);
+                DA.SetDataTree(Parent.Params.IndexOfOutputParam(longitudeName), longitudeOutput);
+                DA.SetDataTree(Parent.Params.IndexOfOutputParam(continentName), continentOutput);
+                DA.SetDataTree(Parent.Params.IndexOfOutputParam(namesName), planNamesOutput);
+                DA.SetDataTree(Parent.Params.IndexOfOutputParam(publicPlanName), publicPlanOutput);
+                DA.SetDataTree(Parent.Params.IndexOfOutputParam(jsonName), jsonOutput);
             }
 
             private List<GH_Curve> FinchToGH_Curve(Polygon finchPolygon, Transform? rTransform = null)
