@@ -127,16 +127,17 @@ namespace Finch.GrasshopperPlugin.Tests
         public void DoorsDecomposesTheDoors()
         {
             var host = Generate();
-            string path = "{0;" + Org(host) + "}";
+            int k = Org(host);
+            string path = "{0;" + k + "}";
             Assert.Equal("double_door 1600 plane 1234,0,0 x 1,0,0 z 0,0,1", string.Join(" ", new[] { "Type", "Width", "Plane" }.Select(o => Texts(host, "r", o, path))));
-            Assert.Contains("polyline 434,0,0 434,800,0", host.Items("r", "Geometry").Where(i => i.Path == "{" + Org(host) + ";0}").Select(i => i.Text));
+            Assert.Contains("polyline 434,0,0 434,800,0", host.Items("r", "Geometry").Where(i => i.Path == "{" + k + ";0}").Select(i => i.Text));
 
             // the studio's unknown door type: a warning, width 0 and no geometry; its other door is whole
-            string studio = "{0;" + (Org(host) + 1) + "}";
+            string studio = "{0;" + (k + 1) + "}";
             Assert.Contains("Warning: Unknown transition definition id 'sliding_door'.", host.Messages("r"));
             Assert.Equal("sliding_door | door 0 | 900", Texts(host, "r", "Type", studio) + " " + Texts(host, "r", "Width", studio));
-            Assert.Equal("polyline 1550,0,0 1550,900,0", host.Items("r", "Geometry").First(i => i.Path == "{" + (Org(host) + 1) + ";1}").Text);
-            Assert.DoesNotContain(host.Items("r", "Geometry"), i => i.Path == "{" + (Org(host) + 1) + ";0}");
+            Assert.Equal("polyline 1550,0,0 1550,900,0", host.Items("r", "Geometry").First(i => i.Path == "{" + (k + 1) + ";1}").Text);
+            Assert.DoesNotContain(host.Items("r", "Geometry"), i => i.Path == "{" + (k + 1) + ";0}");
         }
 
         // Each edge of the bounds, made clockwise, goes in pieces: entrance where an Entrance curve lies on it,

@@ -129,7 +129,7 @@ namespace GrasshopperPlugin.Hierarchy
 						{
 							// the transform at the building id's place in its branch; a building not listed keeps its place
 							int index = buildingIdList.FindIndex(id => id.Value == building.Id);
-							GH_Transform transform = new GH_Transform(index < 0 ? Transform.Identity : transformList[index].Value);
+							GH_Transform transform = index < 0 ? new GH_Transform(Transform.Identity) : transformList[index];
 							InputGroup group = groups.Find(ip => ip.Id == building.InputGroupId);
 							FinchMesh buildingMass = building.Mesh as FinchMesh;
 
