@@ -202,12 +202,20 @@ namespace Finch.GrasshopperComponents
             }
         }
 
-        ~RhinoBlockComponent()
+        public override void RemovedFromDocument(GH_Document document)
         {
             RhinoDoc.AddRhinoObject -= OnRhinoObjectChanged;
             RhinoDoc.DeleteRhinoObject -= OnRhinoObjectChanged;
             RhinoDoc.UndeleteRhinoObject -= OnRhinoObjectChanged;
             RhinoDoc.ActiveDocumentChanged -= RhinoDoc_ActiveDocumentChanged;
+        }
+
+        public override void DocumentContextChanged(GH_Document document, GH_DocumentContext context)
+        {
+            if (context == GH_DocumentContext.Close)
+            {
+                RemovedFromDocument(document);
+            }
         }
 
         private void OnRhinoObjectChanged(object sender, RhinoObjectEventArgs e)

@@ -34,12 +34,20 @@ namespace Finch.GrasshopperComponents
             ObjectChanged += TextPipelineComponent_ObjectChanged;
         }
 
-        ~RhinoTextComponent()
+        public override void RemovedFromDocument(GH_Document document)
         {
             RhinoDoc.AddRhinoObject -= OnRhinoObjectChanged;
             RhinoDoc.DeleteRhinoObject -= OnRhinoObjectChanged;
             RhinoDoc.UndeleteRhinoObject -= OnRhinoObjectChanged;
             RhinoDoc.ActiveDocumentChanged -= RhinoDoc_ActiveDocumentChanged;
+        }
+
+        public override void DocumentContextChanged(GH_Document document, GH_DocumentContext context)
+        {
+            if (context == GH_DocumentContext.Close)
+            {
+                RemovedFromDocument(document);
+            }
         }
 
         protected override void RegisterInputParams(GH_Component.GH_InputParamManager pManager)

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Finch.Example;
+using Grasshopper.Kernel;
 using Rhino;
 using Xunit;
 
@@ -54,6 +55,13 @@ namespace Finch.GrasshopperPlugin.Tests
             Assert.Equal(new[] { "10" }, host.Items("u", "Unit To Mm").Select(i => i.Text));
             Assert.Equal(new[] { "{0} Hello world", "{0} Second" }, Texts(host, "r", "Text"));
             Assert.Equal(new[] { "{0} plane 1,2,0 x 1,0,0 z 0,0,1", "{0} plane 5,0,3 x 1,0,0 z 0,0,1" }, Texts(host, "r", "Plane"));
+            // deleted from the canvas (r), or closed with its document (d), Rhino Text hears the Rhino document no more
+            host.Run("d = Rhino Text\n");
+            host.Document.RemoveObject(host["r"], false);
+            host.Document.Context = GH_DocumentContext.Close;
+            host.Run("text 9,9,0 Third\n");
+            Assert.Equal(new[] { "{0} Hello world", "{0} Second" }, Texts(host, "r", "Text"));
+            Assert.Equal(new[] { "{0} Hello world", "{0} Second" }, Texts(host, "d", "Text"));
         }
 
         [Fact]

@@ -12,12 +12,20 @@ using Rhino;
 
 namespace Grasshopper.Kernel
 {
+    // The document's context; the stand-in has only an open document and its close.
+    public enum GH_DocumentContext
+    {
+        None,
+        Close
+    }
+
     public class GH_Document
     {
         private readonly List<GH_DocumentObject> objects = new List<GH_DocumentObject>();
         private readonly ConcurrentQueue<GH_DocumentObject> requests = new ConcurrentQueue<GH_DocumentObject>();
         private readonly SolutionScheduler scheduler = new SolutionScheduler();
         private readonly int uiThread = Thread.CurrentThread.ManagedThreadId;
+        private GH_DocumentContext context = GH_DocumentContext.None;
 
         // 1 while a solution runs, 0 otherwise.
         public int SolutionDepth { get; private set; }
@@ -32,6 +40,29 @@ namespace Grasshopper.Kernel
             o.Expired = true;
             objects.Add(o);
             return true;
+        }
+
+        // As a user deletes the object from the canvas: it leaves the document and is told so.
+        public bool RemoveObject(IGH_DocumentObject obj, bool update)
+        {
+            if (!(obj is GH_DocumentObject o) || !objects.Remove(o))
+            {
+                return false;
+            }
+            o.Document = null;
+            o.RemovedFromDocument(this);
+            return true;
+        }
+
+        // Setting it tells every object (Close: the document is closed).
+        public GH_DocumentContext Context
+        {
+            get => context;
+            set
+            {
+                context = value;
+                objects.ForEach(o => o.DocumentContextChanged(this, value));
+            }
         }
 
         // Solves every expired object (all of them when expireAllObjects), upstream before downstream.

@@ -195,6 +195,14 @@ namespace Grasshopper.Kernel
             ObjectChanged?.Invoke(this, new GH_ObjectChangedEventArgs(type));
         }
 
+        public virtual void RemovedFromDocument(GH_Document document)
+        {
+        }
+
+        public virtual void DocumentContextChanged(GH_Document document, GH_DocumentContext context)
+        {
+        }
+
         public virtual bool Write(GH_IWriter writer)
         {
             return true;

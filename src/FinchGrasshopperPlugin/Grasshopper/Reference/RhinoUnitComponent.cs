@@ -53,11 +53,19 @@ namespace GrasshopperPlugin.Reference
 			}			
 		}
 
-		~RhinoUnitComponent()
+		public override void RemovedFromDocument(GH_Document document)
 		{
 			Rhino.RhinoDoc.DocumentPropertiesChanged -= RhinoDoc_DocumentPropertiesChanged;
 			Rhino.RhinoDoc.NewDocument -= RhinoDoc_DocumentPropertiesChanged;
 			Rhino.RhinoDoc.ActiveDocumentChanged -= RhinoDoc_DocumentPropertiesChanged;
+		}
+
+		public override void DocumentContextChanged(GH_Document document, GH_DocumentContext context)
+		{
+			if (context == GH_DocumentContext.Close)
+			{
+				RemovedFromDocument(document);
+			}
 		}
 
 		protected override Bitmap Icon
