@@ -234,7 +234,7 @@ namespace Finch.Example
                 case "text":
                     var plane = Plane.WorldXY;
                     plane.Origin = Point(words[1]);
-                    doc.Objects.AddText(words.Length > 2 ? words[2].Trim('"') : "", plane, 1);
+                    doc.Objects.AddText(words.Length > 2 ? words[2].Trim('"') : "", plane, 1, new ObjectAttributes { LayerIndex = currentLayer });
                     return true;
                 case "block":
                     if (!blocks.TryGetValue(words[1], out var block))

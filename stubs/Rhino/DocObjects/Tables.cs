@@ -19,9 +19,9 @@ namespace Rhino.DocObjects.Tables
         public RhinoObject[] FindByObjectType(ObjectType filter) => objects.Where(o => (o.ObjectType & filter) != 0).ToArray();
 
         // Host-facing.
-        public Guid AddText(string text, Plane plane, double height)
+        public Guid AddText(string text, Plane plane, double height, ObjectAttributes attributes)
         {
-            return Add(new TextObject(new TextEntity { Plane = plane, PlainText = text, TextHeight = height }, null));
+            return Add(new TextObject(new TextEntity { Plane = plane, PlainText = text, TextHeight = height }, attributes));
         }
 
         // Host-facing.
