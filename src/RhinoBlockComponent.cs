@@ -47,6 +47,7 @@ namespace Finch.GrasshopperComponents
             RhinoDoc.DeleteRhinoObject += OnRhinoObjectChanged;
             RhinoDoc.UndeleteRhinoObject += OnRhinoObjectChanged;
             RhinoDoc.ActiveDocumentChanged += RhinoDoc_ActiveDocumentChanged;
+            RhinoDoc.InstanceDefinitionTableEvent += RhinoDoc_InstanceDefinitionTableEvent;
             ObjectChanged += BlockPipelineComponent_ObjectChanged;
         }
 
@@ -95,6 +96,7 @@ namespace Finch.GrasshopperComponents
 
         private void ShowFullLayerPathClick(object sender, EventArgs e)
         {
+            if (((ToolStripMenuItem)sender).Checked) return;
             showFullLayerPath = !showFullLayerPath;
             ExpireSolution(true);
         }
@@ -208,6 +210,7 @@ namespace Finch.GrasshopperComponents
             RhinoDoc.DeleteRhinoObject -= OnRhinoObjectChanged;
             RhinoDoc.UndeleteRhinoObject -= OnRhinoObjectChanged;
             RhinoDoc.ActiveDocumentChanged -= RhinoDoc_ActiveDocumentChanged;
+            RhinoDoc.InstanceDefinitionTableEvent -= RhinoDoc_InstanceDefinitionTableEvent;
         }
 
         public override void DocumentContextChanged(GH_Document document, GH_DocumentContext context)

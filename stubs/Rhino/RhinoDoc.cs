@@ -62,13 +62,14 @@ namespace Rhino
         public InstanceDefinitionTable InstanceDefinitions { get; } = new InstanceDefinitionTable();
         public EarthAnchorPoint EarthAnchorPoint { get; } = new EarthAnchorPoint();
 
-#pragma warning disable CS0067 // nothing is deleted or undeleted in the stand-in, and no new document is opened
+#pragma warning disable CS0067 // nothing is deleted or undeleted in the stand-in, no new document is opened and no block definition is changed
         public static event EventHandler<RhinoObjectEventArgs> AddRhinoObject;
         public static event EventHandler<RhinoObjectEventArgs> DeleteRhinoObject;
         public static event EventHandler<RhinoObjectEventArgs> UndeleteRhinoObject;
         public static event EventHandler<DocumentEventArgs> ActiveDocumentChanged;
         public static event EventHandler<DocumentEventArgs> DocumentPropertiesChanged;
         public static event EventHandler<DocumentEventArgs> NewDocument;
+        public static event EventHandler<InstanceDefinitionTableEventArgs> InstanceDefinitionTableEvent;
 #pragma warning restore CS0067
 
         internal static void OnAddRhinoObject(RhinoDoc doc, RhinoObject obj)
