@@ -289,9 +289,11 @@ namespace Finch.Example
         /// </summary>
         public void Click(string label, string item)
         {
-            var menu = new ToolStripDropDown();
-            components[label].AppendMenuItems(menu);
-            menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == item).PerformClick();
+            using (var menu = new ToolStripDropDown())
+            {
+                components[label].AppendMenuItems(menu);
+                menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == item).PerformClick();
+            }
         }
 
         /// <summary>
@@ -306,7 +308,7 @@ namespace Finch.Example
                 while (!(met = condition()) && watch.ElapsedMilliseconds < milliseconds)
                 {
                     RhinoApp.RunPendingUiAction(100);
-                    Document.WaitForSolution(milliseconds);
+                    Document.WaitForSolution((int)Math.Max(0, milliseconds - watch.ElapsedMilliseconds));
                 }
             });
             return met;
