@@ -126,6 +126,7 @@ namespace Finch.GrasshopperPlugin.Tests
             Assert.Equal("100,0,0 100,10,0 90,10,9000", Numbers(Get(Data + "inputs/building_mass")["value"][0]["vertices"]));
             var group = Get(Data + "inputs/groups")["value"].Single();
             Assert.Equal("g-a 100,0,0 0,1,0", group["id"] + " " + Numbers(new JArray(group["location"], group["direction"])));
+            Assert.Equal("array<input_group>", (string)Get(Data + "inputs/groups")["type"]);
 
             // The upload changed the variant: the Finch component is outdated, and a second send is refused until it is refreshed.
             Assert.True(host.WaitUntil(() => host["f"].Message == "Data outdated!", 10000));

@@ -159,12 +159,12 @@ namespace GrasshopperPlugin.Hierarchy
 							VariantData groupData = new VariantData()
 							{
 								Value = newGroups,
-								Type = BuildingTransformComponent.InputGroupPath
+								Type = BuildingTransformComponent.InputGroupType
 							};
 							VariantData massData = new VariantData()
 							{
 								Value = newMeshes,
-								Type = BuildingTransformComponent.BuildingMassPath
+								Type = BuildingTransformComponent.BuildingMassType
 							};	
 							rowData.Add(BuildingTransformComponent.InputGroupPath, groupData);
 							rowData.Add(BuildingTransformComponent.BuildingMassPath, massData);
