@@ -27,6 +27,7 @@ namespace Finch.GrasshopperPlugin.Tests
             server.Write("projects/i7-p", "{\"id\": \"i7-p\", \"name\": \"I7 Project\", \"spaceTypes\": [{\"id\": \"st-log\", \"displayName\": \"Loggia\"}], " +
                 "\"programs\": [{\"id\": \"pr-res\", \"displayName\": \"Residential\"}]}");
             server.Write("projects/i7-p/variants/i7-v", "{\"id\": \"i7-v\", \"name\": \"Base\"}");
+            server.Write("projects/i7-p/variants/i7-t", "{\"id\": \"i7-t\", \"name\": \"Two\"}");
             server.Write("projects/i7-q", "{\"id\": \"i7-q\", \"name\": \"I7 Other\"}");
             server.Write("projects/i7-q/variants/i7-w", "{\"id\": \"i7-w\", \"name\": \"Base\"}");
             string square = "{\"type\": \"polygon\", \"polylines\": [" + Line("0,0,0", "10,0,0", "10,10,0", "0,0,0") + "]}";
@@ -37,10 +38,13 @@ namespace Finch.GrasshopperPlugin.Tests
             Template("i7-sp0", "0-0", "0,1,0,0, -1,0,0,0, 0,0,1,0, 1000,0,0,1");
             Template("i7-sp1", "0-1", "1,0,0,0, 0,1,0,0, 0,0,1,0, 0,0,3000,1");
             File.Delete(Path.Combine(server.DataFolder, Data, "inputs/site_boundary.json"));
-            string actions = Path.Combine(server.DataFolder, "variants/i7-v/actions");
-            if (Directory.Exists(actions))
+            foreach (string folder in new[] { "variants/i7-v/actions", "variants/i7-t" })
             {
-                Directory.Delete(actions, true);
+                string path = Path.Combine(server.DataFolder, folder);
+                if (Directory.Exists(path))
+                {
+                    Directory.Delete(path, true);
+                }
             }
         }
 
@@ -135,7 +139,7 @@ namespace Finch.GrasshopperPlugin.Tests
         public void CustomGeometryUploadReplacesTheLayersAndKeepsTheHiddenGroups()
         {
             var host = Run("c = Custom Geometry Upload\nc.Geometry = polyline 0,0,0 5,0,0\nc.Geometry = polyline 0,5,0 5,5,0\nc.Layer = trees/small\nc.Layer = walls\n" +
-                "c.Color = color 0,255,0\nc.Color = color 0,0,255\nc.Finch Data <- f.Finch Data\n" +
+                "c.Color = color 0,255,0\nc.Color = color 0,0,255\nc.Finch Data <- f.Finch Data\ne = Finch\ne.Refresh Data = true\ne.Project = I7 Project\ne.Variants = Two\nc.Finch Data <- e.Finch Data\n" +
                 "d = Grid Lines Upload\nd.Grid Lines = polyline 0,7,0 20,7,0\nd.Finch Data <- f.Finch Data\n", "c.Send = true\nd.Send = true");
             host.Run("f.Refresh Data = true\ng = Custom Geometry\ng.Finch Data <- f.Finch Data\nl = Centerline\nl.Finch Data <- f.Finch Data\n" +
                 "k = Gridlines\nk.Finch Data <- f.Finch Data\n");
@@ -147,6 +151,8 @@ namespace Finch.GrasshopperPlugin.Tests
             Assert.Equal("{0} polyline 0,0,0 0,10,0", Texts(host, "l", "Centerline"));
             Assert.Equal(new[] { "centerline", "stairwell_attractor_point", "grid_lines" },
                 Get(Data + "inputs/context")["value"]["items"].Skip(2).Select(g => (string)g["name"]));
+            // Two, in the same branch after Base, has no stored context: it gets none of Base's hidden groups
+            Assert.Equal(new[] { "trees", "walls" }, Get("variants/i7-t/data/inputs/context")["value"]["items"].Select(g => (string)g["name"]));
         }
 
         [Theory]

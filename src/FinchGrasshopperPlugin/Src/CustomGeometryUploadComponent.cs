@@ -141,7 +141,8 @@ namespace Finch.GrasshopperComponents
                         Task<string> task;
                         lock (SyncHelper.DocumentLock)
                         {
-                            geometryData = ReplaceHiddenLayers(dataPackage.Variant.Id, geometryData);
+                            geometryData = ReplaceHiddenLayers(dataPackage.Variant.Id, BuildGeometryGroup(geometry, layerStructure, colorStructure));
+                            variantData.Value = geometryData;
 
                             task = SyncHelper.UploadVariantData(dataPackage.Variant.Id, this.VariantDataInputPath, variantData, RhinoHelper.PluginConfig);
                             task.Wait();
