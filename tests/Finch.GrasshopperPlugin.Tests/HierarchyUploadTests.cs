@@ -34,10 +34,13 @@ namespace Finch.GrasshopperPlugin.Tests
             server.Write("variants/i6-t/data/inputs/building_mass", Doc("[" + Mesh + ", " + Mesh + "]"));
             server.Write("variants/i6-t/data/outputs/buildings", Doc("[{\"id\": \"0\", \"name\": \"A\", \"inputGroupId\": \"g-a\", \"mesh\": " + Mesh + "}, " +
                 "{\"id\": \"1\", \"name\": \"B\", \"inputGroupId\": \"g-b\", \"mesh\": " + Mesh + "}]"));
+            // a third variant whose building has no mass
+            server.Write("projects/i6-p/variants/i6-x", "{\"id\": \"i6-x\", \"name\": \"Bare\"}");
+            server.Write("variants/i6-x/data/outputs/buildings", Doc("[{\"id\": \"0\", \"name\": \"A\"}]"));
             server.Write("projects/i6-q", "{\"id\": \"i6-q\", \"name\": \"I6 Other\"}");
             server.Write("projects/i6-q/variants/i6-w", "{\"id\": \"i6-w\", \"name\": \"Base\"}");
             server.Write("projects/i6-n", "{\"id\": \"i6-n\", \"name\": \"I6 New\"}");
-            foreach (string folder in new[] { "variants/i6-v/actions", "variants/i6-t/actions", "projects/i6-n/variants" })
+            foreach (string folder in new[] { "variants/i6-v/actions", "variants/i6-t/actions", "variants/i6-x/actions", "projects/i6-n/variants" })
             {
                 string path = Path.Combine(server.DataFolder, folder);
                 if (Directory.Exists(path))
@@ -151,6 +154,8 @@ namespace Finch.GrasshopperPlugin.Tests
             // each variant its own buildings' stories
             Assert.Equal(new[] { "0-0", "1-0" }.Select(id => "updateStoryHeight {\"height\":3000.0,\"storyIds\":[\"" + id + "\"]}")
                 .Concat(new[] { "0", "1" }.Select(b => "updateStoryHeight {\"height\":3500.0,\"storyIds\":[\"" + b + "-1\",\"" + b + "-2\"]}")), Actions("i6-t"));
+            // a building with no mass to measure keeps the heights as given
+            Assert.Equal(new[] { "updateStoryHeight {\"height\":3000.0,\"storyIds\":[\"0-0\"]}", "updateStoryHeight {\"height\":3500.0,\"storyIds\":[\"0-1\"]}" }, Actions("i6-x"));
         }
 
         [Theory]

@@ -191,6 +191,7 @@ namespace Finch.GrasshopperComponents
             {
                 var geomObj = RhinoHelper.ConvertFinchGeometryToRhinoGeometry(building.Mesh, false);
                 var buildingMesh = geomObj as Rhino.Geometry.Mesh;
+                if (buildingMesh == null) return -1.0; // no mass to measure, as for a building not found
                 var bbox = buildingMesh.GetBoundingBox(true);
                 var maxHeight = bbox.Max.Z;
                 var minHeight = bbox.Min.Z;
