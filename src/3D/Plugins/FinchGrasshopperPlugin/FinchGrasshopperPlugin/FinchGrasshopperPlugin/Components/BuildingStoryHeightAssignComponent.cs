@@ -149,7 +149,7 @@ namespace Finch.GrasshopperComponents
                     var storyCount = 0;
                     foreach (var height in storyHeightBranch)
                     {
-                        if (height.IsValid && height.Value > 0)
+                        if (height.IsValid && height.Value >= 0)
                         {
                             var key = height.Value;
                             if (!storyHeightsGrouped.ContainsKey(key)) storyHeightsGrouped.Add(key, new List<string>());
