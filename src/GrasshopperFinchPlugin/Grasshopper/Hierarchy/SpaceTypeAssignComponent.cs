@@ -97,6 +97,8 @@ namespace GrasshopperPlugin.Hierarchy
 					{
 						List<IGH_Goo> list = finchDataPackages.get_Branch(branch) as List<IGH_Goo>;
 						FinchDataPackageType finchDataPackage = list.First() as FinchDataPackageType;
+						if(finchDataPackage == null)
+							continue;
 
 						List<GH_String> spaceIds = spaceIdTree.get_Branch(branch) as List<GH_String>;
 						List<GH_String> spaceTypes = spaceTypeTree.get_Branch(branch) as List<GH_String>;

@@ -93,6 +93,8 @@ namespace GrasshopperPlugin.Hierarchy
                     {
                         var finchDataPackageList = finchDataPackages.get_Branch(path) as List<IGH_Goo>;
                         var finchDataPackage = finchDataPackageList.First() as FinchDataPackageType;
+                        if (finchDataPackage == null)
+                            continue;
 
                         var prefix = finchDataPackage != null ? finchDataPackage.Value.Variant.Id + "_" : "";
 
