@@ -97,7 +97,11 @@ namespace Finch.GrasshopperComponents
                         GH_String widthStr = widthBranch.Count > k ? widthBranch[k] : widthBranch.Last();
                         // Widths arrive as text (e.g. "200.3333…") with a dot decimal
                         // separator, exactly as the Story component wrote them.
-                        double.TryParse(widthStr.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out double width);
+                        if (!double.TryParse(widthStr.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out double width))
+                        {
+                            parent.Errors.Add(($"Wall width must be a number (got {widthStr.Value})", GH_RuntimeMessageLevel.Error));
+                            return null;
+                        }
                         if (width > MaxWallWidthMm)
                         {
                             parent.Errors.Add(($"Wall width cannot exceed {MaxWallWidthMm}mm (got {width}mm)", GH_RuntimeMessageLevel.Error));

@@ -196,7 +196,7 @@ namespace Finch.GrasshopperComponents
                     // Balconies, and Id rows that map onto our own ids. Say which one failed.
                     if (balconies.IsEmpty)
                         component.Errors.Add(("Curves are connected but empty, connect closed curves to set the balconies", GH_RuntimeMessageLevel.Error));
-                    else
+                    else if (invalidCurveCount == 0)
                         component.Errors.Add(("No story ids for this variant, connect the Id output of the Story component", GH_RuntimeMessageLevel.Error));
                     return null;
                 }
