@@ -196,9 +196,12 @@ namespace Finch.GrasshopperComponents
                                 case "building_name":
                                     var buildingName = variantDataWrapper.VariantData as BuildingName;
 
-                                    Task buildingNameTask =
+                                    Task<string> buildingNameTask =
                                         SyncHelper.UploadBuildingName(variantData.Variant.Id, buildingName,
                                             RhinoHelper.PluginConfig);
+
+                                    buildingNameTask.Wait();
+                                    uploader.RegisterActionId(buildingNameTask.Result, variantDataWeight);
                                     break;
                                 case uploadBuildingMassAndGroupDataType:
                                     Dictionary<string, VariantData> bmgValue =
