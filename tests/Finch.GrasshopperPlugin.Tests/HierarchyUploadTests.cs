@@ -34,10 +34,13 @@ namespace Finch.GrasshopperPlugin.Tests
             server.Write("variants/i6-t/data/inputs/building_mass", Doc("[" + Mesh + ", " + Mesh + "]"));
             server.Write("variants/i6-t/data/outputs/buildings", Doc("[{\"id\": \"0\", \"name\": \"A\", \"inputGroupId\": \"g-a\", \"mesh\": " + Mesh + "}, " +
                 "{\"id\": \"1\", \"name\": \"B\", \"inputGroupId\": \"g-b\", \"mesh\": " + Mesh + "}]"));
+            // a third variant whose building has no mass
+            server.Write("projects/i6-p/variants/i6-x", "{\"id\": \"i6-x\", \"name\": \"Bare\"}");
+            server.Write("variants/i6-x/data/outputs/buildings", Doc("[{\"id\": \"0\", \"name\": \"A\"}]"));
             server.Write("projects/i6-q", "{\"id\": \"i6-q\", \"name\": \"I6 Other\"}");
             server.Write("projects/i6-q/variants/i6-w", "{\"id\": \"i6-w\", \"name\": \"Base\"}");
             server.Write("projects/i6-n", "{\"id\": \"i6-n\", \"name\": \"I6 New\"}");
-            foreach (string folder in new[] { "variants/i6-v/actions", "variants/i6-t/actions", "projects/i6-n/variants" })
+            foreach (string folder in new[] { "variants/i6-v/actions", "variants/i6-t/actions", "variants/i6-x/actions", "projects/i6-n/variants" })
             {
                 string path = Path.Combine(server.DataFolder, folder);
                 if (Directory.Exists(path))
@@ -126,6 +129,7 @@ namespace Finch.GrasshopperPlugin.Tests
             Assert.Equal("100,0,0 100,10,0 90,10,9000", Numbers(Get(Data + "inputs/building_mass")["value"][0]["vertices"]));
             var group = Get(Data + "inputs/groups")["value"].Single();
             Assert.Equal("g-a 100,0,0 0,1,0", group["id"] + " " + Numbers(new JArray(group["location"], group["direction"])));
+            Assert.Equal("array<input_group>", (string)Get(Data + "inputs/groups")["type"]);
 
             // The upload changed the variant: the Finch component is outdated, and a second send is refused until it is refreshed.
             Assert.True(host.WaitUntil(() => host["f"].Message == "Data outdated!", 10000));
@@ -150,6 +154,8 @@ namespace Finch.GrasshopperPlugin.Tests
             // each variant its own buildings' stories
             Assert.Equal(new[] { "0-0", "1-0" }.Select(id => "updateStoryHeight {\"height\":3000.0,\"storyIds\":[\"" + id + "\"]}")
                 .Concat(new[] { "0", "1" }.Select(b => "updateStoryHeight {\"height\":3500.0,\"storyIds\":[\"" + b + "-1\",\"" + b + "-2\"]}")), Actions("i6-t"));
+            // a building with no mass to measure keeps the heights as given
+            Assert.Equal(new[] { "updateStoryHeight {\"height\":3000.0,\"storyIds\":[\"0-0\"]}", "updateStoryHeight {\"height\":3500.0,\"storyIds\":[\"0-1\"]}" }, Actions("i6-x"));
         }
 
         [Theory]

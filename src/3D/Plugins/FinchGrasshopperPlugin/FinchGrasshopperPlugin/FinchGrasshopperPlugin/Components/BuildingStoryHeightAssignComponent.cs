@@ -149,7 +149,7 @@ namespace Finch.GrasshopperComponents
                     var storyCount = 0;
                     foreach (var height in storyHeightBranch)
                     {
-                        if (height.IsValid && height.Value > 0)
+                        if (height.IsValid && height.Value >= 0)
                         {
                             var key = height.Value;
                             if (!storyHeightsGrouped.ContainsKey(key)) storyHeightsGrouped.Add(key, new List<string>());
@@ -191,6 +191,7 @@ namespace Finch.GrasshopperComponents
             {
                 var geomObj = RhinoHelper.ConvertFinchGeometryToRhinoGeometry(building.Mesh, false);
                 var buildingMesh = geomObj as Rhino.Geometry.Mesh;
+                if (buildingMesh == null) return -1.0; // no mass to measure, as for a building not found
                 var bbox = buildingMesh.GetBoundingBox(true);
                 var maxHeight = bbox.Max.Z;
                 var minHeight = bbox.Min.Z;
