@@ -52,11 +52,13 @@ namespace Finch.GrasshopperPlugin.Tests
                 // "garage" is not a space class: that space is skipped, the next keeps its own name and class
                 "u.Space Bounds Names = Bedroom\nu.Space Bounds Names = Garage\nu.Space Bounds Names = Kitchen\n" +
                 "u.Space Bounds Classes = bedroom\nu.Space Bounds Classes = garage\nu.Space Bounds Classes = kitchen\n" +
-                "u.Tags = i8-flat\nu.Name = \"i8 Flat\"\nu.Organization = i8 Acme\nu.Public = true\n");
+                "u.Tags = i8-flat\nu.Name = \"i8 Flat\"\nu.Organization = i8 Acme\nu.Public = true\n" +
+                // a second upload in the same solve, to the personal library and without Public
+                "p = Plan Library Upload\np.Plan Bounds = " + Bounds + "\np.Walls = polyline 0,0,0 1,0,0\np.Tags = i8-own\np.Name = \"i8 Own\"\n");
             // the door and the window, as the Transition and Window components give them
             Input(host, "u", "Transitions").SetPersistentData(new TransitionType(new GH_Transition(new Transition { DefinitionId = "door", Location = new[] { 1500.0, 0, 0 }, Direction = new[] { 1.0, 0, 0 }, Scale = 1 })));
             Input(host, "u", "Windows").SetPersistentData(new WindowType(new GH_Window(new Window { DefinitionId = "standard", Location = new[] { 4500.0, 4000, 0 }, Direction = new[] { 1.0, 0, 0 }, Scale = 1.5 })));
-            host.Run("u.Send = true\nsolve\nl = Plan Library\nl.Organization = i8 Acme\nl.Tags = i8-flat\nl.Load Plan Templates = true\n" +
+            host.Run("u.Send = true\np.Send = true\nsolve\nl = Plan Library\nl.Organization = i8 Acme\nl.Tags = i8-flat\nl.Load Plan Templates = true\n" +
                 "g = Plan Template Geometry\ng.Plan Template <- l.Json\n");
 
             Assert.Empty(host.Messages("u"));
@@ -74,6 +76,8 @@ namespace Finch.GrasshopperPlugin.Tests
             Assert.Equal("i8-flat", Texts(host, "l", "Tags"));
             Assert.Equal("i8 Flat true", Texts(host, "l", "Name") + " " + Texts(host, "l", "Public"));
             Assert.Equal("polyline 0,0,0 6000,0,0 6000,4000,0 0,4000,0 0,0,0", Texts(host, "g", "Bounds"));
+            var own = JArray.Parse(server.Send(HttpMethod.Get, "plan_templates?organizationId=&tags=i8-own")).Single();
+            Assert.Equal("i8 Own private", own["name"] + " " + own["visibility"]);
         }
 
         [Theory]

@@ -151,27 +151,27 @@ namespace Finch.GrasshopperComponents
 
         internal class PlanLibraryUploadWorker : FinchSendAsyncWorker
         {
-            static string organization = "";
-            static bool publicPlan = false;
+            string organization = "";
+            bool publicPlan = false;
 
-            private static GH_Structure<IGH_GeometricGoo> planBoundsGeometry;
-            private static GH_Structure<GH_Boolean> planBoundsConstraints;
-            private static GH_Structure<IGH_GeometricGoo> wallGeometry;
-            private static GH_Structure<GH_String> wallWidths;
-            private static GH_Structure<GH_Boolean> wallConstraints;
-            private static GH_Structure<IGH_GeometricGoo> spaceDividersGeometry;
-            private static GH_Structure<GH_Boolean> spaceDividersConstraints;
-            private static GH_Structure<IGH_GeometricGoo> transitionTypes;
-            private static GH_Structure<IGH_GeometricGoo> windowTypes;
-            private static GH_Structure<IGH_GeometricGoo> spaceBoundsGeometry;
-            private static GH_Structure<GH_String> spaceBoundsNames;
-            private static GH_Structure<GH_String> spaceBoundsClasses;
-            private static GH_Structure<GH_String> programs;
-            private static GH_Structure<GH_String> tags;
-            private static GH_Structure<GH_Number> latitudes;
-            private static GH_Structure<GH_Number> longitudes;
-            private static GH_Structure<GH_String> continents;
-            private static GH_Structure<GH_String> names;
+            private GH_Structure<IGH_GeometricGoo> planBoundsGeometry;
+            private GH_Structure<GH_Boolean> planBoundsConstraints;
+            private GH_Structure<IGH_GeometricGoo> wallGeometry;
+            private GH_Structure<GH_String> wallWidths;
+            private GH_Structure<GH_Boolean> wallConstraints;
+            private GH_Structure<IGH_GeometricGoo> spaceDividersGeometry;
+            private GH_Structure<GH_Boolean> spaceDividersConstraints;
+            private GH_Structure<IGH_GeometricGoo> transitionTypes;
+            private GH_Structure<IGH_GeometricGoo> windowTypes;
+            private GH_Structure<IGH_GeometricGoo> spaceBoundsGeometry;
+            private GH_Structure<GH_String> spaceBoundsNames;
+            private GH_Structure<GH_String> spaceBoundsClasses;
+            private GH_Structure<GH_String> programs;
+            private GH_Structure<GH_String> tags;
+            private GH_Structure<GH_Number> latitudes;
+            private GH_Structure<GH_Number> longitudes;
+            private GH_Structure<GH_String> continents;
+            private GH_Structure<GH_String> names;
 
             double workDone = 0;
 
