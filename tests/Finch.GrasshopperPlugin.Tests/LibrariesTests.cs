@@ -89,8 +89,11 @@ namespace Finch.GrasshopperPlugin.Tests
         {
             var host = new Host();
             host.Run("l = Plan Library\n" + (organization == null ? "" : "l.Organization = " + organization + "\n") +
-                string.Concat(tags.Split(',').Select(t => "l.Tags = " + t + "\n")) + "l.Load Plan Templates = true\n");
+                string.Concat(tags.Split(',').Select(t => "l.Tags = " + t + "\n")) + "l.Load Plan Templates = true\n" +
+                // a second Plan Library loading in the same solve keeps its own templates
+                "m = Plan Library\nm.Organization = i8 Acme\nm.Tags = i8-a\nm.Load Plan Templates = true\n");
             Assert.Equal(names, string.Join(" | ", host.Items("l", "Name").Select(i => i.Path + " " + i.Text)));
+            Assert.Equal("i8 T3", Texts(host, "m", "Name"));
         }
 
         [Theory]

@@ -321,26 +321,26 @@ namespace Finch.GrasshopperComponents
                 DA.GetData(Params.IndexOfInputParam(organizationName), ref organizationInput);
             }
 
-            private static readonly GH_Structure<GH_Curve> planBoundsOutput = new GH_Structure<GH_Curve>();
-            private static readonly GH_Structure<GH_Curve> wallsOutput = new GH_Structure<GH_Curve>();
-            private static readonly GH_Structure<GH_Number> wallWidthsOutput = new GH_Structure<GH_Number>();
-            private static readonly GH_Structure<GH_Curve> spaceDividersOutput = new GH_Structure<GH_Curve>();
-            private static readonly GH_Structure<GH_Plane> transitionPlanesOutput = new GH_Structure<GH_Plane>();
-            private static readonly GH_Structure<GH_Number> transitionWidthsOutput = new GH_Structure<GH_Number>();
-            private static readonly GH_Structure<GH_String> transitionTypesOutput = new GH_Structure<GH_String>();
-            private static readonly GH_Structure<GH_Plane> windowPlanesOutput = new GH_Structure<GH_Plane>();
-            private static readonly GH_Structure<GH_Number> windowWidthsOutput = new GH_Structure<GH_Number>();
-            private static readonly GH_Structure<GH_String> windowTypesOutput = new GH_Structure<GH_String>();
-            private static readonly GH_Structure<GH_Curve> spacesBoundsOutput = new GH_Structure<GH_Curve>();
-            private static readonly GH_Structure<GH_String> spaceBoundsNamesOutput = new GH_Structure<GH_String>();
-            private static readonly GH_Structure<GH_Curve> constraintsOutput = new GH_Structure<GH_Curve>();
-            private static readonly GH_Structure<GH_String> tagsOutput = new GH_Structure<GH_String>();
-            private static readonly GH_Structure<GH_Number> latitudeOutput = new GH_Structure<GH_Number>();
-            private static readonly GH_Structure<GH_Number> longitudeOutput = new GH_Structure<GH_Number>();
-            private static readonly GH_Structure<GH_String> continentOutput = new GH_Structure<GH_String>();
-            private static readonly GH_Structure<GH_String> planNamesOutput = new GH_Structure<GH_String>();
-            private static readonly GH_Structure<GH_Boolean> publicPlanOutput = new GH_Structure<GH_Boolean>();
-            private static readonly GH_Structure<GH_String> jsonOutput = new GH_Structure<GH_String>();
+            private readonly GH_Structure<GH_Curve> planBoundsOutput = new GH_Structure<GH_Curve>();
+            private readonly GH_Structure<GH_Curve> wallsOutput = new GH_Structure<GH_Curve>();
+            private readonly GH_Structure<GH_Number> wallWidthsOutput = new GH_Structure<GH_Number>();
+            private readonly GH_Structure<GH_Curve> spaceDividersOutput = new GH_Structure<GH_Curve>();
+            private readonly GH_Structure<GH_Plane> transitionPlanesOutput = new GH_Structure<GH_Plane>();
+            private readonly GH_Structure<GH_Number> transitionWidthsOutput = new GH_Structure<GH_Number>();
+            private readonly GH_Structure<GH_String> transitionTypesOutput = new GH_Structure<GH_String>();
+            private readonly GH_Structure<GH_Plane> windowPlanesOutput = new GH_Structure<GH_Plane>();
+            private readonly GH_Structure<GH_Number> windowWidthsOutput = new GH_Structure<GH_Number>();
+            private readonly GH_Structure<GH_String> windowTypesOutput = new GH_Structure<GH_String>();
+            private readonly GH_Structure<GH_Curve> spacesBoundsOutput = new GH_Structure<GH_Curve>();
+            private readonly GH_Structure<GH_String> spaceBoundsNamesOutput = new GH_Structure<GH_String>();
+            private readonly GH_Structure<GH_Curve> constraintsOutput = new GH_Structure<GH_Curve>();
+            private readonly GH_Structure<GH_String> tagsOutput = new GH_Structure<GH_String>();
+            private readonly GH_Structure<GH_Number> latitudeOutput = new GH_Structure<GH_Number>();
+            private readonly GH_Structure<GH_Number> longitudeOutput = new GH_Structure<GH_Number>();
+            private readonly GH_Structure<GH_String> continentOutput = new GH_Structure<GH_String>();
+            private readonly GH_Structure<GH_String> planNamesOutput = new GH_Structure<GH_String>();
+            private readonly GH_Structure<GH_Boolean> publicPlanOutput = new GH_Structure<GH_Boolean>();
+            private readonly GH_Structure<GH_String> jsonOutput = new GH_Structure<GH_String>();
 
             public override void SetData(IGH_DataAccess DA)
             {
