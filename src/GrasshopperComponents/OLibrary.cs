@@ -172,11 +172,12 @@ namespace Finch.GrasshopperComponents
                         if (outerBounds is List<object> list2) parent.outerBounds.AddRange(list2, path);
                         else parent.outerBounds.Add(null, path);
 
-                        var object2d = GrasshopperHelper.ConvertFinchGeometryToRhinoGeometries(o.Shape2d);
-                        if (object2d != null)
+                        var object2d = o.Shape2d == null ? null : GrasshopperHelper.ConvertFinchGeometryToRhinoGeometries(o.Shape2d);
+                        if (object2d != null && object2d.Count > 0)
                         {
                             parent.object2d.AddRange(object2d, path);
                         }
+                        else parent.object2d.Add(null, path);
 
                         var tagsList = new List<string>();
                         if (o.Tags != null)

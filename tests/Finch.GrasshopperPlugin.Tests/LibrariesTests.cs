@@ -23,7 +23,8 @@ namespace Finch.GrasshopperPlugin.Tests
             Write("plan_templates", "i8-t2", "i8 T2", "", TemplateFields, "i8-lib", "i8-b");
             Write("plan_templates", "i8-t3", "i8 T3", "i8-acme", TemplateFields, "i8-lib", "i8-a");
             Write("plan_objects", "i8-o1", "i8 Chair", "", ObjectFields, "i8-seat");
-            Write("plan_objects", "i8-o2", "i8 Armchair", "", ObjectFields, "i8-seat", "i8-soft");
+            // the Armchair has no 2d symbol at all, the others an empty one
+            Write("plan_objects", "i8-o2", "i8 Armchair", "", "", "i8-seat", "i8-soft");
             Write("plan_objects", "i8-o3", "i8 Desk", "i8-acme", ObjectFields, "i8-seat");
         }
 
@@ -154,6 +155,7 @@ namespace Finch.GrasshopperPlugin.Tests
             host.Run("ol = Object Library\n" + (organization == null ? "" : "ol.Organization = " + organization + "\n") +
                 (filter == null ? "" : "ol.Filter = " + filter + "\n") + (tag == null ? "" : "ol.Tag = " + tag + "\n") + "ol.Load Objects = true\n");
             Assert.Equal(names, Texts(host, "ol", "Name"));
+            Assert.Equal(host.Items("ol", "Name").Select(i => (i.Path, "<null>")), host.Items("ol", "Object 2d"));
         }
 
         [Theory]
