@@ -194,7 +194,7 @@ namespace Finch.GrasshopperComponents
                         var wallWidthList = wallWidths.get_Branch(path) as List<GH_String>;
                         if (wallWidthList == null && wallWidths.Branches.Count == 1) {
                             wallWidthList = new List<GH_String>() { wallWidths.get_FirstItem(true) };
-                        } else if (wallWidths.Branches.Count == 0) {
+                        } else if (wallWidths.Branches.Count == 0 || wallWidthList?.Count == 0) {
                             wallWidthList = new List<GH_String>() { new GH_String(defaultWallWidth.ToString()) };
                         }
                         var bounds = planBoundsGeometry.get_Branch(path) as List<IGH_GeometricGoo>;
