@@ -674,6 +674,12 @@ namespace GrasshopperPlugin.Libraries
                             {
                                 merged[k - 1] = (merged[k - 1].t0, merged[k].t1, merged[k - 1].kind);
                                 merged.RemoveAt(k);
+                                // the pieces on both sides of the sliver may be of one kind: join them again
+                                if (k < merged.Count && merged[k].kind == merged[k - 1].kind)
+                                {
+                                    merged[k - 1] = (merged[k - 1].t0, merged[k].t1, merged[k - 1].kind);
+                                    merged.RemoveAt(k);
+                                }
                                 k--;
                             }
                             else if (merged.Count > 1)
