@@ -121,6 +121,7 @@ namespace Finch.GrasshopperComponents
         {
             IList shapePaths = shape2ds.get_Branch(path);
             List<Api.Geometry.GeometryBase> shapeGeometry = new List<Api.Geometry.GeometryBase>();
+            if (shapePaths != null)
             foreach (object o in shapePaths)
             {
                 IGH_GeometricGoo geomGoo = o as IGH_GeometricGoo;
