@@ -4,6 +4,7 @@ using System.Net.Http;
 using Finch.Example;
 using Finch.GrasshopperTypes;
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Parameters;
 using Xunit;
 
 namespace Finch.GrasshopperPlugin.Tests
@@ -63,6 +64,37 @@ namespace Finch.GrasshopperPlugin.Tests
             Assert.Empty(withObjects.Messages("f"));
             Assert.Equal("1200 2400", Gfa(withObjects));
             Assert.Empty(withObjects.Items("o", "Name"));
+
+            // two Finch components on one variant keep the data their own readers ask for
+            const string finch = "f = Finch\nf.Project = Demo\nf.Variants = Base\n";
+            var two = new Host();
+            two.Run(finch + "k = Key Figures\nk.Finch Data <- f.Finch Data\n" +
+                "g = Finch\ng.Project = Demo\ng.Variants = Base\nb = Building\nb.Finch Data <- g.Finch Data\n");
+            two.Run("f.Variants = Base\ng.Variants = Base\n");
+            Assert.Equal("1200", Gfa(two));
+            Assert.Contains("outputs/buildings", ((FinchDataPackageType)two["g"].Params.Output[0].VolatileData.get_FirstItem(true)).Value.VariantData.Keys);
+
+            // a reader wired through two Data parameters is found and read; one whose Data parameter is wired to the
+            // Finch component last is read on the Finch component's next solve, and on the solves after it
+            var relayed = new Host();
+            relayed.Run(finch + "k = Key Figures\n");
+            var first = new Param_GenericObject();
+            var second = new Param_GenericObject();
+            relayed.Document.AddObject(first, false);
+            relayed.Document.AddObject(second, false);
+            first.AddSource(relayed["f"].Params.Output[0]);
+            second.AddSource(first);
+            relayed["k"].Params.Input[0].AddSource(second);
+            Assert.True(relayed.WaitUntil(() => Gfa(relayed) == "1200", 10000));
+
+            var late = new Host();
+            late.Run(finch + "b = Building\nb.Finch Data <- f.Finch Data\nk = Key Figures\n");
+            var data = new Param_GenericObject();
+            late.Document.AddObject(data, false);
+            late["k"].Params.Input[0].AddSource(data);
+            data.AddSource(late["f"].Params.Output[0]);
+            late.Run("f.Variants = Base\nsolve\nf.Variants = Base\n");
+            Assert.Equal("1200", Gfa(late));
         }
 
         [Theory]
@@ -94,7 +126,14 @@ namespace Finch.GrasshopperPlugin.Tests
         [Fact]
         public void ChangedDataOnTheServerMarksItOutdatedOrResolvesWithAutoSync()
         {
+            // a document that cannot be read is the Finch component's error; mended, it is read on the next solve
+            server.Write("variants/v-sync/data/outputs/variant_stats", "{\"type\": \"variant_stats\", \"value\": 5}");
             var host = Run("Sync", "Live");
+            Assert.NotEmpty(host.Messages("f"));
+            server.Write("variants/v-sync/data/outputs/variant_stats", Stats(100));
+            host.Run("f.Refresh Data = true\n");
+            Assert.Equal("100", Gfa(host));
+
             server.Send(HttpMethod.Put, "variants/v-sync/data/outputs/variant_stats", Stats(150));
             Assert.True(host.WaitUntil(() => host["f"].Message == "Data outdated!", 10000));
             Assert.Equal("100", Gfa(host));

@@ -71,7 +71,7 @@ namespace Finch.GrasshopperComponents
         /// </summary>
         public static readonly Dictionary<string, List<VariantDataInfo>> variantDatasInfo = new Dictionary<string, List<VariantDataInfo>>();
         /// <summary>
-        /// Cache dictionary of variantDatas, it stores all VariantData fully downloaded for every variant, the dictionary is evaluated against the currentVariantDataInfoList
+        /// Cache dictionary of variantDatas, it stores all VariantData fully downloaded for every variant of each component instance, the dictionary is evaluated against the currentVariantDataInfoList
         /// </summary>
         public static readonly Dictionary<string, Dictionary<string, VariantData>> variantDatas = new Dictionary<string, Dictionary<string, VariantData>>();
 
@@ -218,9 +218,10 @@ namespace Finch.GrasshopperComponents
                                 variantDatasInfo[finchDataPackage.Variant.Id] = variantDataInfos;
                         }
 
-                        if (variantDatas.ContainsKey(finchDataPackage.Variant.Id) && !checkOutoutChange)
+                        string variantDataKey = parent.InstanceGuid + finchDataPackage.Variant.Id;
+                        if (variantDatas.ContainsKey(variantDataKey) && !checkOutoutChange)
                         {
-                            finchDataPackage.VariantData = variantDatas[finchDataPackage.Variant.Id];
+                            finchDataPackage.VariantData = variantDatas[variantDataKey];
                         }
                         else
                         {
@@ -259,8 +260,8 @@ namespace Finch.GrasshopperComponents
                                     finchDataPackage.VariantData.Add(outerWallWidthsPath, newData);
                                 }
                             }
-                            if (!variantDatas.ContainsKey(finchDataPackage.Variant.Id) && finchDataPackage.VariantData != null && finchDataPackage.VariantData.Count > 0) {
-                                variantDatas.Add(finchDataPackage.Variant.Id, finchDataPackage.VariantData);
+                            if (finchDataPackage.VariantData != null && finchDataPackage.VariantData.Count > 0) {
+                                variantDatas[variantDataKey] = finchDataPackage.VariantData;
                             }
                         }
 
@@ -334,15 +335,21 @@ namespace Finch.GrasshopperComponents
                 parent.downloadingData.Add(variantId);
                 ConcurrentDictionary<string, VariantData> variantDataList = new ConcurrentDictionary<string, VariantData>();
                 List<VariantDataInfo> inputVariantDataInfos = variantDataInfos.Where(variantDataInfo => parent.currentVariantDataInfoList.Contains(variantDataInfo.Path)).ToList();
-                await Task.WhenAll(inputVariantDataInfos.Select(async variantDataInfo =>
+                try
                 {
-                    VariantData variantData = await GrasshopperHelper.FetchVariantDataFromUrl(variantDataInfo.Url);
-                    variantDataList[variantDataInfo.Path] = variantData;
-                    int currentDone = Interlocked.Increment(ref variantsDone);
-                    GrasshopperHelper.Debug("Loading(" + variantDataInfo.Path + ") " + currentDone + "/" + variantsTotal);
-                    ReportProgress(Id, (double)currentDone / variantsTotal);
-                }));
-                parent.downloadingData.Remove(variantId);
+                    await Task.WhenAll(inputVariantDataInfos.Select(async variantDataInfo =>
+                    {
+                        VariantData variantData = await GrasshopperHelper.FetchVariantDataFromUrl(variantDataInfo.Url);
+                        variantDataList[variantDataInfo.Path] = variantData;
+                        int currentDone = Interlocked.Increment(ref variantsDone);
+                        GrasshopperHelper.Debug("Loading(" + variantDataInfo.Path + ") " + currentDone + "/" + variantsTotal);
+                        ReportProgress(Id, (double)currentDone / variantsTotal);
+                    }));
+                }
+                finally
+                {
+                    parent.downloadingData.Remove(variantId);
+                }
                 return new Dictionary<string, VariantData>(variantDataList);
             }
 

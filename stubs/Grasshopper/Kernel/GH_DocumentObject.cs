@@ -56,6 +56,8 @@ namespace Grasshopper.Kernel
 
         Guid ComponentGuid { get; }
 
+        Guid InstanceGuid { get; }
+
         string Name { get; }
 
         string NickName { get; }
@@ -84,6 +86,8 @@ namespace Grasshopper.Kernel
         public event IGH_DocumentObject.ObjectChangedEventHandler ObjectChanged;
 
         public abstract Guid ComponentGuid { get; }
+
+        public Guid InstanceGuid { get; } = Guid.NewGuid();
 
         public string Name { get; set; }
 

@@ -1,5 +1,6 @@
-// Stand-in for the Grasshopper SDK (Rhino 7): parameters (one class for every Add*Parameter kind), their wires and data,
-// and the attributes that lead from a parameter to its component. Written from the plug-in's calls; not McNeel's code.
+// Stand-in for the Grasshopper SDK (Rhino 7): parameters (one class for every Add*Parameter kind, and the Data parameter
+// a user places on its own), their wires and data, and the attributes that lead from a parameter to its component.
+// Written from the plug-in's calls; not McNeel's code.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -198,6 +199,15 @@ namespace Grasshopper.Kernel.Parameters
                 TopLevel.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Data conversion failed from {value.GetType().Name} to {Kind}");
             }
             return goo;
+        }
+    }
+
+    // The Data parameter on its own on the canvas, passing on what its sources give.
+    public class Param_GenericObject : GH_Param
+    {
+        public Param_GenericObject()
+            : base(null, GH_ParamKind.Generic, "Data", "Data", "Contains a collection of generic data", GH_ParamAccess.tree)
+        {
         }
     }
 

@@ -139,9 +139,9 @@ namespace Finch.GrasshopperComponents
         /// </summary>
         public static FinchComponent FindLiveLinkAsyncComponent(IGH_DocumentObject docObject, HashSet<Guid> visistedComponent, List<string> variantData)
         {
-            if (docObject == null || !(docObject is IGH_Param || docObject is GH_Component) || visistedComponent.Contains(docObject.ComponentGuid)) return null;
+            if (docObject == null || !(docObject is IGH_Param || docObject is GH_Component) || visistedComponent.Contains(docObject.InstanceGuid)) return null;
 
-            visistedComponent.Add(docObject.ComponentGuid);
+            visistedComponent.Add(docObject.InstanceGuid);
 
             LogHelper.Debug(docObject.Name, "[Finch] ");
 
