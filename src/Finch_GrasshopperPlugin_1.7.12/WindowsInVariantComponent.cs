@@ -58,7 +58,7 @@ namespace Finch.GrasshopperComponents
 
             VariantData variantData = finchDataPackage.VariantData[connectionPath];
 
-            var windowList = variantData.Value as List<Window>;
+            var windowList = variantData.Value as List<Window> ?? new List<Window>();
             WindowDataTrees dataTrees = VariantToDataTree(windowList, path);
 
             DA.SetDataTree(Params.IndexOfOutputParam(windowGeometryName), dataTrees.Geometry);

@@ -58,7 +58,7 @@ namespace Finch.GrasshopperComponents
 
             VariantData variantData = finchDataPackage.VariantData[connectionPath];
 
-            var windowList = variantData.Value as List<Window>;
+            var windowList = variantData.Value as List<Window> ?? new List<Window>();
             WindowPositionDataTrees dataTrees = VariantToDataTree(windowList, path);
 
             DA.SetDataTree(Params.IndexOfOutputParam(planeName), dataTrees.Planes);
@@ -85,10 +85,10 @@ namespace Finch.GrasshopperComponents
 
         private GH_Plane CreatePlane(Window window)
         {
-            var z = window.Location[2] + WindowHelper.GetEffectiveSillHeight(window);
+            var z = window.Location[2] + WindowHelper.GetEffectiveSillHeight(window) + WindowHelper.GetEffectiveHeight(window) / 2;
             var location = new Point3d(window.Location[0], window.Location[1], z);
             var direction = new Vector3d(window.Direction[0], window.Direction[1], window.Direction[2]);
-            var plane = new Plane(location, direction, Vector3d.CrossProduct(direction, Vector3d.ZAxis));
+            var plane = new Plane(location, direction, Vector3d.ZAxis);
             return new GH_Plane(plane);
         }
 

@@ -17,6 +17,7 @@ namespace Finch.GrasshopperPlugin.Tests
             server.Write("projects/i5-p", "{\"id\": \"i5-p\", \"name\": \"i5 Plan\"}");
             server.Write("projects/i5-p/variants/i5-v", "{\"id\": \"i5-v\", \"name\": \"Base\"}");
             server.Write("projects/i5-p/variants/i5-bad", "{\"id\": \"i5-bad\", \"name\": \"Unknown types\"}");
+            server.Write("projects/i5-p/variants/i5-x", "{\"id\": \"i5-x\", \"name\": \"No windows yet\"}");
             server.Write("projects/i5-p/plan_object_templates/i5-bed", "{\"id\": \"i5-bed\", \"name\": \"Bed\", " +
                 "\"shape2d\": [{\"type\": \"polyline\", \"points\": " + Bed + "}], \"bounds\": {\"polylines\": [{\"points\": " + Bed + "}]}, " +
                 "\"accessibilityBounds\": {\"polylines\": [{\"points\": [[-600,0],[2200,0],[2200,2000],[-600,2000],[-600,0]]}]}}");
@@ -36,6 +37,7 @@ namespace Finch.GrasshopperPlugin.Tests
                 "{\"planObjectTemplateId\": \"i5-bed\", \"location\": [0,0,0], \"direction\": [1,0,0]}"));
             server.Write("variants/i5-bad/data/outputs/transition_instances", Data("{\"definitionId\": \"garage\", \"location\": [0,0,0], \"direction\": [1,0,0]}"));
             server.Write("variants/i5-bad/data/outputs/window_instances", Data("{\"definitionId\": \"skylight\", \"location\": [0,0,0], \"direction\": [1,0,0]}"));
+            server.Write("variants/i5-x/data/outputs/window_instances", "{\"type\": \"instances\", \"value\": null}");
         }
 
         private static string Data(string items) => "{\"type\": \"instances\", \"version\": \"1\", \"value\": [" + items + "]}";
@@ -62,7 +64,9 @@ namespace Finch.GrasshopperPlugin.Tests
         [InlineData("Transitions Position", "Base", "Plane", "{0} plane 1000,0,0 x 1,0,0 z 0,0,1 | plane 3000,0,0 x 1,0,0 z 0,0,-1 | plane 6000,0,0 x 0,1,0 z 0,0,1",
             "Door Width", "{0} 900 | 900 | 1800")]
         [InlineData("Windows In Variant", "Base", "Window Width", "{0} 1200 | 1800", "Sill Height", "{0} 900 | 600")]
-        [InlineData("Windows Position", "Base", "Plane", "{0} plane 2000,0,3900 x 1,0,0 z 0,0,-1 | plane 4000,0,3600 x 1,0,0 z 0,0,-1", "Window Height", "{0} 1200 | 1500")]
+        [InlineData("Windows In Variant", "No windows yet", "Window Width", "")]
+        [InlineData("Windows Position", "Base", "Plane", "{0} plane 2000,0,4500 x 1,0,0 z 0,-1,0 | plane 4000,0,4350 x 1,0,0 z 0,-1,0", "Window Height", "{0} 1200 | 1500")]
+        [InlineData("Windows Position", "No windows yet", "Plane", "")]
         public void ReadsTheVariantsObjectsDoorsAndWindows(string component, string variants, params string[] outputsAndExpected)
         {
             var host = Read(variants, component);
