@@ -19,7 +19,8 @@ namespace Finch.GrasshopperPlugin.Tests
             server.Write("projects/i5-p/variants/i5-bad", "{\"id\": \"i5-bad\", \"name\": \"Unknown types\"}");
             server.Write("projects/i5-p/variants/i5-x", "{\"id\": \"i5-x\", \"name\": \"No windows yet\"}");
             server.Write("projects/i5-p/plan_object_templates/i5-bed", "{\"id\": \"i5-bed\", \"name\": \"Bed\", " +
-                "\"shape2d\": [{\"type\": \"polyline\", \"points\": " + Bed + "}], \"bounds\": {\"polylines\": [{\"points\": " + Bed + "}]}, " +
+                "\"shape2d\": [{\"type\": \"polyline\", \"points\": " + Bed + "}, {\"type\": \"mesh\", \"vertices\": [[0,0,0],[1600,0,0],[0,400,0]], \"faces\": [[0,1,2]]}], " +
+                "\"bounds\": {\"polylines\": [{\"points\": " + Bed + "}]}, " +
                 "\"accessibilityBounds\": {\"polylines\": [{\"points\": [[-600,0],[2200,0],[2200,2000],[-600,2000],[-600,0]]}]}}");
             server.Write("projects/i5-p/plan_object_templates/i5-sofa", "{\"id\": \"i5-sofa\", \"name\": \"Sofa\"}");
             server.Write("variants/i5-v/data/outputs/plan_object_instances", Data(

@@ -163,7 +163,7 @@ namespace Finch.GrasshopperPlugin
                 }
                 else
                 {
-                    GH_Curve converted = new GH_Curve(geometry as Curve);
+                    GH_Curve converted = geometry is Curve curve ? new GH_Curve(curve) : null;
                     if (converted != null)
                     {
                         var transformed = converted.Transform(transform);
