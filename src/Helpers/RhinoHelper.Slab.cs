@@ -25,8 +25,8 @@ namespace Finch
             slab.Vertices.AddVertices(points.Select(p => p + down));
             foreach (MeshFace face in cap.Faces)
             {
-                slab.Faces.AddFace(face.A, face.B, face.C);
-                slab.Faces.AddFace(points.Length + face.C, points.Length + face.B, points.Length + face.A);
+                slab.Faces.AddFace(face.A, face.B, face.C, face.D);
+                slab.Faces.AddFace(points.Length + face.B, points.Length + face.A, points.Length + face.D, points.Length + face.C);
             }
             foreach (FinchGeometry.Polyline ring in polygon.Polylines)
             {
