@@ -80,7 +80,7 @@ namespace Finch.GrasshopperComponents
                 ClearOutputParamData();
                 foreach (var path in finchDataPackages.Paths)
                 {
-                    foreach (FinchDataPackageType fdType in finchDataPackages[path])
+                    foreach (FinchDataPackageType fdType in finchDataPackages[path].OfType<FinchDataPackageType>())
                     {
                         var finchDataPackage = fdType.Value;
 
