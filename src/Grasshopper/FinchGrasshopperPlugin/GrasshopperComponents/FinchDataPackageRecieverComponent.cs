@@ -80,7 +80,7 @@ namespace Finch.GrasshopperComponents
                 ClearOutputParamData();
                 foreach (var path in finchDataPackages.Paths)
                 {
-                    foreach (FinchDataPackageType fdType in finchDataPackages[path])
+                    foreach (FinchDataPackageType fdType in finchDataPackages[path].OfType<FinchDataPackageType>())
                     {
                         var finchDataPackage = fdType.Value;
 
@@ -139,9 +139,9 @@ namespace Finch.GrasshopperComponents
         /// </summary>
         public static FinchComponent FindLiveLinkAsyncComponent(IGH_DocumentObject docObject, HashSet<Guid> visistedComponent, List<string> variantData)
         {
-            if (docObject == null || !(docObject is IGH_Param || docObject is GH_Component) || visistedComponent.Contains(docObject.ComponentGuid)) return null;
+            if (docObject == null || !(docObject is IGH_Param || docObject is GH_Component) || visistedComponent.Contains(docObject.InstanceGuid)) return null;
 
-            visistedComponent.Add(docObject.ComponentGuid);
+            visistedComponent.Add(docObject.InstanceGuid);
 
             LogHelper.Debug(docObject.Name, "[Finch] ");
 
