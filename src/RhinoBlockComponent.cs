@@ -96,7 +96,10 @@ namespace Finch.GrasshopperComponents
 
         private void ShowFullLayerPathClick(object sender, EventArgs e)
         {
-            if (((ToolStripMenuItem)sender).Checked) return;
+            if (((ToolStripMenuItem)sender).Checked)
+            {
+                return;
+            }
             showFullLayerPath = !showFullLayerPath;
             ExpireSolution(true);
         }

@@ -119,9 +119,8 @@ namespace Finch.GrasshopperComponents
 
         private FurnitureObject CreateDataForObject(FurnitureObject newObject, GH_Path path)
         {
-            IList shapePaths = shape2ds.get_Branch(path);
+            IList shapePaths = shape2ds.get_Branch(path) ?? new List<object>();
             List<Api.Geometry.GeometryBase> shapeGeometry = new List<Api.Geometry.GeometryBase>();
-            if (shapePaths != null)
             foreach (object o in shapePaths)
             {
                 IGH_GeometricGoo geomGoo = o as IGH_GeometricGoo;
