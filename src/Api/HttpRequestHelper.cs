@@ -1,6 +1,7 @@
 using System;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
@@ -31,7 +32,7 @@ namespace Finch.Api
         /// <summary>
         /// Sends a request to the server in the config (relative or absolute url) and reads the JSON answer as T.
         /// </summary>
-        internal static async Task<T> Send<T>(HttpMethod method, string url, object body, PluginConfig config)
+        internal static async Task<T> Send<T>(HttpMethod method, string url, object body, PluginConfig config, CancellationToken cancellationToken = default)
         {
             if (string.IsNullOrEmpty(config?.ApiUrl))
             {
@@ -42,7 +43,7 @@ namespace Finch.Api
             {
                 request.Content = new StringContent(JsonConvert.SerializeObject(body, Settings), Encoding.UTF8, "application/json");
             }
-            using (HttpResponseMessage response = await client.SendAsync(request).ConfigureAwait(false))
+            using (HttpResponseMessage response = await client.SendAsync(request, cancellationToken).ConfigureAwait(false))
             {
                 string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
@@ -53,9 +54,9 @@ namespace Finch.Api
             }
         }
 
-        internal static Task<T> Get<T>(string url, PluginConfig config)
+        internal static Task<T> Get<T>(string url, PluginConfig config, CancellationToken cancellationToken = default)
         {
-            return Send<T>(HttpMethod.Get, url, null, config);
+            return Send<T>(HttpMethod.Get, url, null, config, cancellationToken);
         }
     }
 }

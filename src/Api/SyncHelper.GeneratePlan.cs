@@ -28,12 +28,12 @@ namespace Finch.Api
         /// </summary>
         public static Task<MultiScopeGeneratePlanResults> GetGeneratePlanResultsMultiScope(string jobId, PluginConfig config, int limit, string orgId, CancellationToken cancellationToken)
         {
-            return HttpRequestHelper.Get<MultiScopeGeneratePlanResults>(generatePlanJobsPath + "/" + jobId + "/results?limit=" + limit, config);
+            return HttpRequestHelper.Get<MultiScopeGeneratePlanResults>(generatePlanJobsPath + "/" + jobId + "/results?limit=" + limit, config, cancellationToken);
         }
 
         public static Task<GeneratePlanResult> GetGeneratePlanResult(string jobId, string resultId, PluginConfig config, CancellationToken cancellationToken)
         {
-            return HttpRequestHelper.Get<GeneratePlanResult>(generatePlanJobsPath + "/" + jobId + "/results/" + resultId, config);
+            return HttpRequestHelper.Get<GeneratePlanResult>(generatePlanJobsPath + "/" + jobId + "/results/" + resultId, config, cancellationToken);
         }
     }
 }
