@@ -123,12 +123,10 @@ namespace Finch.GrasshopperComponents
                 foreach (var p in paths)
                 {
                     //Creates data package, one for each unique variant
-                    GeometryGroup geometryData = BuildGeometryGroup(geometry, layerStructure, colorStructure);
                     VariantData variantData = new VariantData
                     {
                         Type = this.VariantDataType,
-                        Version = "1",
-                        Value = geometryData
+                        Version = "1"
                     };
                     
                     var dataPackages = finchDataPackages.get_Branch(p);
@@ -141,8 +139,7 @@ namespace Finch.GrasshopperComponents
                         Task<string> task;
                         lock (SyncHelper.DocumentLock)
                         {
-                            geometryData = ReplaceHiddenLayers(dataPackage.Variant.Id, BuildGeometryGroup(geometry, layerStructure, colorStructure));
-                            variantData.Value = geometryData;
+                            variantData.Value = ReplaceHiddenLayers(dataPackage.Variant.Id, BuildGeometryGroup(geometry, layerStructure, colorStructure));
 
                             task = SyncHelper.UploadVariantData(dataPackage.Variant.Id, this.VariantDataInputPath, variantData, RhinoHelper.PluginConfig);
                             task.Wait();

@@ -107,7 +107,7 @@ namespace GrasshopperPlugin.Hierarchy
 							.ToLookup(st => st.DisplayName.ToLower())
 							.ToDictionary(kvp => kvp.Key, kvp => kvp.First());
 
-						string variantPrefix = finchDataPackage != null ? finchDataPackage.Value.Variant.Id + "_" : "";
+						string variantPrefix = finchDataPackage.Value.Variant.Id + "_";
 
 						// group spaces by the space type they get
 						Dictionary<string, List<string>> typeToSpaces = new Dictionary<string, List<string>>();

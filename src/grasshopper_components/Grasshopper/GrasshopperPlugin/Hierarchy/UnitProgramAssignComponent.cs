@@ -96,7 +96,7 @@ namespace GrasshopperPlugin.Hierarchy
                         if (finchDataPackage == null)
                             continue;
 
-                        var prefix = finchDataPackage != null ? finchDataPackage.Value.Variant.Id + "_" : "";
+                        var prefix = finchDataPackage.Value.Variant.Id + "_";
 
                         List<GH_String> unitIds = unitIdTree.get_Branch(path) as List<GH_String>;
                         List<GH_String> programs = programTree.get_Branch(path) as List<GH_String>;
