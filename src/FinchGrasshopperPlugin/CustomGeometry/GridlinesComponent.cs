@@ -10,7 +10,7 @@ using Rhino;
 
 namespace Finch.GrasshopperComponents
 {
-    public class GridlinesComponent : FinchComponents.FinchDataPackageReciever
+    public class GridlinesComponent : FinchDataPackageReciever
     {
         public override Guid ComponentGuid => new Guid("4045E0D8-3FF9-4378-A36C-CE1679E6F8AD");
 

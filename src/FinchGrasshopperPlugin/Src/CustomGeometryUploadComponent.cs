@@ -17,7 +17,7 @@ namespace Finch.GrasshopperComponents
     public class CustomGeometryUploadComponent : GrasshopperAsyncComponent.FinchSendAsyncComponent
     {
         public static readonly string geometryName = "Geometry";
-        public static readonly string variantName = FinchComponents.FinchDataPackageReciever.finchDataName;
+        public static readonly string variantName = FinchDataPackageReciever.finchDataName;
         public static readonly string sendName = "Send";
         public static readonly string layerName = "Layer";
         public static readonly string colorName = "Color";

@@ -10,7 +10,7 @@ using Rhino;
 
 namespace Finch.GrasshopperComponents
 {
-    public class ObjectsInVariantComponent : FinchComponents.FinchDataPackageReciever
+    public class ObjectsInVariantComponent : FinchDataPackageReciever
     {
         private static readonly string object2dName = "Object 2d";
         private static readonly string innerBoundsName = "Inner Bounds";
@@ -19,7 +19,7 @@ namespace Finch.GrasshopperComponents
         private static readonly string idsName = "Id";
 
         private static readonly string connectionPath = "outputs/plan_object_instances";
-        private static readonly string planobjectTemplatePath = FinchComponents.FinchComponent.planobjectTemplatePath;
+        private static readonly string planobjectTemplatePath = FinchComponent.planobjectTemplatePath;
 
         public override Guid ComponentGuid => new Guid("6d4588d8-9f90-492b-9c1c-2688cc764641");
 
