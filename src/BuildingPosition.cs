@@ -13,14 +13,13 @@ namespace Finch.GrasshopperPlugin
 
         internal BuildingPosition Duplicate()
         {
-            var r = new BuildingPosition()
+            return new BuildingPosition()
             {
                 Location = new Point3d(Location.X, Location.Y, Location.Z),
                 Direction = new Vector3d(Direction.X, Direction.Y, Direction.Z),
                 GroupId = GroupId,
                 InteriorAnchorPoint = InteriorAnchorPoint
             };
-            return r;
         }
 
         internal BoundingBox GetBoundingBox()

@@ -37,8 +37,7 @@ namespace Finch.GrasshopperPlugin
 
         internal GH_Transition Duplicate()
         {
-            GH_Transition gH_Wall = new GH_Transition(Transition.Clone());
-            return gH_Wall;
+            return new GH_Transition(Transition.Clone());
         }
 
         internal void Transform(Transform xform)

@@ -50,8 +50,7 @@ namespace Finch.GrasshopperPlugin
 
         internal GH_Window Duplicate()
         {
-            GH_Window gH_Wall = new GH_Window(Window.Clone());
-            return gH_Wall;
+            return new GH_Window(Window.Clone());
         }
 
         internal void Transform(Transform xform)

@@ -127,10 +127,10 @@ namespace Finch.GrasshopperComponents
                     planesTree.Add(modelgeometryPlane, branch);
                     namesTree.Add(instanceObject.InstanceDefinition.Name, branch);
                     blockLayersTree.Add(GetLayerName(doc, o.Attributes.LayerIndex), branch);
-                    var objects2 = instanceObject.InstanceDefinition.GetObjects();
-                    foreach (var o2 in objects2)
+                    var definitionObjects = instanceObject.InstanceDefinition.GetObjects();
+                    foreach (var definitionObject in definitionObjects)
                     {
-                        if (o2 is InstanceObject subInstanceObject)
+                        if (definitionObject is InstanceObject subInstanceObject)
                         {
                             var tuple = GetGeometry(doc, subInstanceObject);
                             var geos = tuple.geometries;
@@ -145,10 +145,10 @@ namespace Finch.GrasshopperComponents
                         }
                         else
                         {
-                            var g = o2.Geometry;
+                            var g = definitionObject.Geometry;
                             g.Transform(instanceGeometry.Xform);
                             geometriesTree.Add(g, branch);
-                            geometryLayersTree.Add(GetLayerName(doc, o2.Attributes.LayerIndex), branch);
+                            geometryLayersTree.Add(GetLayerName(doc, definitionObject.Attributes.LayerIndex), branch);
                         }
                     }
                     index++;

@@ -154,10 +154,9 @@ namespace Finch.GrasshopperComponents
                     {
                         ReportProgress(Id, count/(double)objects.Count);
 
-                        Task<FurnitureObject> task2;
-                        task2 = SyncHelper.FetchPlanObject(furnitureObject.Id, RhinoHelper.PluginConfig);
-                        task2.Wait();
-                        FurnitureObject o = task2.Result;
+                        Task<FurnitureObject> fetchTask = SyncHelper.FetchPlanObject(furnitureObject.Id, RhinoHelper.PluginConfig);
+                        fetchTask.Wait();
+                        FurnitureObject o = fetchTask.Result;
                         if(o == null) continue;
 
                         var path = new GH_Path(count);
@@ -165,11 +164,11 @@ namespace Finch.GrasshopperComponents
                         parent.names.Add(o.Name, path);
 
                         var innerBounds = RhinoHelper.ConvertFinchGeometryToRhinoGeometry(o.Bounds);
-                        if (innerBounds is List<object> list1) parent.innerBounds.AddRange(list1, path);
+                        if (innerBounds is List<object> innerBoundsList) parent.innerBounds.AddRange(innerBoundsList, path);
                         else parent.innerBounds.Add(null, path);
 
                         var outerBounds = RhinoHelper.ConvertFinchGeometryToRhinoGeometry(o.AccessibilityBounds);
-                        if (outerBounds is List<object> list2) parent.outerBounds.AddRange(list2, path);
+                        if (outerBounds is List<object> outerBoundsList) parent.outerBounds.AddRange(outerBoundsList, path);
                         else parent.outerBounds.Add(null, path);
 
                         var object2d = o.Shape2d == null ? null : GrasshopperHelper.ConvertFinchGeometryToRhinoGeometries(o.Shape2d);

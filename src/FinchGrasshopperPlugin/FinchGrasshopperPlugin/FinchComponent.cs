@@ -589,7 +589,7 @@ namespace Finch.GrasshopperComponents
 
         }
 
-        private void OnError(string arg1, string arg2) {}
+        private void OnError(string code, string message) {}
 
         private void OnVariantDataUpdated(string variantUuid, string[] datapaths) {
             // Defensive: some broadcast events carry a null or missing `paths` array,
@@ -631,7 +631,7 @@ namespace Finch.GrasshopperComponents
             }
                 
         }
-        private void OnVariantProcessed(string arg1, bool arg2) {}
-        private void OnVariantProcessing(string obj) {}
+        private void OnVariantProcessed(string variantId, bool success) {}
+        private void OnVariantProcessing(string variantId) {}
     }
 }

@@ -131,9 +131,9 @@ namespace Finch.GrasshopperComponents
                     
                     var dataPackages = finchDataPackages.get_Branch(p);
                     int i = 0;
-                    foreach (FinchDataPackageType dataPackage_ in dataPackages)
+                    foreach (FinchDataPackageType dataPackageGoo in dataPackages)
                     {
-                        var dataPackage = dataPackage_.Value as FinchDataPackage;
+                        var dataPackage = dataPackageGoo.Value;
                         GrasshopperHelper.Debug($"Uploading {i}/{dataPackages.Count}");
 
                         Task<string> task;
@@ -157,11 +157,11 @@ namespace Finch.GrasshopperComponents
             {
                 var task = SyncHelper.FetchManifestData(id, RhinoHelper.PluginConfig);
                 task.Wait();
-                List<VariantDataInfo> variableDataInfos = task.Result;
+                List<VariantDataInfo> variantDataInfos = task.Result;
 
-                var task1 = SyncHelper.FetchInputVariantData(variableDataInfos, dataPaths, RhinoHelper.PluginConfig);
-                task1.Wait();
-                Dictionary<string, VariantData> variantData = task1.Result;
+                var variantDataTask = SyncHelper.FetchInputVariantData(variantDataInfos, dataPaths, RhinoHelper.PluginConfig);
+                variantDataTask.Wait();
+                Dictionary<string, VariantData> variantData = variantDataTask.Result;
                 if (!variantData.ContainsKey(customGeometryPath))
                     return geometryGroup;
                 
@@ -260,7 +260,7 @@ namespace Finch.GrasshopperComponents
                     else
                         subgeometryGroup.Color = GeometryHelper.ToFinchColor(color.Value);
 
-                    var geometryItem = geometry.get_DataItem(index) as IGH_GeometricGoo;
+                    var geometryItem = geometry.get_DataItem(index);
                     if (geometryItem != null)
                     {
                         var finchGeometry = geometryItem.ToFinchGeometry();

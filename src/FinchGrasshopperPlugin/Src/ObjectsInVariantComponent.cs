@@ -64,8 +64,8 @@ namespace Finch.GrasshopperComponents
             var values = finchDataPackage.VariantData[connectionPath];
             List<Finch.Api.PlanObjectInstance> planObjectInstances = values.Value as List<Finch.Api.PlanObjectInstance>;
 
-            List<FurnitureObject> planObjectsl = finchDataPackage.VariantData[planobjectTemplatePath].Value as List<FurnitureObject>;
-            var planObjects = planObjectsl.GroupBy(planObject => planObject.Id).ToDictionary(g => g.Key, g => g.First());
+            List<FurnitureObject> planObjectList = finchDataPackage.VariantData[planobjectTemplatePath].Value as List<FurnitureObject>;
+            var planObjects = planObjectList.GroupBy(planObject => planObject.Id).ToDictionary(g => g.Key, g => g.First());
             var dataTree = VariantToDataTree(planObjects, planObjectInstances, path);
             
             DA.SetDataTree(Params.IndexOfOutputParam(object2dName), dataTree.Object2d);
@@ -87,17 +87,17 @@ namespace Finch.GrasshopperComponents
                     templateInstances.Add(planObject.PlanObjectTemplateId);
             }
 
-            foreach (var objects in planObjects.Values)
+            foreach (var furnitureObject in planObjects.Values)
             {
-                if (objects == null) continue;
-                if (!templateInstances.Contains(objects.Id))
+                if (furnitureObject == null) continue;
+                if (!templateInstances.Contains(furnitureObject.Id))
                     continue;
 
                 var path = variantPath.AppendElement(branch);
-                if (objects.Shape2d != null)
+                if (furnitureObject.Shape2d != null)
                 {
                     
-                    var geometries = FinchToRhinoGeometries(objects.Shape2d);
+                    var geometries = FinchToRhinoGeometries(furnitureObject.Shape2d);
                     var geometryGroup = GrasshopperHelper.CreateGHGeometryGroup(geometries, 1.0);
                     dataTrees.Object2d.Add(geometryGroup, path);
                 }
@@ -105,15 +105,15 @@ namespace Finch.GrasshopperComponents
                     dataTrees.Object2d.Add(null, path);
 
                 dataTrees.InnerBounds.EnsurePath(path);
-                if (objects.Bounds != null)
-                    dataTrees.InnerBounds.AddRange(FinchToRhinoGeometry(objects.Bounds), path);
+                if (furnitureObject.Bounds != null)
+                    dataTrees.InnerBounds.AddRange(FinchToRhinoGeometry(furnitureObject.Bounds), path);
 
                 dataTrees.OuterBounds.EnsurePath(path);
-                if (objects.AccessibilityBounds != null)
-                    dataTrees.OuterBounds.AddRange(FinchToRhinoGeometry(objects.AccessibilityBounds), path);
+                if (furnitureObject.AccessibilityBounds != null)
+                    dataTrees.OuterBounds.AddRange(FinchToRhinoGeometry(furnitureObject.AccessibilityBounds), path);
 
-                dataTrees.Name.Add(objects.Name, path);
-                dataTrees.Ids.Add(objects.Id, path);
+                dataTrees.Name.Add(furnitureObject.Name, path);
+                dataTrees.Ids.Add(furnitureObject.Id, path);
                 
                 branch++;
             }

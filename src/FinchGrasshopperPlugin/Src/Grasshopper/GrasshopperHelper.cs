@@ -194,17 +194,17 @@ namespace Finch.GrasshopperPlugin
             return geometries;
         }
 
-        public static Finch.Api.Geometry.GeometryBase ToFinchGeometry(IGH_GeometricGoo iGH_GeometricGoo)
+        public static Finch.Api.Geometry.GeometryBase ToFinchGeometry(IGH_GeometricGoo goo)
         {
             Finch.Api.Geometry.GeometryBase geometry;
             // Sometimes GH_Convert.ToGeometryBase produce geometries that we need special handling for
-            switch (iGH_GeometricGoo)
+            switch (goo)
             {
-                case GH_Brep gH_Brep:
-                    geometry = GeometryHelper.ToFinchGeometry(gH_Brep.Value);
+                case GH_Brep ghBrep:
+                    geometry = GeometryHelper.ToFinchGeometry(ghBrep.Value);
                     break;
-                case GH_Curve gH_Curve:
-                    NurbsCurve nurbsCurve = gH_Curve.Value is NurbsCurve curve ? curve : gH_Curve.Value.ToNurbsCurve();
+                case GH_Curve ghCurve:
+                    NurbsCurve nurbsCurve = ghCurve.Value is NurbsCurve curve ? curve : ghCurve.Value.ToNurbsCurve();
                     if (nurbsCurve.IsPolyline())
                     {
                         if (nurbsCurve.TryGetPolyline(out Polyline polyline))
@@ -223,13 +223,13 @@ namespace Finch.GrasshopperPlugin
                     }
 
                     break;
-                case GH_Mesh gH_Mesh:
-                    geometry = GeometryHelper.ToFinchGeometry(gH_Mesh.Value);
+                case GH_Mesh ghMesh:
+                    geometry = GeometryHelper.ToFinchGeometry(ghMesh.Value);
                     break;
                 default:
                     try
                     {
-                        geometry = GeometryHelper.ToFinchGeometry(GH_Convert.ToGeometryBase(iGH_GeometricGoo));
+                        geometry = GeometryHelper.ToFinchGeometry(GH_Convert.ToGeometryBase(goo));
                     }
                     catch (Exception error)
                     {
@@ -237,7 +237,7 @@ namespace Finch.GrasshopperPlugin
                         // Using AddRuntimeMessage causes Grasshopper to turn red, we don't want that since sometimes 
                         // we try to add e.g. points to geometries that can include points, in those cases we should
                         // quietly not include them instead
-                        LogHelper.Debug("Failed to convert " + iGH_GeometricGoo.GetType() + " " + error.Message, grasshopperPrefix);
+                        LogHelper.Debug("Failed to convert " + goo.GetType() + " " + error.Message, grasshopperPrefix);
                         geometry = null;
                     }
 
@@ -247,9 +247,9 @@ namespace Finch.GrasshopperPlugin
             return geometry;
         }
 
-        public static string ToFinchColor(GH_Colour gH_Colour)
+        public static string ToFinchColor(GH_Colour ghColour)
         {
-            return GeometryHelper.ToFinchColor(gH_Colour.Value);
+            return GeometryHelper.ToFinchColor(ghColour.Value);
         }
 
         public static string WildCardToRegular(string value)

@@ -133,7 +133,7 @@ namespace GrasshopperPlugin.Hierarchy
                             unitProgramAssign[programId].Add(unitId);
                         }
 
-                        int num = 0;
+                        int done = 0;
                         foreach (var programId in unitProgramAssign.Keys)
                         {
                             var assignProgramPayload = new AssignProgramPayload { ProgramId = programId, UnitIds = unitProgramAssign[programId] };
@@ -142,8 +142,8 @@ namespace GrasshopperPlugin.Hierarchy
                             assignComponent.RegisterActionId(task.Result, unitProgramAssign[programId].Count);
 
                             GrasshopperHelper.Debug($"Uploaded UnitIds for ProgramId{programId}");
-                            num++;
-                            ReportProgress(Id, (double)num / unitProgramAssign.Count);
+                            done++;
+                            ReportProgress(Id, (double)done / unitProgramAssign.Count);
                         }
                     }
                 }
