@@ -39,8 +39,8 @@ namespace Finch.GrasshopperComponents
                     branch = geometryBranches.Branches[0];
                 }
 
-                var branches = finchDataPackages.get_Branch(branchPath) as List<IGH_Goo>;
-                var dataPackage = branches[0] as FinchDataPackageType;
+                var dataPackages = finchDataPackages.get_Branch(branchPath) as List<IGH_Goo>;
+                var dataPackage = dataPackages[0] as FinchDataPackageType;
                 var variantId = dataPackage.Value.Variant.Id;
                 var fetchManifestDataTask = SyncHelper.FetchManifestData(variantId, RhinoHelper.PluginConfig);
                 fetchManifestDataTask.Wait();

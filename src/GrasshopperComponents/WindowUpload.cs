@@ -61,9 +61,9 @@ namespace Finch.GrasshopperComponents
                     if (branchWindows == null) continue;
 
                     var stripped = new List<Window>();
-                    foreach (var type in branchWindows)
+                    foreach (var item in branchWindows)
                     {
-                        if (type is WindowType window)
+                        if (item is WindowType window)
                         {
                             var realWindow = window.Value.Window;
                             stripped.Add(new Window

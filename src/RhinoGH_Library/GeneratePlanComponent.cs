@@ -152,11 +152,11 @@ namespace GrasshopperPlugin.Libraries
                 iteration = DA.Iteration;
                 workerErrors.Clear();
 
-                DA.GetData("Bounds", ref boundsInput);
+                DA.GetData(boundsName, ref boundsInput);
                 entranceSegmentsInput.Clear();
                 outerSegmentsInput.Clear();
-                DA.GetDataList("Entrance", entranceSegmentsInput);
-                DA.GetDataList("Outer Walls", outerSegmentsInput);
+                DA.GetDataList(entranceSegmentsName, entranceSegmentsInput);
+                DA.GetDataList(outerSegmentsName, outerSegmentsInput);
                 DA.GetData(limitName, ref limitInput);
                 if (limitInput <= 0) limitInput = 16;
                 limitClamped = limitInput > MaxLimit;
@@ -766,7 +766,7 @@ namespace GrasshopperPlugin.Libraries
             /// clamped — the classifier may stick out past either endpoint and is then
             /// trimmed to the edge itself).
             /// </summary>
-            private static bool TryProjectClassifierOntoEdge(Line classify, Point3d a, Point3d b, double tol, out double t0, out double t1)
+            private static bool TryProjectClassifierOntoEdge(Line classifier, Point3d a, Point3d b, double tol, out double t0, out double t1)
             {
                 t0 = t1 = 0;
 
@@ -779,11 +779,11 @@ namespace GrasshopperPlugin.Libraries
                 // Both classifier endpoints must lie within the tolerance of the edge, the
                 // directions must be (anti-)parallel, and the overlap must cover a minimum
                 // fraction of the shorter of the two lines.
-                double tan = Math.Max(tol, CollinearityToleranceMm);
-                if (edgeLine.DistanceTo(classify.From, false) > tan) return false;
-                if (edgeLine.DistanceTo(classify.To, false) > tan) return false;
+                double maxDistance = Math.Max(tol, CollinearityToleranceMm);
+                if (edgeLine.DistanceTo(classifier.From, false) > maxDistance) return false;
+                if (edgeLine.DistanceTo(classifier.To, false) > maxDistance) return false;
 
-                Vector3d d1 = classify.To - classify.From;
+                Vector3d d1 = classifier.To - classifier.From;
                 double d1len = d1.Length;
                 if (d1len < Rhino.RhinoMath.ZeroTolerance) return false;
                 Vector3d u1 = d1 / d1len;
@@ -793,8 +793,8 @@ namespace GrasshopperPlugin.Libraries
                 double sinAngle = Math.Abs(d0.X * u1.Y - d0.Y * u1.X);
                 if (sinAngle > Math.Max(0.02, tol / edgeLength)) return false;
 
-                double tA = (classify.From - a) * d0 / edgeLength;
-                double tB = (classify.To - a) * d0 / edgeLength;
+                double tA = (classifier.From - a) * d0 / edgeLength;
+                double tB = (classifier.To - a) * d0 / edgeLength;
                 double lo = Math.Max(0.0, Math.Min(tA, tB));
                 double hi = Math.Min(1.0, Math.Max(tA, tB));
                 double overlapLength = (hi - lo) * edgeLength;

@@ -45,11 +45,11 @@ namespace Finch.GrasshopperComponents
 
             for (int p = 0; p < multiPolygon.Polygons.Length; p++)
             {
-                var children = path.AppendElement(p);
+                var polygonPath = path.AppendElement(p);
                 var rings = multiPolygon.Polygons[p]?.Polylines?.ToList();
                 List<object> geometry = RhinoHelper.ConvertFinchGeometryToRhinoGeometries(rings);
 
-                tree.AddRange(geometry.OfType<Rhino.Geometry.Polyline>().Select(ring => ring.ToPolylineCurve()), children);
+                tree.AddRange(geometry.OfType<Rhino.Geometry.Polyline>().Select(ring => ring.ToPolylineCurve()), polygonPath);
             }
 
             DA.SetDataTree(Params.IndexOfOutputParam(siteBoundaryName), tree);

@@ -57,9 +57,9 @@ namespace Finch.GrasshopperComponents
                 {
                     _validDoorTypes = "";
 
-                    foreach (var w in DoorHelper.DoorDefinitions.Keys)
+                    foreach (var doorType in DoorHelper.DoorDefinitions.Keys)
                     {
-                        _validDoorTypes += w + ", ";
+                        _validDoorTypes += doorType + ", ";
                     }
 
                     _validDoorTypes = _validDoorTypes.TrimEnd(' ');
@@ -181,31 +181,31 @@ namespace Finch.GrasshopperComponents
             var indexFeetSign = ghString.Value.IndexOf(feetSign);
             var indexInchSign = ghString.Value.IndexOf(inchSign);
 
-            var meterValueReturn = 0d;
+            var totalFeet = 0d;
 
             if (indexFeetSign != -1)
             {
                 var feetValue = ghString.Value.Substring(0, indexFeetSign);
-                var feetSuccess = double.TryParse(feetValue, out double meterValue);
+                var feetSuccess = double.TryParse(feetValue, out double feet);
                 if (!feetSuccess)
                 {
                     throw new Exception(CantConvertValue(ghString.Value));
                 }
-                meterValueReturn = meterValue;
+                totalFeet = feet;
             }
 
             if (indexInchSign != -1)
             {
                 var inchValue = ghString.Value.Substring(indexFeetSign + 1, indexInchSign - indexFeetSign - 1);
-                var inchSuccess = double.TryParse(inchValue, out double meterValue);
+                var inchSuccess = double.TryParse(inchValue, out double inches);
                 if (!inchSuccess)
                 {
                     throw new Exception(CantConvertValue(ghString.Value));
                 }
-                meterValueReturn += meterValue / 12;
+                totalFeet += inches / 12;
             }
 
-            return meterValueReturn * UnitHandler.feetToMm;
+            return totalFeet * UnitHandler.feetToMm;
         }
 
         // Parsed width, divided by the definition width

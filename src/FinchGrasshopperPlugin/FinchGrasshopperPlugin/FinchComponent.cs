@@ -181,22 +181,22 @@ namespace Finch.GrasshopperComponents
                     var openWebsocket = parent.webSocketHelper.OpenWebSocket();
                     openWebsocket.Wait();
 
-                    List<FinchDataPackageType> projectList = GetProjectList(myProject, myVariants);
+                    List<FinchDataPackageType> dataPackages = GetDataPackages(myProject, myVariants);
                     // populates currentVariantDataInfoList and check for change
-                    bool checkOutoutChange = CheckOutputChange();
+                    bool outputChanged = CheckOutputChange();
 
                     int variantsDone = 0;
-                    int variantsTotal = (projectList.Count * (parent.currentVariantDataInfoList.Count + 1));
+                    int variantsTotal = (dataPackages.Count * (parent.currentVariantDataInfoList.Count + 1));
 
                     parent.finchDataPackageTypesOutput.Clear();
                     GH_Path outputIndex = new GH_Path(0);
-                    foreach (FinchDataPackageType finchDataPackageType in projectList)
+                    foreach (FinchDataPackageType finchDataPackageType in dataPackages)
                     {
                         if (finchDataPackageType == null)
                             continue;
                         FinchDataPackage finchDataPackage = finchDataPackageType.Value;
                         List<VariantDataInfo> variantDataInfos = new List<VariantDataInfo>();
-                        if (variantDatasInfo.ContainsKey(finchDataPackage.Variant.Id) && !checkOutoutChange)
+                        if (variantDatasInfo.ContainsKey(finchDataPackage.Variant.Id) && !outputChanged)
                         {
                             variantDataInfos = variantDatasInfo[finchDataPackage.Variant.Id];
                             variantsDone++;
@@ -219,7 +219,7 @@ namespace Finch.GrasshopperComponents
                         }
 
                         string variantDataKey = parent.InstanceGuid + finchDataPackage.Variant.Id;
-                        if (variantDatas.ContainsKey(variantDataKey) && !checkOutoutChange)
+                        if (variantDatas.ContainsKey(variantDataKey) && !outputChanged)
                         {
                             finchDataPackage.VariantData = variantDatas[variantDataKey];
                         }
@@ -282,8 +282,8 @@ namespace Finch.GrasshopperComponents
                     IGH_DocumentObject recipientObject = recipientParam.Attributes.GetTopLevel.DocObject;
                     variantDataInfoPathToDownload = variantDataInfoPathToDownload.Union(FindFinchDataPackageRecievers(recipientObject)).ToList();
                 }
-                var addedDataPaths = component.currentVariantDataInfoList.Except(variantDataInfoPathToDownload).ToList();
-                var removedDataPaths = variantDataInfoPathToDownload.Except(component.currentVariantDataInfoList).ToList();
+                var removedDataPaths = component.currentVariantDataInfoList.Except(variantDataInfoPathToDownload).ToList();
+                var addedDataPaths = variantDataInfoPathToDownload.Except(component.currentVariantDataInfoList).ToList();
                 if (addedDataPaths.Count == 0 && removedDataPaths.Count == 0)
                 {
                     return false;
@@ -359,15 +359,15 @@ namespace Finch.GrasshopperComponents
                 var loadingVariants = Task.Run(() => SyncHelper.FetchVariants(project.Id, RhinoHelper.PluginConfig));
                 loadingVariants.Wait();
                 List<Variant> allVariants = loadingVariants.Result;
-                List<string> wildVariantDataInfoNames = parent.selectedVariants.ToLower().Split(Environment.NewLine.ToCharArray()).ToList();
-                if(wildVariantDataInfoNames.Count() == 1 && wildVariantDataInfoNames[0] == "*")
+                List<string> variantNamePatterns = parent.selectedVariants.ToLower().Split(Environment.NewLine.ToCharArray()).ToList();
+                if(variantNamePatterns.Count() == 1 && variantNamePatterns[0] == "*")
                 {
                     return allVariants;
                 }
                 else
                 {
                     List<Variant> foundVariants = new List<Variant>();
-                    foreach (string name in wildVariantDataInfoNames)
+                    foreach (string name in variantNamePatterns)
                     {
                         bool found = false;
                         foreach (Variant variant in allVariants)
@@ -446,18 +446,18 @@ namespace Finch.GrasshopperComponents
             /// <summary>
             /// Returns a list of FinchDataPackageTypes, one for each of the given variants of the project
             /// </summary>
-            private List<FinchDataPackageType> GetProjectList(Project project, List<Variant> variants)
+            private List<FinchDataPackageType> GetDataPackages(Project project, List<Variant> variants)
             {
-                List<FinchDataPackageType> projectList = new List<FinchDataPackageType>();
+                List<FinchDataPackageType> dataPackages = new List<FinchDataPackageType>();
                 if (project == null)
-                    return projectList;
+                    return dataPackages;
                 // calls to all projects that are loaded only have limited information, which cannot be used to create a FinchDataPackage
                 project = GrasshopperHelper.GetFullProjectData(project.Id);
                 foreach (Variant variant in variants)
                 {
-                    projectList.Add(new FinchDataPackageType(new FinchDataPackage(project, variant)));
+                    dataPackages.Add(new FinchDataPackageType(new FinchDataPackage(project, variant)));
                 }
-                return projectList;
+                return dataPackages;
             }
         }
         protected override string HelpDescription => GrasshopperHelper.BuildHelp(
@@ -608,7 +608,7 @@ namespace Finch.GrasshopperComponents
             var variant = this.ActiveVariants.Find((Variant v) => v.Id == variantUuid);
             if (variant == null)
                 return;
-            var affectedVariantData = ((IEnumerable<string>)this.currentVariantDataInfoList).Intersect(datapaths);
+            var affectedVariantData = this.currentVariantDataInfoList.Intersect(datapaths);
             if (affectedVariantData.Count() == 0)
                 return;
             if (this.autoSync)

@@ -118,10 +118,10 @@ namespace Finch.GrasshopperComponents
             try
             {
                 Monitor.Enter(SyncHelper.DocumentLock, ref locked);
-                var numerOfProjects = GrasshopperHelper.CheckNumberOfProjects(finchDataPackages);
-                if (numerOfProjects > 1)
+                var numberOfProjects = GrasshopperHelper.CheckNumberOfProjects(finchDataPackages);
+                if (numberOfProjects > 1)
                 {
-                    uploader.Errors.Add(("To many projects (" + numerOfProjects + ") connected",
+                    uploader.Errors.Add(("To many projects (" + numberOfProjects + ") connected",
                         GH_RuntimeMessageLevel.Error));
                     return;
                 }
@@ -166,10 +166,10 @@ namespace Finch.GrasshopperComponents
                     }
 
                     uploader.UpdateMessage("Uploading...");
-                    foreach (FinchDataPackageType i in branch)
+                    foreach (FinchDataPackageType finchDataPackageType in branch)
                     {
                         GrasshopperHelper.Debug("Uploading " + count + "/" + total);
-                        var variantData = i.Value;
+                        var finchDataPackage = finchDataPackageType.Value;
 
 
                         foreach (var variantDataWrapper in variantDataWrappers)
@@ -186,18 +186,18 @@ namespace Finch.GrasshopperComponents
                                 case uploadStoryHeightDataType:
                                     var storyHeight = variantDataWrapper.VariantData as StoryHeightPayLoad;
 
-                                    Task<string> storyHeighTask =
-                                        SyncHelper.UploadStoryHeight(variantData.Variant.Id, storyHeight,
+                                    Task<string> storyHeightTask =
+                                        SyncHelper.UploadStoryHeight(finchDataPackage.Variant.Id, storyHeight,
                                             RhinoHelper.PluginConfig);
 
-                                    storyHeighTask.Wait();
-                                    uploader.RegisterActionId(storyHeighTask.Result, variantDataWeight);
+                                    storyHeightTask.Wait();
+                                    uploader.RegisterActionId(storyHeightTask.Result, variantDataWeight);
                                     break;
                                 case "building_name":
                                     var buildingName = variantDataWrapper.VariantData as BuildingName;
 
                                     Task<string> buildingNameTask =
-                                        SyncHelper.UploadBuildingName(variantData.Variant.Id, buildingName,
+                                        SyncHelper.UploadBuildingName(finchDataPackage.Variant.Id, buildingName,
                                             RhinoHelper.PluginConfig);
 
                                     buildingNameTask.Wait();
@@ -209,7 +209,7 @@ namespace Finch.GrasshopperComponents
                                             Dictionary<string, VariantData>;
 
                                     Task<string> bmgTask =
-                                        SyncHelper.UploadBuildingMassAndGroup(variantData.Variant.Id, bmgValue,
+                                        SyncHelper.UploadBuildingMassAndGroup(finchDataPackage.Variant.Id, bmgValue,
                                             RhinoHelper.PluginConfig);
 
                                     bmgTask.Wait();
@@ -223,7 +223,7 @@ namespace Finch.GrasshopperComponents
                                         variantDataWrapper.VariantData as WallGuideSegmentPayload;
 
                                     Task<string> segmentTask =
-                                        SyncHelper.UploadWallGuideSegments(variantData.Variant.Id, wallSegmentPayload,
+                                        SyncHelper.UploadWallGuideSegments(finchDataPackage.Variant.Id, wallSegmentPayload,
                                             RhinoHelper.PluginConfig);
 
                                     segmentTask.Wait();
@@ -235,7 +235,7 @@ namespace Finch.GrasshopperComponents
                                         RemoveStoryPlansPayload;
 
                                     Task<string> removeStoryPlanTask = SyncHelper.RemoveStoryPlans(
-                                        variantData.Variant.Id, removeStoryPlansPayload, RhinoHelper.PluginConfig);
+                                        finchDataPackage.Variant.Id, removeStoryPlansPayload, RhinoHelper.PluginConfig);
                                     removeStoryPlanTask.Wait();
                                     uploader.RegisterActionId(removeStoryPlanTask.Result,
                                         removeStoryPlansPayload.StoryPlans.Count);
@@ -245,7 +245,7 @@ namespace Finch.GrasshopperComponents
                                         variantDataWrapper.VariantData as WindowUploadPayload;
 
                                     Task<List<string>> windowUploadTask = SyncHelper.UploadWindowsToPlanTemplates(
-                                        variantData.Variant.Id, windowUploadPayload,
+                                        finchDataPackage.Variant.Id, windowUploadPayload,
                                         GeometryHelper.TransformWindowsToLocalCoords, RhinoHelper.PluginConfig);
                                     windowUploadTask.Wait();
                                     List<string> windowActionIds = windowUploadTask.Result;
@@ -264,7 +264,7 @@ namespace Finch.GrasshopperComponents
                                         variantDataWrapper.VariantData as BalconyUploadPayload;
 
                                     Task<List<string>> balconyUploadTask = SyncHelper.UploadBalconiesToPlanTemplates(
-                                        variantData.Variant.Id, balconyUploadPayload,
+                                        finchDataPackage.Variant.Id, balconyUploadPayload,
                                         GeometryHelper.TransformBalconiesToLocalCoords, RhinoHelper.PluginConfig);
                                     balconyUploadTask.Wait();
                                     List<string> balconyActionIds = balconyUploadTask.Result;
@@ -286,7 +286,7 @@ namespace Finch.GrasshopperComponents
                                     };
 
                                     Task<string> outerWallWidthTask = SyncHelper.UploadAction(
-                                        variantData.Variant.Id, outerWallWidthAction, RhinoHelper.PluginConfig);
+                                        finchDataPackage.Variant.Id, outerWallWidthAction, RhinoHelper.PluginConfig);
 
                                     outerWallWidthTask.Wait();
                                     uploader.RegisterActionId(outerWallWidthTask.Result, variantDataWeight);
@@ -299,7 +299,7 @@ namespace Finch.GrasshopperComponents
                                         Value = variantDataWrapper.VariantData
                                     };
 
-                                    Task<string> variantTask = SyncHelper.UploadVariantData(variantData.Variant.Id,
+                                    Task<string> variantTask = SyncHelper.UploadVariantData(finchDataPackage.Variant.Id,
                                         variantDataWrapper.VariantDataPath, dataToUpload, RhinoHelper.PluginConfig);
 
                                     variantTask.Wait();

@@ -175,12 +175,12 @@ namespace Finch.GrasshopperComponents
 
             foreach (var key in geometryLists.Keys)
             {
-                var hashsSet = new HashSet<int>();
+                var lineHashes = new HashSet<int>();
                 finalDictionary.Add(key, new List<WallGuide>());
 
                 foreach (var geometry in geometryLists[key])
                 {
-                    if (hashsSet.Add(HashPolyline(geometry.Line))) finalDictionary[key].Add(geometry);
+                    if (lineHashes.Add(HashPolyline(geometry.Line))) finalDictionary[key].Add(geometry);
                 }
             }
 

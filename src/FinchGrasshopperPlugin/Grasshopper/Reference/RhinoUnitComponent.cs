@@ -93,12 +93,12 @@ namespace GrasshopperPlugin.Reference
 
 		protected override void SolveInstance(IGH_DataAccess DA)
 		{
-			UnitSystem ms = Rhino.RhinoDoc.ActiveDoc.ModelUnitSystem;
-			DA.SetData(unitsName, ms);
+			UnitSystem unitSystem = Rhino.RhinoDoc.ActiveDoc.ModelUnitSystem;
+			DA.SetData(unitsName, unitSystem);
 
 			string toMm = "Not supported";
 			string fromMm = "Not supported";
-			switch(ms)
+			switch(unitSystem)
 			{
 				case UnitSystem.Millimeters:
 					toMm = "1";

@@ -86,8 +86,8 @@ namespace GrasshopperPlugin.Hierarchy
 			{
 				if(!send) return;
 
-				SpaceTypeAssignComponent stac = Parent as SpaceTypeAssignComponent;
-				stac.ActionIdStatus.Clear();
+				SpaceTypeAssignComponent assignComponent = Parent as SpaceTypeAssignComponent;
+				assignComponent.ActionIdStatus.Clear();
 
 				var branches = finchDataPackages.Paths.ToList();
 
@@ -95,8 +95,8 @@ namespace GrasshopperPlugin.Hierarchy
 				{
 					foreach(var branch in branches)
 					{
-						List<IGH_Goo> list = finchDataPackages.get_Branch(branch) as List<IGH_Goo>;
-						FinchDataPackageType finchDataPackage = list.First() as FinchDataPackageType;
+						List<IGH_Goo> finchDataPackageList = finchDataPackages.get_Branch(branch) as List<IGH_Goo>;
+						FinchDataPackageType finchDataPackage = finchDataPackageList.First() as FinchDataPackageType;
 						if(finchDataPackage == null)
 							continue;
 
@@ -146,7 +146,7 @@ namespace GrasshopperPlugin.Hierarchy
 
 							var task = SyncHelper.AssignSpaceType(finchDataPackage.Value.Variant.Id, payload, RhinoHelper.PluginConfig);
 							task.Wait();
-							stac.RegisterActionId(task.Result, typeToSpaces[spaceTypeId].Count);
+							assignComponent.RegisterActionId(task.Result, typeToSpaces[spaceTypeId].Count);
 							GrasshopperHelper.Debug("Uploaded SpaceIds for SpaceTypeId " + spaceTypeId);
 
 							done++;
@@ -156,7 +156,7 @@ namespace GrasshopperPlugin.Hierarchy
 				}
 				catch(Exception e)
 				{
-					stac.AddError(e.ToString(), GH_RuntimeMessageLevel.Error);
+					assignComponent.AddError(e.ToString(), GH_RuntimeMessageLevel.Error);
 					GrasshopperHelper.WriteError($"Space Type Assign Error: {e}");
 					Logging.CaptureException(e);
 				}

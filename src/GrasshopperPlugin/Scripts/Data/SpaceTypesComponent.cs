@@ -42,12 +42,12 @@ namespace GrasshopperPlugin.Data
 
         internal override void SolveForPackageAndPath(IGH_DataAccess DA, FinchDataPackage finchDataPackage, GH_Path path)
         {
-            var package = finchDataPackage.Project.SpaceTypes;
+            var spaceTypes = finchDataPackage.Project.SpaceTypes;
             var nameTree = new rg.DataTree<string>();
             var classTree = new rg.DataTree<string>();
             var colorTree = new rg.DataTree<string>();
             // One `path` for all three, so element i is the same space type in each.
-            foreach (var spaceType in package)
+            foreach (var spaceType in spaceTypes)
             {
                 nameTree.Add(spaceType.DisplayName, path);
                 classTree.Add(spaceType.Class == null ? "None" : spaceType.Class, path);

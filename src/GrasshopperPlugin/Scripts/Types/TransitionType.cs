@@ -88,11 +88,11 @@ namespace Finch.GrasshopperTypes
         {
             var transitionPoint = new Point3d(transition.Location[0], transition.Location[1], 0);
 
-            var DoorDirection = new Vector3d(transition.Direction[0], transition.Direction[1], transition.Direction[2]);
+            var doorDirection = new Vector3d(transition.Direction[0], transition.Direction[1], transition.Direction[2]);
 
             var transitionShape = GetDoorCurve(transition);
 
-            double angle = Math.Atan2(DoorDirection.Y, DoorDirection.X);
+            double angle = Math.Atan2(doorDirection.Y, doorDirection.X);
             bool reverseFlip = false;
 
             if (angle - Math.PI == 0)
@@ -102,7 +102,7 @@ namespace Finch.GrasshopperTypes
 
             double scale = (transition.Scale == 0) ? 1 : transition.Scale;
             Transform sizeTransform = Rhino.Geometry.Transform.Scale(transitionPoint, scale);
-            Transform rotateTransform = Rhino.Geometry.Transform.Rotation(Vector3d.XAxis, DoorDirection, transitionPoint);
+            Transform rotateTransform = Rhino.Geometry.Transform.Rotation(Vector3d.XAxis, doorDirection, transitionPoint);
 
             var matrix = Rhino.Geometry.Transform.Translation(transitionPoint.X, transitionPoint.Y, transitionPoint.Z);
             var combined = sizeTransform * rotateTransform * matrix;

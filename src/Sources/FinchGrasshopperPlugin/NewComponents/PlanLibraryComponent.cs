@@ -92,7 +92,7 @@ namespace Finch.GrasshopperComponents
         public static readonly string namesName = "Name";
         public static readonly string publicPlanName = "Public";
         public static readonly string jsonName = "Json";
-        private static readonly StringSplitOptions sso = StringSplitOptions.None;
+        private static readonly StringSplitOptions splitOptions = StringSplitOptions.None;
 
         public class PlanLibraryWorker : WorkerInstance
         {
@@ -152,7 +152,7 @@ namespace Finch.GrasshopperComponents
                 {
                     if (tag.Value.Contains(Environment.NewLine))
                     {
-                        var tagSplit = tag.Value.Split(new [] { Environment.NewLine }, sso);
+                        var tagSplit = tag.Value.Split(new [] { Environment.NewLine }, splitOptions);
                         foreach (var item in tagSplit)
                         {
                             if (item != null && item != "")
@@ -299,7 +299,7 @@ namespace Finch.GrasshopperComponents
 
                 planNamesOutput.Append(new GH_String(pt.Name), path);
 
-                publicPlanOutput.Append(new GH_Boolean(pt.Visibility == "public"), path);
+                publicPlanOutput.Append(new GH_Boolean(pt.Visibility == PlanTemplate.VisibilityPublic), path);
 
                 var jsonSettings = new JsonSerializerSettings();
                 jsonSettings.Formatting = Formatting.Indented;

@@ -193,12 +193,12 @@ namespace GrasshopperPlugin.Geometry
             return (wallSegmentTreeDataPerScope, wallSegmentWidthTreeDataPerScope);
         }
 
-        private static void AddDividerObjects(IEnumerable<Divider> walls, GH_Path dividerPath,
+        private static void AddDividerObjects(IEnumerable<Divider> dividers, GH_Path dividerPath,
             ref DataTree<object> variantDataTree)
         {
-            foreach (var wall in walls)
+            foreach (var divider in dividers)
             {
-                object dividerGeom = RhinoHelper.ConvertFinchGeometryToRhinoGeometry(wall.Segment, false);
+                object dividerGeom = RhinoHelper.ConvertFinchGeometryToRhinoGeometry(divider.Segment, false);
                 if (dividerGeom is List<object>)
                 {
                     List<object> dividerGeometryList = dividerGeom as List<object>;
@@ -210,7 +210,7 @@ namespace GrasshopperPlugin.Geometry
                 }
             }
 
-            if (walls.Count() == 0)
+            if (dividers.Count() == 0)
             {
                 variantDataTree.Add(null, dividerPath);
             }
@@ -235,9 +235,9 @@ namespace GrasshopperPlugin.Geometry
             {
                 foreach (var story in stories)
                 {
-                    var wallsForStory = dividers.Where(wall => wall.StoryId == story.Id);
+                    var dividersForStory = dividers.Where(divider => divider.StoryId == story.Id);
                     var dividerPath = GrasshopperHelper.GetPathFromId(story.Id, dataPath);
-                    AddDividerObjects(wallsForStory, dividerPath, ref dividerTreeDataPerScope);
+                    AddDividerObjects(dividersForStory, dividerPath, ref dividerTreeDataPerScope);
                 }
             }
 

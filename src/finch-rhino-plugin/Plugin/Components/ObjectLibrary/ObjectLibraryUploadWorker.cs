@@ -119,9 +119,9 @@ namespace Finch.GrasshopperComponents
 
         private FurnitureObject CreateDataForObject(FurnitureObject newObject, GH_Path path)
         {
-            IList shapePaths = shape2ds.get_Branch(path) ?? new List<object>();
+            IList shapeBranch = shape2ds.get_Branch(path) ?? new List<object>();
             List<Api.Geometry.GeometryBase> shapeGeometry = new List<Api.Geometry.GeometryBase>();
-            foreach (object o in shapePaths)
+            foreach (object o in shapeBranch)
             {
                 IGH_GeometricGoo geomGoo = o as IGH_GeometricGoo;
                 if (geomGoo is null)
@@ -133,9 +133,9 @@ namespace Finch.GrasshopperComponents
             newObject.Shape2d = shapeGeometry;
 
             List<Api.Geometry.Polyline> innerBoundsList = new List<Api.Geometry.Polyline>();
-            IList innerBoundsPaths = innerBounds.get_Branch(path);
-            if(innerBoundsPaths != null) { 
-                foreach (object o in innerBoundsPaths)
+            IList innerBoundsBranch = innerBounds.get_Branch(path);
+            if(innerBoundsBranch != null) { 
+                foreach (object o in innerBoundsBranch)
                 {
                     if (o is null)
                     {
@@ -158,10 +158,10 @@ namespace Finch.GrasshopperComponents
             }
 
             List<Api.Geometry.Polyline> outerBoundsList = new List<Api.Geometry.Polyline>();
-            IList outerBoundsPaths = outerBounds.get_Branch(path);
-            if (outerBoundsPaths != null)
+            IList outerBoundsBranch = outerBounds.get_Branch(path);
+            if (outerBoundsBranch != null)
             {
-                foreach (object o in outerBoundsPaths)
+                foreach (object o in outerBoundsBranch)
                 {
                     if (o is null)
                     {
@@ -185,10 +185,10 @@ namespace Finch.GrasshopperComponents
 
             List<string> tagList = new List<string>();
             newObject.Tags = new List<string>();
-            IList tagsPaths = tags.get_Branch(path);
-            if (tagsPaths != null && tagsPaths.Count > 0)
+            IList tagsBranch = tags.get_Branch(path);
+            if (tagsBranch != null && tagsBranch.Count > 0)
             {
-                foreach (GH_String tagFromGrasshopper in tagsPaths)
+                foreach (GH_String tagFromGrasshopper in tagsBranch)
                 {
                     if (tagFromGrasshopper.Value != "") tagList.Add(tagFromGrasshopper.Value);
                 }
