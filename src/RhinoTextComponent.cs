@@ -64,18 +64,18 @@ namespace Finch.GrasshopperComponents
         protected override void SolveInstance(IGH_DataAccess DA)
         {
             var objects = RhinoDoc.ActiveDoc.Objects.FindByObjectType(ObjectType.AnnotationText);
-            List<string> list = new List<string>();
+            List<string> texts = new List<string>();
             List<Plane> planes = new List<Plane>();
             foreach (var o in objects)
             {
                 if (o is TextObject textObject)
                 {
-                    list.Add(textObject.DisplayText);
-                    var t = ((RhinoObject)textObject).Geometry as TextEntity;
-                    planes.Add((t as AnnotationBase).Plane);
+                    texts.Add(textObject.DisplayText);
+                    var textEntity = textObject.Geometry as TextEntity;
+                    planes.Add(textEntity.Plane);
                 }
             }
-            DA.SetDataList(Params.IndexOfOutputParam(textName), list);
+            DA.SetDataList(Params.IndexOfOutputParam(textName), texts);
             DA.SetDataList(Params.IndexOfOutputParam(planeName), planes);
         }
 

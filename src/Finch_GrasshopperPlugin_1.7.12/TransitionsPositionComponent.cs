@@ -75,8 +75,7 @@ namespace Finch.GrasshopperComponents
 
         private GH_Plane CreatePlane(Transition transition)
         {
-            var plane = new GH_Plane(DoorHelper.CreateDoorPlane(transition));
-            return plane;
+            return new GH_Plane(DoorHelper.CreateDoorPlane(transition));
         }
 
         private double CalculateDoorWidth(Transition transition)

@@ -205,8 +205,7 @@ namespace Finch.GrasshopperComponents
                         var programsList = GetOneOrList(programs, path);
                         var finchNamesList = names.get_Branch(path) as List<GH_String>;
 
-                        PlanTemplate planTemplate = null;
-                        planTemplate = new PlanTemplate() {
+                        PlanTemplate planTemplate = new PlanTemplate() {
                             Walls = new List<WallTemplate>(),
                             Name = finchNamesList[0].Value,
                             Constraints = new List<Finch.Api.Constraint>(),
@@ -221,14 +220,14 @@ namespace Finch.GrasshopperComponents
                             // the first point twice causing and invalid polygon. This is a hack to create the same
                             // curve with the supbarts joined. It should be fixed in Rhino SDK
 
-                            var finchCurveList = new List<Rhino.Geometry.Curve>();
+                            var boundsCurves = new List<Rhino.Geometry.Curve>();
 
-                            foreach (var point in bounds) {
-                                if (point is GH_Curve) {
-                                    finchCurveList.Add(((GH_Curve)point).Value);
+                            foreach (var boundsGoo in bounds) {
+                                if (boundsGoo is GH_Curve) {
+                                    boundsCurves.Add(((GH_Curve)boundsGoo).Value);
                                 }
                             }
-                            var joinedCurve = Rhino.Geometry.Curve.JoinCurves(finchCurveList);
+                            var joinedCurve = Rhino.Geometry.Curve.JoinCurves(boundsCurves);
                             var finchPlanBounds = GrasshopperHelper.ToFinchGeometries(joinedCurve);
                             planTemplate.Bounds = new Finch.Api.Geometry.Polygon(finchPlanBounds.ToArray());
                             var boundsConstraintsList = planBoundsConstraints.get_Branch(path) as List<GH_Boolean>;
@@ -400,11 +399,11 @@ namespace Finch.GrasshopperComponents
                         // Create Programs
                         if (programsList != null && programsList.Count > 0)
                         {
-                            var names = programsList.Select(ghs => ghs.Value);
+                            var programNames = programsList.Select(ghs => ghs.Value);
                             var programsFinch = new List<Program>();
-                            if (names != null && names.Count() > 0)
+                            if (programNames != null && programNames.Count() > 0)
                             {
-                                foreach (string name in names)
+                                foreach (string name in programNames)
                                 {
                                     programsFinch.Add(new Finch.Api.Program() { DisplayName = name, Id = Guid.NewGuid().ToString(), Color = "#ffffff" });
                                 }

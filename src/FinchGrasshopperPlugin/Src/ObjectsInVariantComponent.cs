@@ -122,14 +122,12 @@ namespace Finch.GrasshopperComponents
 
         private List<object> FinchToRhinoGeometries(List<Finch.Api.Geometry.GeometryBase> finchGeometry)
         {
-            var rhinoGeometries = RhinoHelper.ConvertFinchGeometryToRhinoGeometries(finchGeometry, true);
-            return rhinoGeometries;
+            return RhinoHelper.ConvertFinchGeometryToRhinoGeometries(finchGeometry, true);
         }
 
         private List<object> FinchToRhinoGeometry(Finch.Api.Geometry.GeometryBase finchGeometry)
         {
-            var rhinoGeometries = RhinoHelper.ConvertFinchGeometryToRhinoGeometry(finchGeometry, false) as List<object>;
-            return rhinoGeometries;
+            return RhinoHelper.ConvertFinchGeometryToRhinoGeometry(finchGeometry, false) as List<object>;
         }
         
     }

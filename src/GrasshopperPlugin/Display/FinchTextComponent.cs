@@ -88,8 +88,7 @@ namespace GrasshopperPlugin.Display
         {
             if (e != null)
             {
-                var obj = e;
-                if (obj.Type == GH_ObjectEventType.CircularReference)
+                if (e.Type == GH_ObjectEventType.CircularReference)
                 {
                     disabled = this.Locked;
                 }

@@ -269,8 +269,7 @@ namespace Finch.GrasshopperPlugin
                 return result;
             }
 
-            var round = await SyncHelper.FetchVariantDataFromUrl(url, RhinoHelper.PluginConfig);
-            return round;
+            return await SyncHelper.FetchVariantDataFromUrl(url, RhinoHelper.PluginConfig);
         }
 
         public static List<object> ConvertFinchGeometryToRhinoGeometries(List<Finch.Api.Geometry.GeometryBase> shape2d)

@@ -101,7 +101,7 @@ namespace Finch.GrasshopperComponents
                 // Resolve names against the current project once per upload, not once per curve.
                 Project project = GetProject(branchPath);
 
-                int patternOrdinal = 0;
+                int storyOrdinal = 0;
                 Dictionary<string, List<Finch.Api.PlanBalcony>> balconiesByStoryId = new Dictionary<string, List<Finch.Api.PlanBalcony>>();
                 int balconyCount = 0;
                 int invalidCurveCount = 0;
@@ -128,15 +128,14 @@ namespace Finch.GrasshopperComponents
 
                     for (int indexInBranch = 0; indexInBranch < storyIdBranch.Count; indexInBranch++)
                     {
-                        var entry = new { storyId = "" };
                         GH_String ghStoryId = storyIdBranch[indexInBranch];
                         if (ghStoryId == null || !ghStoryId.Value.StartsWith(variantIdPrefix)) continue;
-                        entry = new { storyId = StripVariantPrefix(variantIdPrefix, ghStoryId.Value) };
-                        if (entry.storyId == "" || balconiesByStoryId.ContainsKey(entry.storyId)) continue;
+                        string storyId = StripVariantPrefix(variantIdPrefix, ghStoryId.Value);
+                        if (storyId == "" || balconiesByStoryId.ContainsKey(storyId)) continue;
 
-                        string spaceTypeName = ValueForStory(spaceTypes, storyIdPath, indexInBranch, patternOrdinal);
-                        string programName = ValueForStory(programs, storyIdPath, indexInBranch, patternOrdinal);
-                        patternOrdinal++;
+                        string spaceTypeName = ValueForStory(spaceTypes, storyIdPath, indexInBranch, storyOrdinal);
+                        string programName = ValueForStory(programs, storyIdPath, indexInBranch, storyOrdinal);
+                        storyOrdinal++;
 
                         if (!BalconyHelper.TrySpaceTypeIdByName(project, spaceTypeName, out string spaceTypeId))
                         {
@@ -174,7 +173,7 @@ namespace Finch.GrasshopperComponents
                         List<Finch.Api.PlanBalcony> storyBalconies = (multiPolygon.Polygons ?? new Finch.Api.Geometry.Polygon[0])
                             .Select(polygon => new Finch.Api.PlanBalcony
                             {
-                                Id = GeometryHelper.DeterministicBalconyId(polygon, entry.storyId),
+                                Id = GeometryHelper.DeterministicBalconyId(polygon, storyId),
                                 Polygon = polygon,
                                 SpaceTypeId = spaceTypeId,
                                 ProgramId = programId
@@ -182,7 +181,7 @@ namespace Finch.GrasshopperComponents
                             .ToList();
                         if (storyBalconies.Count == 0) continue;
 
-                        balconiesByStoryId[entry.storyId] = storyBalconies;
+                        balconiesByStoryId[storyId] = storyBalconies;
                         balconyCount += storyBalconies.Count;
                     }
                 }

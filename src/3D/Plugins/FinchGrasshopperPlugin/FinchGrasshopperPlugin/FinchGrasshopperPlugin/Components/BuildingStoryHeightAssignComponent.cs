@@ -105,11 +105,11 @@ namespace Finch.GrasshopperComponents
                     }
 
                     Building building = null;
-                    foreach (var buildingGoo in buildingsData)
+                    foreach (var buildingData in buildingsData)
                     {
-                        if (buildingGoo.Id == id.Value)
+                        if (buildingData.Id == id.Value)
                         {
-                            building = buildingGoo;
+                            building = buildingData;
                         }
                     }
 
@@ -195,8 +195,7 @@ namespace Finch.GrasshopperComponents
                 var bbox = buildingMesh.GetBoundingBox(true);
                 var maxHeight = bbox.Max.Z;
                 var minHeight = bbox.Min.Z;
-                var buildingHeight = maxHeight - minHeight;
-                return buildingHeight;
+                return maxHeight - minHeight;
             }
         }
     }
