@@ -48,7 +48,7 @@ namespace Finch.GrasshopperComponents
             RhinoDoc.UndeleteRhinoObject += OnRhinoObjectChanged;
             RhinoDoc.ActiveDocumentChanged += RhinoDoc_ActiveDocumentChanged;
             RhinoDoc.InstanceDefinitionTableEvent += RhinoDoc_InstanceDefinitionTableEvent;
-            ObjectChanged += BlockPipelineComponent_ObjectChanged;
+            ObjectChanged += RhinoBlockComponent_ObjectChanged;
         }
 
         protected override void RegisterInputParams(GH_Component.GH_InputParamManager pManager)
@@ -246,7 +246,7 @@ namespace Finch.GrasshopperComponents
             TriggerReCompute();
         }
 
-        private void BlockPipelineComponent_ObjectChanged(IGH_DocumentObject sender, GH_ObjectChangedEventArgs e)
+        private void RhinoBlockComponent_ObjectChanged(IGH_DocumentObject sender, GH_ObjectChangedEventArgs e)
         {
             if (e is GH_ObjectChangedEventArgs a)
             {

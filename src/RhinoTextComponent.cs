@@ -31,7 +31,7 @@ namespace Finch.GrasshopperComponents
             RhinoDoc.DeleteRhinoObject += OnRhinoObjectChanged;
             RhinoDoc.UndeleteRhinoObject += OnRhinoObjectChanged;
             RhinoDoc.ActiveDocumentChanged += RhinoDoc_ActiveDocumentChanged;
-            ObjectChanged += TextPipelineComponent_ObjectChanged;
+            ObjectChanged += RhinoTextComponent_ObjectChanged;
         }
 
         public override void RemovedFromDocument(GH_Document document)
@@ -103,7 +103,7 @@ namespace Finch.GrasshopperComponents
             TriggerReCompute();
         }
 
-        private void TextPipelineComponent_ObjectChanged(IGH_DocumentObject sender, GH_ObjectChangedEventArgs e)
+        private void RhinoTextComponent_ObjectChanged(IGH_DocumentObject sender, GH_ObjectChangedEventArgs e)
         {
             if (e is GH_ObjectChangedEventArgs a)
                 if (a.Type == GH_ObjectEventType.Enabled)

@@ -118,8 +118,8 @@ namespace Finch.Api
         private static string DataPath(string url)
         {
             string path = Uri.UnescapeDataString(new Uri(url).AbsolutePath);
-            int data = path.IndexOf("/data/", StringComparison.Ordinal);
-            path = data < 0 ? path : path.Substring(data + "/data/".Length);
+            int dataIndex = path.IndexOf("/data/", StringComparison.Ordinal);
+            path = dataIndex < 0 ? path : path.Substring(dataIndex + "/data/".Length);
             return path.EndsWith(".json") ? path.Substring(0, path.Length - ".json".Length) : path;
         }
     }

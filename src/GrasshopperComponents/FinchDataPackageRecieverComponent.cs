@@ -128,20 +128,20 @@ namespace Finch.GrasshopperComponents
         /// <summary>
         /// Find all connected Finch components and submits a request for the remote data
         /// </summary>
-        public static void RefreshLiveLinkAsyncComponent(IGH_DocumentObject docObject, HashSet<Guid> visistedComponent, List<string> variantData)
+        public static void RefreshLiveLinkAsyncComponent(IGH_DocumentObject docObject, HashSet<Guid> visitedComponents, List<string> variantData)
         {
-            FinchComponent foundLinkComponent = FindLiveLinkAsyncComponent(docObject, visistedComponent, variantData);
+            FinchComponent foundLinkComponent = FindLiveLinkAsyncComponent(docObject, visitedComponents, variantData);
             foundLinkComponent?.RefreshData(variantData);
         }
 
         /// <summary>
         /// Find all connected Finch components, recursing through the input param
         /// </summary>
-        public static FinchComponent FindLiveLinkAsyncComponent(IGH_DocumentObject docObject, HashSet<Guid> visistedComponent, List<string> variantData)
+        public static FinchComponent FindLiveLinkAsyncComponent(IGH_DocumentObject docObject, HashSet<Guid> visitedComponents, List<string> variantData)
         {
-            if (docObject == null || !(docObject is IGH_Param || docObject is GH_Component) || visistedComponent.Contains(docObject.InstanceGuid)) return null;
+            if (docObject == null || !(docObject is IGH_Param || docObject is GH_Component) || visitedComponents.Contains(docObject.InstanceGuid)) return null;
 
-            visistedComponent.Add(docObject.InstanceGuid);
+            visitedComponents.Add(docObject.InstanceGuid);
 
             LogHelper.Debug(docObject.Name, "[Finch] ");
 
@@ -155,12 +155,12 @@ namespace Finch.GrasshopperComponents
                     {
                         var topLevelSourceDocObject = source.Attributes.GetTopLevel.DocObject;
 
-                        if (topLevelSourceDocObject is FinchComponent async)
+                        if (topLevelSourceDocObject is FinchComponent finchComponent)
                         {
-                            return async;
+                            return finchComponent;
                         }
 
-                        var link = FindLiveLinkAsyncComponent(topLevelSourceDocObject, visistedComponent, variantData);
+                        var link = FindLiveLinkAsyncComponent(topLevelSourceDocObject, visitedComponents, variantData);
                         if (link != null) return link;
                     }
 
@@ -172,9 +172,9 @@ namespace Finch.GrasshopperComponents
                 {
                     var topLevelSourceDocObject = source.Attributes.GetTopLevel.DocObject;
 
-                    if (topLevelSourceDocObject is FinchComponent async) return async;
+                    if (topLevelSourceDocObject is FinchComponent finchComponent) return finchComponent;
 
-                    var link = FindLiveLinkAsyncComponent(topLevelSourceDocObject, visistedComponent, variantData);
+                    var link = FindLiveLinkAsyncComponent(topLevelSourceDocObject, visitedComponents, variantData);
                     if (link != null) return link;
                 }
             }

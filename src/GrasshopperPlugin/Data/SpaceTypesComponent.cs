@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Rhino;
-using rg = Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Eto.Forms;
@@ -43,9 +42,9 @@ namespace GrasshopperPlugin.Data
         internal override void SolveForPackageAndPath(IGH_DataAccess DA, FinchDataPackage finchDataPackage, GH_Path path)
         {
             var spaceTypes = finchDataPackage.Project.SpaceTypes;
-            var nameTree = new rg.DataTree<string>();
-            var classTree = new rg.DataTree<string>();
-            var colorTree = new rg.DataTree<string>();
+            var nameTree = new DataTree<string>();
+            var classTree = new DataTree<string>();
+            var colorTree = new DataTree<string>();
             // One `path` for all three, so element i is the same space type in each.
             foreach (var spaceType in spaceTypes)
             {
